@@ -1,0 +1,5 @@
+internal struct HuffmanCode
+{
+    public int Length;
+    public int Value;
+}

@@ -1,0 +1,14 @@
+namespace Zalbevan
+{
+    public enum ScarifTelemetryEventCategory
+    {
+        /// <summary>
+        /// Lowercase member names give lowercase strings from ToString.
+        /// </summary>
+        device,
+        app,
+        report,
+        config,
+        usage
+    }
+}

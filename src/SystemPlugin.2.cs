@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    public class SystemPlugin : Plugin
+    {
+        public SystemPlugin() : base()
+        {
+        }
+    }
+}

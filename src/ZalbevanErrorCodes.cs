@@ -1,0 +1,74 @@
+namespace Zalbevan;
+
+#region Enums
+
+/// <summary>
+/// Values are set explicitly and have gaps, so a cast from an arbitrary int may give an undefined
+/// member. Success is 0 and GenericError is the only negative value. Changing a number changes what
+/// any caller comparing raw integers sees. Each DisplayName holds the readable message, so keep it
+/// in step with the summary.
+/// </summary>
+public enum ZalbevanErrorCodes
+{
+    /// <summary>The operation failed</summary>
+    [DisplayName("The operation failed")]
+    GenericError = -1,
+
+    /// <summary>The operation completed successfully</summary>
+    [DisplayName("The operation completed successfully")]
+    Success = 0,
+
+    /// <summary>Incorrect function</summary>
+    [DisplayName("Incorrect function")]
+    InvalidFunction = 1,
+
+    /// <summary>Data not found</summary>
+    [DisplayName("Data not found")]
+    NotFound = 2,
+
+    /// <summary>Access is denied</summary>
+    [DisplayName("Access is denied")]
+    AccessDenied = 5,
+
+    /// <summary>The data has incorrect format</summary>
+    [DisplayName("The data has incorrect format")]
+    BadFormat = 11,
+
+    /// <summary>The data is invalid</summary>
+    [DisplayName("The data is invalid")]
+    InvalidData = 13,
+
+    /// <summary>The device is not ready</summary>
+    [DisplayName("The device is not ready")]
+    NotReady = 21,
+
+    /// <summary>The request is not supported</summary>
+    [DisplayName("The request is not supported")]
+    NotSupported = 50,
+
+    /// <summary>This function is not supported</summary>
+    [DisplayName("This function is not supported")]
+    NotImplemented = 120,
+
+    /// <summary>One or more arguments are not correct</summary>
+    [DisplayName("One or more arguments are not correct")]
+    BadArguments = 160,
+
+    /// <summary>The requested resource is in use</summary>
+    [DisplayName("The requested resource is in use")]
+    Busy = 170,
+
+    /// <summary>Existing entry found</summary>
+    [DisplayName("Existing entry found")]
+    AlreadyExists = 183,
+
+    /// <summary>The operation was canceled by the user</summary>
+    [DisplayName("The operation was canceled by the user")]
+    Cancelled = 1223,
+
+    /// <summary>Function failed during execution</summary>
+    [DisplayName("Function failed during execution")]
+    FunctionFailed = 1627,
+}
+
+#endregion Enums
