@@ -581,7 +581,7 @@ namespace Zalbevan
                 // writer flushes its buffer into _file.
                 using (var writer = new StreamWriter(this._file, Encoding.UTF8, 64, true))
                 {
-                    writer.WriteLine(";The syntax of this file is:\r\n;[Section].[Key]=[Value]");
+                    writer.WriteLine("#The syntax of this file is:\r\n#[Section].[Key]=[Value]");
 
                     var lastSection = "";
                     foreach (var pair in this._currentSettings)

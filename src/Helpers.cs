@@ -1,0 +1,57 @@
+/*
+ * Process-wide helpers: the program's folders, the platform tests, background tasks and raising
+ * events off the caller's thread.
+ */
+namespace Zalbevan
+{
+    using System;
+    using System.IO;
+    using System.Runtime.InteropServices;
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    public static class Helpers
+    {
+        public const String ApplicationDirectoryName = "Zalbevan";
+
+        public static Boolean IsWindows() => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+
+        public static Boolean IsMacintosh() => RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
+
+        /// <summary>The data folder: Zalbevan in the platform's local application data ($XDG_DATA_HOME or ~/.local/share here).</summary>
+        public static String GetZalbevanDataDirectory() => EnsureDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), ApplicationDirectoryName));
+
+        /// <summary>The temp folder: Zalbevan in the platform's temp path ($TMPDIR or /tmp here).</summary>
+        public static String GetZalbevanTempDirectory() => EnsureDirectory(Path.Combine(Path.GetTempPath(), ApplicationDirectoryName));
+
+        /// <summary>The folder the program's own binaries are in.</summary>
+        public static String GetZalbevanBinaryDirectory() => AppContext.BaseDirectory;
+
+        public static Task StartNewTask(Action action, TaskCreationOptions options = TaskCreationOptions.None) => Task.Factory.StartNew(action, CancellationToken.None, options, TaskScheduler.Default);
+
+        /// <summary>Raises the event on a pool thread, as delegate BeginInvoke did where it was supported.</summary>
+        public static void BeginInvoke<T>(this EventHandler<T> handler, Object sender, T e)
+        {
+            if (handler != null)
+            {
+                StartNewTask(() =>
+                {
+                    try
+                    {
+                        handler(sender, e);
+                    }
+                    catch (Exception ex)
+                    {
+                        Tracer.Error(ex, "Event handler failed");
+                    }
+                });
+            }
+        }
+
+        private static String EnsureDirectory(String path)
+        {
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}

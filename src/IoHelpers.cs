@@ -1,0 +1,98 @@
+/*
+ * File helpers that log a failure and report it in their result instead of throwing.
+ */
+namespace Zalbevan
+{
+    using System;
+    using System.IO;
+
+    public static class IoHelpers
+    {
+        public static Boolean FileExists(String filePath) => !String.IsNullOrEmpty(filePath) && File.Exists(filePath);
+
+        public static Boolean DirectoryExists(String directoryPath) => !String.IsNullOrEmpty(directoryPath) && Directory.Exists(directoryPath);
+
+        public static Boolean EnsureDirectoryExists(String directoryPath)
+        {
+            try
+            {
+                Directory.CreateDirectory(directoryPath);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Error(ex, $"Cannot create directory '{directoryPath}'");
+                return false;
+            }
+        }
+
+        public static Boolean EnsureFileDirectoryExists(String filePath) => EnsureDirectoryExists(Path.GetDirectoryName(Path.GetFullPath(filePath)));
+
+        /// <summary>Returns the file's text, or null when it cannot be read.</summary>
+        public static String ReadTextFile(String filePath)
+        {
+            try
+            {
+                return File.ReadAllText(filePath);
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"Cannot read file '{filePath}'");
+                return null;
+            }
+        }
+
+        public static Boolean WriteTextFile(String filePath, String text)
+        {
+            try
+            {
+                EnsureFileDirectoryExists(filePath);
+                File.WriteAllText(filePath, text);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Error(ex, $"Cannot write file '{filePath}'");
+                return false;
+            }
+        }
+
+        /// <summary>True when the file is gone afterwards, also when it was not there.</summary>
+        public static Boolean DeleteFile(String filePath)
+        {
+            try
+            {
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"Cannot delete file '{filePath}'");
+                return false;
+            }
+        }
+
+        /// <summary>True when the directory is gone afterwards, also when it was not there.</summary>
+        public static Boolean DeleteDirectory(String directoryPath)
+        {
+            try
+            {
+                if (Directory.Exists(directoryPath))
+                {
+                    Directory.Delete(directoryPath, true);
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"Cannot delete directory '{directoryPath}'");
+                return false;
+            }
+        }
+    }
+}

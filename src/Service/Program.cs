@@ -1,0 +1,47 @@
+/*
+ * The start of the back end: it creates and joins the program's parts, runs until Ctrl+C or
+ * SIGTERM and then stops them in turn.
+ */
+namespace Zalbevan.Service
+{
+    using System;
+    using System.Runtime.InteropServices;
+    using System.Threading;
+    using Zalbevan.PlatformSharedApi;
+
+    public static class Program
+    {
+        private static readonly ManualResetEventSlim _stopRequested = new ManualResetEventSlim(false);
+
+        /// <summary>Asks the running program to stop, as Ctrl+C does.</summary>
+        public static void RequestStop() => _stopRequested.Set();
+
+        public static Int32 Main(String[] args)
+        {
+            using var sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnStopSignal);
+            using var sigTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnStopSignal);
+
+            Tracer.Trace($"Zalbevan service starting, process {Environment.ProcessId}");
+
+            PlatformTelemetryInfo.Instance.Initialize(new NativeMethods());
+            LpsSession.Initialize(PlatformTelemetryInfo.Instance.LogiHostId, PlatformTelemetryInfo.Instance.OsVersion);
+            var settings = ZalbevanSettings.Instance;
+
+            Tracer.Trace($"Zalbevan service running: session {LpsSession.SessionId}, settings '{settings.FilePath}', log '{Tracer.LogFilePath}'");
+            Console.WriteLine("Zalbevan service running; press Ctrl+C to stop.");
+
+            _stopRequested.Wait();
+
+            Tracer.Trace("Zalbevan service stopping");
+            settings.Dispose();
+            Tracer.Trace("Zalbevan service stopped");
+            return 0;
+        }
+
+        private static void OnStopSignal(PosixSignalContext context)
+        {
+            context.Cancel = true;
+            RequestStop();
+        }
+    }
+}

@@ -1,0 +1,35 @@
+/*
+ * String helpers under the names the program calls them by: ordinal comparisons with and without
+ * case, argument checks and the simple splits of the settings file.
+ */
+namespace Zalbevan
+{
+    using System;
+
+    public static class StringExtensions
+    {
+        public static Boolean IsNullOrEmpty(this String str) => String.IsNullOrEmpty(str);
+
+        public static Boolean EqualsNoCase(this String str, String other) => String.Equals(str, other, StringComparison.OrdinalIgnoreCase);
+
+        public static Boolean EqualsExactly(this String str, String other) => String.Equals(str, other, StringComparison.Ordinal);
+
+        public static Boolean StartsWithNoCase(this String str, String value) => str != null && value != null && str.StartsWith(value, StringComparison.OrdinalIgnoreCase);
+
+        public static Boolean StartsWithExactly(this String str, String value) => str != null && value != null && str.StartsWith(value, StringComparison.Ordinal);
+
+        public static Boolean EndsWithNoCase(this String str, String value) => str != null && value != null && str.EndsWith(value, StringComparison.OrdinalIgnoreCase);
+
+        public static Boolean ContainsNoCase(this String str, String value) => str != null && value != null && str.Contains(value, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Returns the string; throws when it is null or empty.</summary>
+        public static String CheckNullOrEmptyArgument(this String str, String argumentName) => String.IsNullOrEmpty(str) ? throw new ArgumentNullException(argumentName) : str;
+
+        /// <summary>Splits at any of the separators; the parts are trimmed and empty parts dropped.</summary>
+        public static String[] SplitCsv(this String str, params Char[] separators) =>
+            str.Split(separators.Length == 0 ? new[] { ',' } : separators, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>Two parts when the character is found (before and after its first place), else the whole string alone.</summary>
+        public static String[] SplitByFirst(this String str, Char separator) => str.Split(separator, 2);
+    }
+}
