@@ -41,7 +41,7 @@ namespace Zalbevan.Service
         {
             // The fixed port is opt-in: the Plugin/useFixedPort setting defaults to false, so
             // normally a free port from NetworkHelpers is returned.
-            var flag = ZalbevanSettings.Instance.Get("Plugin", false, "useFixedPort");
+            var flag = ZalbevanSettings.Instance.Get("useFixedPort", false, "Plugin");
             
             Tracer.Trace("GetFixedOrFreeTcpPort: " + (flag ? "UsingFixedPort" : "UsingFreePort") + " [" + fixedPort + "]");
             
@@ -80,7 +80,7 @@ namespace Zalbevan.Service
 
         public static string GetCloudBaseUrl()
         {
-            var marketplaceUrlOverride = ZalbevanSettings.Instance.Get("Plugin", (string)null, "marketplaceUrl");
+            var marketplaceUrlOverride = ZalbevanSettings.Instance.Get("marketplaceUrl", (string)null, "Plugin");
 
             if (!String.IsNullOrEmpty(marketplaceUrlOverride))
             {
