@@ -9,5 +9,14 @@ namespace Zalbevan
         public DictionaryNoCase() : base(StringComparer.OrdinalIgnoreCase)
         {
         }
+
+        /// <summary>Sets each of the pairs, replacing a value already held under its key.</summary>
+        public void AddRange(IEnumerable<KeyValuePair<String, T>> items)
+        {
+            foreach (var item in items)
+            {
+                this[item.Key] = item.Value;
+            }
+        }
     }
 }
