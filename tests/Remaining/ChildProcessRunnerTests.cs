@@ -70,6 +70,7 @@ namespace Zalbevan.Tests
             runner.Stop();
             Assert.False(runner.IsRunning);
             Assert.True(WaitUntil(() => !Directory.Exists($"/proc/{processId}"), 2000));
+            Directory.Delete(Path.GetDirectoryName(shell), true);
         }
 
         [Fact]
@@ -95,6 +96,7 @@ namespace Zalbevan.Tests
             runner.Start(shell + ".missing");
             Assert.True(WaitUntil(() => started.Count == 3));
             Assert.False(runner.IsRunning);
+            Directory.Delete(Path.GetDirectoryName(shell), true);
         }
     }
 }
