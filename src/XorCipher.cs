@@ -12,14 +12,14 @@ internal sealed class XorCipher : SymmetricAlgorithm, ICryptoTransform, IDisposa
     }
     public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
     {
-        Key = rgbKey;
-        IV = rgbIV;
+        rgbKey.CopyTo(Key, 0);
+        rgbIV.CopyTo(IV, 0);
         return this;
     }
     public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
     {
-        Key = rgbKey;
-        IV = rgbIV;
+        rgbKey.CopyTo(Key, 0);
+        rgbIV.CopyTo(IV, 0);
         return this;
     }
     public override void GenerateIV()
