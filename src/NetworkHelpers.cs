@@ -1,7 +1,9 @@
 namespace Zalbevan
 {
     using System;
+    using System.Linq;
     using System.Net;
+    using System.Net.NetworkInformation;
     using System.Net.Sockets;
 
     public static class NetworkHelpers
@@ -23,5 +25,8 @@ namespace Zalbevan
                 return 0;
             }
         }
+
+        /// <summary>True when nothing listens on this TCP port.</summary>
+        public static Boolean IsTcpPortFree(this Int32 port) => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port);
     }
 }

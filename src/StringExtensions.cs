@@ -22,6 +22,9 @@ namespace Zalbevan
 
         public static Boolean ContainsNoCase(this String str, String value) => str != null && value != null && str.Contains(value, StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>The string cut to at most maxLength characters, with "..." when cut; for logs.</summary>
+        public static String GetExtract(this String str, Int32 maxLength = 100) => str == null || str.Length <= maxLength ? str : str.Substring(0, maxLength) + "...";
+
         /// <summary>Returns the string; throws when it is null or empty.</summary>
         public static String CheckNullOrEmptyArgument(this String str, String argumentName) => String.IsNullOrEmpty(str) ? throw new ArgumentNullException(argumentName) : str;
 

@@ -69,6 +69,22 @@ public enum ZalbevanErrorCodes
     /// <summary>Function failed during execution</summary>
     [DisplayName("Function failed during execution")]
     FunctionFailed = 1627,
+
+    /// <summary>An argument of the message is not correct</summary>
+    [DisplayName("An argument of the message is not correct")]
+    InvalidArgument = 8001,
+
+    /// <summary>The message has an invalid format</summary>
+    [DisplayName("The message has an invalid format")]
+    InvalidFormat = 8002,
+
+    /// <summary>The requested operation is not supported</summary>
+    [DisplayName("The requested operation is not supported")]
+    UnsupportedOperation = 8003,
+
+    /// <summary>A required parameter is missing or invalid</summary>
+    [DisplayName("A required parameter is missing or invalid")]
+    LkqInvalidParameterException = 8004,
 }
 
 #endregion Enums

@@ -491,6 +491,8 @@ namespace Zalbevan.Service
         {
             if (request != null)
             {
+                // The response goes back only to the client the request came from.
+                this.ClientId = request.ClientId;
                 // Ticks are 100 ns each, so dividing by 10000 gives milliseconds. A request
                 // created 2,500,000 ticks earlier yields 250.
                 this.ResponseTime = (DateTime.Now.Ticks - request.CreatedTicks) / 10000;

@@ -763,8 +763,8 @@ namespace Zalbevan.Service
             {
                 Tracer.Warning($"ZalbevanWebSocketServerBase.GetErrorResponse: Id={request?.Id}, Name={request?.Name}", ex);
 
-                // Only ZalbevanException carries a code; every other exception reports -1.
-                var statusCode = ex is ZalbevanException lkEx ? lkEx.ErrorCode : -1;
+                // ZalbevanException and ZalbevanWebSocketException carry a code; every other exception reports -1.
+                var statusCode = ex is ZalbevanException lkEx ? lkEx.ErrorCode : ex is ZalbevanWebSocketException wsEx ? wsEx.ErrorCode : -1;
                 return new WebSocketResponse(request, ex.Message, statusCode);
             }
             catch (Exception newEx)

@@ -1,0 +1,25 @@
+namespace Zalbevan
+{
+    using System;
+
+    public static class ByteArrayExtensions
+    {
+        /// <summary>
+        /// XORs the bytes with a key stream drawn from the key (a 32-bit linear congruential
+        /// generator seeded with it), into a new array. Applying it twice with the same key gives
+        /// the original bytes back.
+        /// </summary>
+        public static Byte[] SimpleEncrypt(this Byte[] data, Int32 key)
+        {
+            var result = new Byte[data.Length];
+            var state = unchecked((UInt32)key);
+            for (var i = 0; i < data.Length; i++)
+            {
+                state = unchecked(state * 1664525u + 1013904223u);
+                result[i] = (Byte)(data[i] ^ (state >> 24));
+            }
+
+            return result;
+        }
+    }
+}
