@@ -33,11 +33,16 @@ namespace Zalbevan.Tests
 
             // The same, checked.
             Assert.True(server.Start(0, WebSocketMultiServer.PortFileName));
-            Assert.True(server.AddEndpoint(new GreetingHandler(), "/greeting", null));
+            var handler2 = new GreetingHandler();
+            Assert.True(server.AddEndpoint(handler2, "/greeting", null));
             Assert.Equal(server.Port.ToString(), File.ReadAllText(PortFilePath));
             using var client2 = new GreetingClient();
+            using var connected = new ManualResetEventSlim();
+            client2.ConnectionStateChanged += (sender, e) => connected.Set();
             Assert.True(client2.Connect("/greeting"));
+            Assert.True(connected.Wait(5000));
             Assert.Equal("Hello, Ann", client2.Hello("Ann"));
+            Assert.Equal("1.0", handler2.AskVersion(handler2.LastClientId));
             Assert.True(client2.Greetings.TryTake(out var greeted, 5000));
             Assert.Equal("Ann", greeted);
             server.Stop();
