@@ -11,8 +11,6 @@ namespace Zalbevan
         /// <summary>Two upper-case hex digits per byte, the bytes joined by the separator.</summary>
         public static String ToHexString(this Byte[] bytes, String separator) => String.Join(separator, bytes.Select(b => b.ToString("X2")));
 
-    public static class ByteArrayExtensions
-    {
         /// <summary>
         /// XORs the bytes with a key stream drawn from the key (a 32-bit linear congruential
         /// generator seeded with it), into a new array. Applying it twice with the same key gives

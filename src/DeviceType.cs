@@ -30,12 +30,6 @@ namespace Zalbevan
         /// <summary>The models that came after the original ones.</summary>
         private const DeviceType ZalbevanExtendedFamilyDevices = DeviceType.ZalbevanLive | DeviceType.ZalbevanLiveS | DeviceType.ZalbevanCtV2 | DeviceType.ZalbevanCtSE | DeviceType.ZalbevanCtKDE | DeviceType.ZalbevanLike;
 
-        /// <summary>The device type named by the text (any case), or the default value.</summary>
-        public static DeviceType ToDeviceType(this String str, DeviceType defaultValue) => Enum.TryParse<DeviceType>(str, true, out var deviceType) ? deviceType : defaultValue;
-
-        public static Boolean IsAlkuperainenDevice(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~AlkuperainenDevices) == DeviceType.None;
-
-        public static Boolean IsZalbevanExtendedFamily(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~ZalbevanExtendedFamilyDevices) == DeviceType.None;
         /// <summary>Parses a device type name, ignoring case; gives the default for a null, empty or unknown name.</summary>
         public static DeviceType ToDeviceType(this String name, DeviceType defaultDeviceType = DeviceType.Unknown) => name.TryParseDeviceType(out var deviceType) ? deviceType : defaultDeviceType;
 
@@ -45,5 +39,9 @@ namespace Zalbevan
             deviceType = DeviceType.Unknown;
             return !String.IsNullOrEmpty(name) && !Char.IsDigit(name[0]) && name[0] != '-' && Enum.TryParse(name, true, out deviceType);
         }
+
+        public static Boolean IsAlkuperainenDevice(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~AlkuperainenDevices) == DeviceType.None;
+
+        public static Boolean IsZalbevanExtendedFamily(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~ZalbevanExtendedFamilyDevices) == DeviceType.None;
     }
 }

@@ -1,6 +1,3 @@
-namespace Zalbevan
-{
-    using System;
 /*
  * JSON conversion that logs a failure and reports it in its result instead of throwing. No type
  * names are written or read; untyped members (Object) come back as JObject, JArray or plain values.
@@ -16,6 +13,7 @@ namespace Zalbevan
         public static String SerializeObject(Object value) => JsonConvert.SerializeObject(value);
 
         public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json);
+
         private static readonly JsonSerializerSettings AnyObjectSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None };
 
         public static Boolean TrySerializeAnyObject(Object value, out String json)
