@@ -28,5 +28,21 @@ namespace Zalbevan
 
             return result;
         }
+
+        /// <summary>XORs every byte with the key, in place.</summary>
+        public static void Xor(this Byte[] data, Byte key)
+        {
+            for (var i = 0; i < data.Length; i++)
+            {
+                data[i] ^= key;
+            }
+        }
+
+        /// <summary>Copies count bytes of the source, from its offset on, into this array at the offset.</summary>
+        public static void FromArray(this Byte[] data, Int32 offset, Byte[] source, Int32 sourceOffset, Int32 count) => Array.Copy(source, sourceOffset, data, offset, count);
+
+        public static Byte[] SubArray(this Byte[] data, Int32 offset, Int32 length) => data.AsSpan(offset, length).ToArray();
+
+        public static Boolean IsEqualTo(this Byte[] data, Byte[] other) => data.AsSpan().SequenceEqual(other);
     }
 }

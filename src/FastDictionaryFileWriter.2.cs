@@ -9,7 +9,7 @@ namespace Zalbevan
     /// Entries are appended to the stream, and the hash-to-offset pairs are kept sorted, so Close
     /// writes the index in ascending hash order.
     /// </summary>
-    public sealed class FastDictionaryFileWriter : IDisposable
+    public sealed partial class FastDictionaryFileWriter : IDisposable
     {
         private readonly SortedDictionary<UInt64, UInt32> _sorted = new SortedDictionary<UInt64, UInt32>();
 

@@ -76,6 +76,32 @@ namespace Zalbevan
             }
         }
 
+        /// <summary>Deletes the files the path's file name matches (it may hold * and ?); true when none is left.</summary>
+        public static Boolean DeleteFiles(String filePathPattern)
+        {
+            try
+            {
+                var directoryPath = Path.GetDirectoryName(Path.GetFullPath(filePathPattern));
+                if (!Directory.Exists(directoryPath))
+                {
+                    return true;
+                }
+
+                var deleted = true;
+                foreach (var filePath in Directory.GetFiles(directoryPath, Path.GetFileName(filePathPattern)))
+                {
+                    deleted &= DeleteFile(filePath);
+                }
+
+                return deleted;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"Cannot delete files '{filePathPattern}'");
+                return false;
+            }
+        }
+
         /// <summary>True when the directory is gone afterwards, also when it was not there.</summary>
         public static Boolean DeleteDirectory(String directoryPath)
         {

@@ -34,5 +34,16 @@ namespace Zalbevan
 
         /// <summary>Two parts when the character is found (before and after its first place), else the whole string alone.</summary>
         public static String[] SplitByFirst(this String str, Char separator) => str.Split(separator, 2);
+
+        /// <summary>The text with its XML character references and entities replaced; null stays null.</summary>
+        public static String XmlDecode(this String str) => str == null ? null : System.Net.WebUtility.HtmlDecode(str);
+
+        /// <summary>The characters in reverse order.</summary>
+        public static String Reverse(this String str)
+        {
+            var chars = str.ToCharArray();
+            Array.Reverse(chars);
+            return new String(chars);
+        }
     }
 }

@@ -130,8 +130,12 @@ namespace Zalbevan
                     // outer reader at the unit's end, ready for the next search.
                     using (var subtree = reader.ReadSubtree())
                     {
-                        while (subtree.Read())
+                        // ReadInnerXml leaves the reader on the node after the element, which the
+                        // next round takes as it is instead of reading past it.
+                        var isOnNextNode = false;
+                        while (isOnNextNode || subtree.Read())
                         {
+                            isOnNextNode = false;
                             if (subtree.NodeType != XmlNodeType.Element)
                             {
                                 continue;
@@ -148,12 +152,14 @@ namespace Zalbevan
                             if (subtree.Name.EqualsNoCase("source"))
                             {
                                 source = subtree.ReadInnerXml().XmlDecode();
+                                isOnNextNode = true;
                                 continue;
                             }
 
                             if (subtree.Name.EqualsNoCase("target"))
                             {
                                 var target = subtree.ReadInnerXml().XmlDecode();
+                                isOnNextNode = true;
                                 // A target that comes before its source is dropped, because source
                                 // is still empty at that point; each further valid target yields
                                 // another pair.

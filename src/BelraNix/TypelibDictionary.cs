@@ -4,6 +4,7 @@ namespace BelraNix
     using System.Collections.Generic;
     using System.IO;
     using System.Text;
+    using Zalbevan;
 
     public class TypelibDictionary
     {
@@ -112,7 +113,7 @@ namespace BelraNix
                             wrtr.Write(kv.Value);
                         }
 
-                        new TypelibFile(this.fileName).Write(mst.GetBuffer());
+                        new TypelibFile(this.fileName).Write(mst.ToArray());
                         retVal = true;
                     }
                 }

@@ -3,6 +3,7 @@ namespace BelraNix
     using System;
     using System.IO;
     using System.Text;
+    using Zalbevan;
 
     public class TypelibFile
     {
