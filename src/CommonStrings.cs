@@ -10,5 +10,12 @@ namespace Zalbevan
         public const String MacroCommandName = "Macro";
 
         public const String AdjustmentAsCommandName = "AdjustmentAsCommand";
+
+        /// <summary>The assembly plugins build against: this program's own, so plugins share its types.</summary>
+        public const String PluginApiAssemblyName = "Zalbevan.Service";
+
+        public const String ZalbevanServiceAssemblyName = "Zalbevan.Service";
+
+        public const String BelraNixAssemblyName = "BelraNix";
     }
 }

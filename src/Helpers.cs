@@ -14,6 +14,9 @@ namespace Zalbevan
     {
         public const String ApplicationDirectoryName = "Zalbevan";
 
+        /// <summary>The program's version, from its assembly.</summary>
+        public static String ZalbevanSoftwareVersion => typeof(Helpers).Assembly.GetName().Version?.ToString() ?? "0.0";
+
         public static Boolean IsWindows() => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
         public static Boolean IsMacintosh() => RuntimeInformation.IsOSPlatform(OSPlatform.OSX);

@@ -42,6 +42,20 @@ namespace Zalbevan
             }
         }
 
+        public static Boolean TryReadTextFile(String filePath, out String text)
+        {
+            text = ReadTextFile(filePath);
+            return text != null;
+        }
+
+        /// <summary>The name combined below the folder, or null when the result would lie outside it (a name such as "../x" or a rooted one).</summary>
+        public static String CombinePathSafe(String directoryPath, String name)
+        {
+            var root = Path.GetFullPath(directoryPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var path = Path.GetFullPath(Path.Combine(root, name ?? String.Empty));
+            return path.StartsWith(root, StringComparison.Ordinal) && path.Length > root.Length ? path : null;
+        }
+
         public static Boolean WriteTextFile(String filePath, String text)
         {
             try

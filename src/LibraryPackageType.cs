@@ -18,5 +18,19 @@ namespace Zalbevan
 
         [DisplayName("Profile")]
         Profile5 = 0x0F,
+
+        [DisplayName("Plugin")]
+        Plugin = 0x10,
+
+        [DisplayName("Dial")]
+        Dial = 0x20,
+
+        [DisplayName("Keyboard")]
+        Keyboard = 0x21,
+
+        [DisplayName("Analog dial")]
+        AnalogDial = 0x22,
+
+        Unsupported = -1,
     }
 }

@@ -5,6 +5,7 @@
 namespace Zalbevan
 {
     using System;
+    using System.Linq;
 
     public static class StringExtensions
     {
@@ -31,5 +32,16 @@ namespace Zalbevan
 
         /// <summary>Two parts when the character is found (before and after its first place), else the whole string alone.</summary>
         public static String[] SplitByFirst(this String str, Char separator) => str.Split(separator, 2);
+
+        /// <summary>True for a name that can stand as a file name on every platform: not empty, no path or reserved characters, not "." or "..".</summary>
+        public static Boolean IsSafeFileName(this String str) =>
+            !String.IsNullOrWhiteSpace(str) && str != "." && str != ".." && str.IndexOfAny(UnsafeFileNameChars) < 0 && !str.Any(Char.IsControl);
+
+        public static Boolean IsValidHttpUrl(this String str) =>
+            Uri.TryCreate(str, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+
+        public static Byte[] FromHexString(this String str) => Convert.FromHexString(str);
+
+        private static readonly Char[] UnsafeFileNameChars = { '/', '\\', ':', '*', '?', '"', '<', '>', '|' };
     }
 }

@@ -120,12 +120,20 @@ namespace Zalbevan.Service
         RequireApplicationCloseOnInstallMac = 6,
         HasHapticMapping = 7,
         RequestsUserFeedback = 8,
+        HasUniversal = 9,
+        RequiresAdminInstall = 10,
+        RequiresAdminUninstall = 11,
+        RequiresAppCloseOnInstallWin = 12,
+        RequiresAppCloseOnInstallMac = 13,
+        SupportsUserFeedback = 14,
     }
 
     public enum PluginRuntimeType
     {
         None = 0,
         NodeJs22 = 22,
+        Dotnet = 1,
+        Net10Dot0 = 10,
     }
 
     public enum PluginTypeName

@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    using System;
+
+    public static class AnalogDialPackage
+    {
+        public const String FileExtension = ".lpad";
+    }
+}

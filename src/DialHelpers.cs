@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    using System;
+
+    public static class DialHelpers
+    {
+        public const String DirectoryName = "Dials";
+    }
+}

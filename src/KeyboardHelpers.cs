@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    using System;
+
+    public static class KeyboardHelpers
+    {
+        public const String KeyboardDirectoryName = "Keyboards";
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    using System;
+
+    public static class ZalbevanPackage
+    {
+        public const String FileExtension = ".lplug4";
+    }
+}
