@@ -30,6 +30,11 @@ namespace Zalbevan.Service
         public static readonly string MessageServerName = "Zalbevan-LpToolsService";
 
         /// <summary>
+        /// The folder that a system plugin's package keeps its plugin files in (twice, as lpc/lpc/).
+        /// </summary>
+        public static readonly string PluginLpcFolerName = "lpc";
+
+        /// <summary>
         /// The Plugin and ActionString overloads below pass a null name through when their argument
         /// is null, leaving the outcome to EqualsNoCase.
         /// </summary>
