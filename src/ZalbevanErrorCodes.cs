@@ -69,6 +69,18 @@ public enum ZalbevanErrorCodes
     /// <summary>Function failed during execution</summary>
     [DisplayName("Function failed during execution")]
     FunctionFailed = 1627,
+
+    /// <summary>The package signature or contents could not be verified</summary>
+    [DisplayName("The package signature or contents could not be verified")]
+    PackageVerificationFailed = 4201,
+
+    /// <summary>The plugin could not be loaded</summary>
+    [DisplayName("The plugin could not be loaded")]
+    PluginLoadFailed = 4202,
+
+    /// <summary>The plugin's install step failed</summary>
+    [DisplayName("The plugin's install step failed")]
+    PluginInstallFailed = 4203,
 }
 
 #endregion Enums

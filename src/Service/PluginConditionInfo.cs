@@ -51,6 +51,17 @@ namespace Zalbevan.Service
             this.PluginConditionStatus = this.GetPluginConditionStatus();
         }
 
+        /// <summary>
+        /// The condition of a plugin that is not loaded, such as one kept out after a crash.
+        /// </summary>
+        public PluginConditionInfo(PluginCondition pluginCondition, Func<String, String>? localizer = null)
+        {
+            this.IsPluginSafe = true;
+            this.PluginCondition = pluginCondition;
+            this.localizer = localizer;
+            this.PluginConditionStatus = this.GetPluginConditionStatus();
+        }
+
         private PluginConditionStatus GetPluginConditionStatus()
         {
             // Groups conditions into three levels: available updates and accepted risks are

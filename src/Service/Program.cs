@@ -26,6 +26,8 @@ namespace Zalbevan.Service
             PlatformTelemetryInfo.Instance.Initialize(new NativeMethods());
             LpsSession.Initialize(PlatformTelemetryInfo.Instance.LogiHostId, PlatformTelemetryInfo.Instance.OsVersion);
             var settings = ZalbevanSettings.Instance;
+            var pluginManager = new PluginManager();
+            pluginManager.LoadAll();
 
             Tracer.Trace($"Zalbevan service running: session {LpsSession.SessionId}, settings '{settings.FilePath}', log '{Tracer.LogFilePath}'");
             Console.WriteLine("Zalbevan service running; press Ctrl+C to stop.");
@@ -33,6 +35,7 @@ namespace Zalbevan.Service
             _stopRequested.Wait();
 
             Tracer.Trace("Zalbevan service stopping");
+            pluginManager.Dispose();
             settings.Dispose();
             Tracer.Trace("Zalbevan service stopped");
             return 0;
