@@ -8,5 +8,14 @@ namespace Zalbevan
         public static String ToHexString(this Byte[] bytes, String separator) => BitConverter.ToString(bytes).Replace("-", separator ?? String.Empty).ToLowerInvariant();
 
         public static String ToBase64String(this Byte[] bytes) => Convert.ToBase64String(bytes);
+    using System.Linq;
+
+    public static class ByteArrayExtensions
+    {
+        /// <summary>A new array with the bytes of the first array followed by those of the second.</summary>
+        public static Byte[] Append(this Byte[] bytes, Byte[] other) => bytes.Concat(other).ToArray();
+
+        /// <summary>Two upper-case hex digits per byte, the bytes joined by the separator.</summary>
+        public static String ToHexString(this Byte[] bytes, String separator) => String.Join(separator, bytes.Select(b => b.ToString("X2")));
     }
 }

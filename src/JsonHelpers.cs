@@ -20,5 +20,10 @@ namespace Zalbevan
                 return false;
             }
         }
+    public static class JsonHelpers
+    {
+        public static String SerializeObject(Object value) => JsonConvert.SerializeObject(value);
+
+        public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json);
     }
 }
