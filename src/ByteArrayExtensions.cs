@@ -1,13 +1,6 @@
 namespace Zalbevan
 {
     using System;
-
-    public static class ByteArrayExtensions
-    {
-        /// <summary>Lowercase hex digits, two per byte, with the separator between bytes.</summary>
-        public static String ToHexString(this Byte[] bytes, String separator) => BitConverter.ToString(bytes).Replace("-", separator ?? String.Empty).ToLowerInvariant();
-
-        public static String ToBase64String(this Byte[] bytes) => Convert.ToBase64String(bytes);
     using System.Linq;
 
     public static class ByteArrayExtensions
@@ -17,5 +10,7 @@ namespace Zalbevan
 
         /// <summary>Two upper-case hex digits per byte, the bytes joined by the separator.</summary>
         public static String ToHexString(this Byte[] bytes, String separator) => String.Join(separator, bytes.Select(b => b.ToString("X2")));
+
+        public static String ToBase64String(this Byte[] bytes) => Convert.ToBase64String(bytes);
     }
 }

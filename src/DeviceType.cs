@@ -2,10 +2,6 @@ namespace Zalbevan
 {
     using System;
 
-    /// <summary>The kinds of device a plugin can support (flags).</summary>
-    [Flags]
-    public enum DeviceType
-    {
     /// <summary>The device models, one bit each.</summary>
     [Flags]
     public enum DeviceType
@@ -23,7 +19,6 @@ namespace Zalbevan
 
     public static class DeviceTypeExtensions
     {
-        public static Boolean TryParseDeviceType(this String deviceName, out DeviceType deviceType) => Enum.TryParse(deviceName?.Trim(), true, out deviceType);
         /// <summary>The original models.</summary>
         private const DeviceType AlkuperainenDevices = DeviceType.Zalbevan | DeviceType.ZalbevanPlus;
 
@@ -36,5 +31,7 @@ namespace Zalbevan
         public static Boolean IsAlkuperainenDevice(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~AlkuperainenDevices) == DeviceType.None;
 
         public static Boolean IsZalbevanExtendedFamily(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~ZalbevanExtendedFamilyDevices) == DeviceType.None;
+
+        public static Boolean TryParseDeviceType(this String deviceName, out DeviceType deviceType) => Enum.TryParse(deviceName?.Trim(), true, out deviceType);
     }
 }

@@ -3,9 +3,13 @@ namespace Zalbevan
     using System;
     using Newtonsoft.Json;
 
-    /// <summary>JSON reading over Newtonsoft.Json that logs a failure instead of throwing.</summary>
     public static class JsonHelpers
     {
+        public static String SerializeObject(Object value) => JsonConvert.SerializeObject(value);
+
+        public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json);
+
+        /// <summary>Reads the JSON as a T; false (logged) when it cannot be read.</summary>
         public static Boolean TryDeserializeAnyObject<T>(String json, out T value)
         {
             try
@@ -20,10 +24,5 @@ namespace Zalbevan
                 return false;
             }
         }
-    public static class JsonHelpers
-    {
-        public static String SerializeObject(Object value) => JsonConvert.SerializeObject(value);
-
-        public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json);
     }
 }
