@@ -1,3 +1,7 @@
+/*
+ * The kind of device a request or setting is about, and its parsing from the names that travel in
+ * messages and settings.
+ */
 namespace Zalbevan
 {
     using System;
@@ -15,6 +19,7 @@ namespace Zalbevan
         ZalbevanCtSE = 0x20,
         ZalbevanCtKDE = 0x40,
         ZalbevanLike = 0x80,
+        Unknown = 0x40000000,
     }
 
     public static class DeviceTypeExtensions
@@ -25,13 +30,18 @@ namespace Zalbevan
         /// <summary>The models that came after the original ones.</summary>
         private const DeviceType ZalbevanExtendedFamilyDevices = DeviceType.ZalbevanLive | DeviceType.ZalbevanLiveS | DeviceType.ZalbevanCtV2 | DeviceType.ZalbevanCtSE | DeviceType.ZalbevanCtKDE | DeviceType.ZalbevanLike;
 
-        /// <summary>The device type named by the text (any case), or the default value.</summary>
-        public static DeviceType ToDeviceType(this String str, DeviceType defaultValue) => Enum.TryParse<DeviceType>(str, true, out var deviceType) ? deviceType : defaultValue;
+        /// <summary>Parses a device type name, ignoring case; gives the default for a null, empty or unknown name.</summary>
+        public static DeviceType ToDeviceType(this String name, DeviceType defaultDeviceType = DeviceType.Unknown) => name.TryParseDeviceType(out var deviceType) ? deviceType : defaultDeviceType;
+
+        /// <summary>True when the name is a device type name (any case), which is then returned.</summary>
+        public static Boolean TryParseDeviceType(this String name, out DeviceType deviceType)
+        {
+            deviceType = DeviceType.Unknown;
+            return !String.IsNullOrEmpty(name) && !Char.IsDigit(name[0]) && name[0] != '-' && Enum.TryParse(name, true, out deviceType);
+        }
 
         public static Boolean IsAlkuperainenDevice(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~AlkuperainenDevices) == DeviceType.None;
 
         public static Boolean IsZalbevanExtendedFamily(this DeviceType deviceType) => deviceType != DeviceType.None && (deviceType & ~ZalbevanExtendedFamilyDevices) == DeviceType.None;
-
-        public static Boolean TryParseDeviceType(this String deviceName, out DeviceType deviceType) => Enum.TryParse(deviceName?.Trim(), true, out deviceType);
     }
 }

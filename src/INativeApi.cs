@@ -1,6 +1,9 @@
+/*
+ * The native API of the host that the back end hands on to plugins and web socket servers; they
+ * only store it and pass it along.
+ */
 namespace Zalbevan
 {
-    /// <summary>The native services the host offers plugins at load time; no member is used yet.</summary>
     public interface INativeApi
     {
     }
