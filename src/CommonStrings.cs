@@ -10,5 +10,8 @@ namespace Zalbevan
         public const String MacroCommandName = "Macro";
 
         public const String AdjustmentAsCommandName = "AdjustmentAsCommand";
+
+        /// <summary>The bundle identifier of the back-end program.</summary>
+        public const String ZalbevanBundleIdentifier = "com.zalbevan.service";
     }
 }

@@ -9,5 +9,26 @@ namespace Zalbevan
         public DictionaryNoCase() : base(StringComparer.OrdinalIgnoreCase)
         {
         }
+
+        /// <summary>As TryGetValue, but a null key gives false instead of an exception.</summary>
+        public Boolean TryGetValueSafe(String key, out T value)
+        {
+            if (key == null)
+            {
+                value = default;
+                return false;
+            }
+
+            return this.TryGetValue(key, out value);
+        }
+
+        /// <summary>Runs the action on a copy of the values, so the action may change the dictionary.</summary>
+        public void ForEachValue(Action<T> action)
+        {
+            foreach (var value in new List<T>(this.Values))
+            {
+                action(value);
+            }
+        }
     }
 }

@@ -47,5 +47,24 @@ namespace Zalbevan
         }
 
         public static String GetDisplayName(this Enum value, String defaultName) => value.TryGetDisplayName(out var displayName) ? displayName : defaultName;
+
+        /// <summary>Combines the named flags (member names or numbers, any case); false when one of them does not parse.</summary>
+        public static Boolean TryConvertToFlagsEnum<T>(this String[] names, out T value) where T : struct, Enum
+        {
+            value = default;
+            UInt64 flags = 0;
+            foreach (var name in names)
+            {
+                if (!Enum.TryParse(name, true, out T flag))
+                {
+                    return false;
+                }
+
+                flags |= Convert.ToUInt64(flag, CultureInfo.InvariantCulture);
+            }
+
+            value = (T)Enum.ToObject(typeof(T), flags);
+            return true;
+        }
     }
 }

@@ -48,6 +48,51 @@ namespace Zalbevan
             }
         }
 
+        public static void Sleep(Int32 milliseconds) => Thread.Sleep(milliseconds);
+
+        /// <summary>Starts the program with the argument line; false (logged) when it cannot be started.</summary>
+        public static Boolean StartProcess(String filePath, String arguments, Boolean hidden)
+        {
+            try
+            {
+                using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filePath, arguments ?? String.Empty) { UseShellExecute = false, CreateNoWindow = hidden });
+                return process != null;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Error(ex, $"Cannot start '{filePath}'");
+                return false;
+            }
+        }
+
+        /// <summary>Decodes strict UTF-8; the text is set only on success.</summary>
+        public static Boolean TryDecodeUtf8String(Byte[] bytes, ref String text)
+        {
+            try
+            {
+                text = new System.Text.UTF8Encoding(false, true).GetString(bytes);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Encodes as UTF-8 (no byte order mark); the bytes are set only on success.</summary>
+        public static Boolean TryEncodeUtf8String(String text, ref Byte[] bytes)
+        {
+            try
+            {
+                bytes = new System.Text.UTF8Encoding(false, true).GetBytes(text);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         private static String EnsureDirectory(String path)
         {
             Directory.CreateDirectory(path);

@@ -69,6 +69,10 @@ public enum ZalbevanErrorCodes
     /// <summary>Function failed during execution</summary>
     [DisplayName("Function failed during execution")]
     FunctionFailed = 1627,
+
+    /// <summary>A required parameter is missing or has a bad value</summary>
+    [DisplayName("A required parameter is missing or has a bad value")]
+    ParameterNotFound = 87,
 }
 
 #endregion Enums

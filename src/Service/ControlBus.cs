@@ -17,6 +17,12 @@ namespace Zalbevan.Service
         /// </summary>
         public const string ChannelName = @"controlbus";
 
+        /// <summary>Names of the requests that ControlBusClient sends and the service answers.</summary>
+        public const string MessageNamePing = @"Ping";
+        public const string MessageNameStopping = @"Stopping";
+        public const string MessageNameGoingToSleep = @"GoingToSleep";
+        public const string MessageNameWakingUp = @"WakingUp";
+
         public static string GetServerName() => @"controlbus" + SanitizeUserName(System.Environment.UserName);
 
         /// <summary>

@@ -72,11 +72,11 @@ namespace Zalbevan.Service
 
                 if (!message(client))
                 {
-                    Tracer.Error($"ControlBusClient Connect failed.");
+                    Tracer.Error($"Failed to call ControlBus message.");
                     return false;
                 }
 
-                Tracer.Trace($"Failed to call ControlBus message.");
+                Tracer.Trace($"ControlBus message sent.");
                 return true;
             }
         }
@@ -374,9 +374,10 @@ namespace Zalbevan.Service
                         timeout = 0;
                     }
 
-                    // The name is cleared so the same stored event is not matched again on the
-                    // next pass.
+                    // The name and the handle are cleared so the same stored event is not matched
+                    // again on the next pass and the next wait really waits.
                     this._serverEventName = null;
+                    this._serverEventWaitHandle.Reset();
 
                     Tracer.Warning($"Still waiting for service event {eventName}, remaining {timeout} ms.");
                 }

@@ -16,6 +16,12 @@ namespace Zalbevan.Service
         /// <summary>Asks the running program to stop, as Ctrl+C does.</summary>
         public static void RequestStop() => _stopRequested.Set();
 
+        /// <summary>The control-bus server; other parts add their channels to it.</summary>
+        public static ZalbevanMessageServer MessageServer { get; private set; }
+
+        /// <summary>The handler of the control bus's service channel; other parts send their events through it.</summary>
+        public static ControlBusMessageHandler ControlBusHandler { get; private set; }
+
         public static Int32 Main(String[] args)
         {
             using var sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnStopSignal);
@@ -27,12 +33,21 @@ namespace Zalbevan.Service
             LpsSession.Initialize(PlatformTelemetryInfo.Instance.LogiHostId, PlatformTelemetryInfo.Instance.OsVersion);
             var settings = ZalbevanSettings.Instance;
 
+            MessageServer = new ZalbevanMessageServer();
+            ControlBusHandler = new ControlBusMessageHandler();
+            MessageServer.AddChannel(ControlBusHandler);
+            if (!MessageServer.Start(ControlBus.GetServerName()))
+            {
+                Tracer.Error($"Cannot start the control bus '{ControlBus.GetServerName()}'");
+            }
+
             Tracer.Trace($"Zalbevan service running: session {LpsSession.SessionId}, settings '{settings.FilePath}', log '{Tracer.LogFilePath}'");
             Console.WriteLine("Zalbevan service running; press Ctrl+C to stop.");
 
             _stopRequested.Wait();
 
             Tracer.Trace("Zalbevan service stopping");
+            MessageServer.Dispose();
             settings.Dispose();
             Tracer.Trace("Zalbevan service stopped");
             return 0;

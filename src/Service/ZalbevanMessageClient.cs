@@ -9,7 +9,7 @@ namespace Zalbevan.Service
     /// </summary>
     public class ZalbevanMessageClient : ZalbevanMessageSender
     {
-        private readonly LogiConnectionChannelClient _zalbevanClient;
+        private readonly LogiConnectionChannelClient _zalbevanClient = new LogiConnectionChannelClient();
 
         public String ServerName => this._zalbevanClient.ServerName;
 

@@ -47,5 +47,9 @@ namespace Zalbevan.Service
             this.ErrorMessage = errorMessage;
             this.ErrorCode = errorCode;
         }
+
+        public ZalbevanMessageResponse(ZalbevanMessageBase request, String errorMessage, ZalbevanMessageStatus status) : this(request, errorMessage, (Int32)status)
+        {
+        }
     }
 }

@@ -9,7 +9,7 @@ namespace Zalbevan.Service
     /// </summary>
     public class ZalbevanMessageServer : ZalbevanMessageSender
     {
-        private readonly Logi.LocalConnection.LogiConnectionChannelServer Server;
+        private readonly Logi.LocalConnection.LogiConnectionChannelServer Server = new Logi.LocalConnection.LogiConnectionChannelServer();
 
         private Boolean _isStarted = false;
 
