@@ -1,7 +1,5 @@
 namespace Zalbevan
 {
-    using Zalbevan.ExtraActionApi;
-    using Zalbevan.ServerToPluginApi;
     using Newtonsoft.Json;
     using System;
 
@@ -14,7 +12,7 @@ namespace Zalbevan
         /// Message settings that add a contract resolver and turn off type-name handling, so the
         /// JSON never carries $type information.
         /// </summary>
-        public class ZalbevanMessageJsonSerializerSettings : ZalbevanJsonSettings
+        public class ZalbevanMessageJsonSerializerSettings : ZalbevanJsonSerializerSettings
         {
             /// <summary>
             /// A single shared instance is created on first use and reused for every message.
