@@ -1,12 +1,18 @@
+/*
+ * The Windows side of starting the back end: the service program and its tool are executables
+ * beside the program's own binaries.
+ */
 namespace Zalbevan
 {
     using System;
     using System.IO;
 
-    /// <summary>Paths of the program's Windows executables.</summary>
     public static class Win32Helpers
     {
-        /// <summary>The service tool: LPTools\LPToolsCLI.exe in the parent of the binary folder, where ServiceTool looks for its bundle off Windows.</summary>
-        public static String GetZalbevanServiceToolFilePath() => Path.Combine(Path.GetDirectoryName(Helpers.GetZalbevanBinaryDirectory().TrimEnd(Path.DirectorySeparatorChar)), "LPTools", "LPToolsCLI.exe");
+        public static String GetZalbevanServiceFileName() => Path.Combine(Helpers.GetZalbevanBinaryDirectory(), "Zalbevan.Service.exe");
+
+        public static String GetZalbevanServiceToolFilePath() => Path.Combine(Helpers.GetZalbevanBinaryDirectory(), "Zalbevan.ServiceTool.exe");
+
+        public static Boolean StartZalbevanExecutable(String filePath, String parameters) => Helpers.StartProcess(filePath, parameters, true);
     }
 }

@@ -84,11 +84,11 @@ namespace Zalbevan.Tests
             runner.ProcessStartCompleted += (s, e) => started.Enqueue(e);
 
             // Every line of a helper that ends by itself arrives, and only the output stream was asked for.
-            runner.Start(shell, "-c \"sleep 0.3; for i in 1 2 3; do echo line$i; done; echo; echo err >&2\"", flags: ChildProcessRunnerFlags.RedirectStandardOutput);
+            runner.Start(shell, "-c \"sleep 1; for i in 1 2 3; do echo line$i; done; echo; echo err >&2\"", flags: ChildProcessRunnerFlags.RedirectStandardOutput);
             Assert.True(WaitUntil(() => runner.IsRunning));
             runner.Start(shell, "-c \"echo second\"");
             Assert.True(WaitUntil(() => started.Count == 2));
-            Assert.True(WaitUntil(() => !runner.IsRunning));
+            Assert.True(WaitUntil(() => !runner.IsRunning && output.Count >= 3));
             Assert.Equal(new[] { "line1", "line2", "line3" }, output.ToArray());
             Assert.Equal(-1, runner.ProcessId);
 
