@@ -17,5 +17,8 @@ namespace Zalbevan
         public const String ZalbevanServiceAssemblyName = "Zalbevan.Service";
 
         public const String BelraNixAssemblyName = "BelraNix";
+
+        /// <summary>The bundle identifier of the back-end program.</summary>
+        public const String ZalbevanBundleIdentifier = "com.zalbevan.service";
     }
 }

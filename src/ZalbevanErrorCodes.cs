@@ -97,6 +97,9 @@ public enum ZalbevanErrorCodes
     /// <summary>A required parameter is missing or invalid</summary>
     [DisplayName("A required parameter is missing or invalid")]
     LkqInvalidParameterException = 8004,
+    /// <summary>A required parameter is missing or has a bad value</summary>
+    [DisplayName("A required parameter is missing or has a bad value")]
+    ParameterNotFound = 87,
 }
 
 #endregion Enums

@@ -38,6 +38,9 @@ namespace Zalbevan.Service
 
         public String PluginsDirectoryPath { get; }
 
+        /// <summary>The server that web extension plugins get the channel of their browser on (none: they get none).</summary>
+        public ZalbevanMessageServer MessageServer { get; set; }
+
         /// <summary>Raised after a plugin is loaded.</summary>
         public event EventHandler<PluginContext> PluginLoaded;
 
@@ -121,6 +124,11 @@ namespace Zalbevan.Service
             }
 
             this.PluginUnloading?.Invoke(this, pluginContext);
+            if (pluginContext.Plugin is WebExtensionPlugin webExtensionPlugin)
+            {
+                this.MessageServer?.RemoveChannel(WebExtensionPlugin.GetChannelName(webExtensionPlugin.BrowserName));
+            }
+
             pluginContext.PluginChanged -= this.OnPluginChanged;
             pluginContext.Unload();
             Tracer.Trace($"PluginManager: plugin '{pluginName}' unloaded");
@@ -383,6 +391,11 @@ namespace Zalbevan.Service
             {
                 this._plugins[metadata.Name] = pluginContext;
                 this._pluginConditions[metadata.Name] = pluginContext.PluginCondition;
+            }
+
+            if (pluginContext.Plugin is WebExtensionPlugin webExtensionPlugin && this.MessageServer != null)
+            {
+                this.MessageServer.AddChannel(new WebExtensionPluginMessageHandler(webExtensionPlugin));
             }
 
             Tracer.Trace($"PluginManager: plugin '{metadata.Name}' loaded from '{pluginFilePath}'");
