@@ -11,6 +11,8 @@ namespace Zalbevan
         /// <summary>Two upper-case hex digits per byte, the bytes joined by the separator.</summary>
         public static String ToHexString(this Byte[] bytes, String separator) => String.Join(separator, bytes.Select(b => b.ToString("X2")));
 
+        public static String ToBase64String(this Byte[] bytes) => Convert.ToBase64String(bytes);
+
         /// <summary>
         /// XORs the bytes with a key stream drawn from the key (a 32-bit linear congruential
         /// generator seeded with it), into a new array. Applying it twice with the same key gives
