@@ -53,5 +53,27 @@ namespace Zalbevan
             Directory.CreateDirectory(path);
             return path;
         }
+
+        /// <summary>The version of the program (its assembly version).</summary>
+        public static Version ZalbevanSoftwareVersion => typeof(Helpers).Assembly.GetName().Version;
+
+        /// <summary>The platform the program runs on; its name is WINDOWS, OSX or LINUX.</summary>
+        public static OSPlatform GetOperatingSystem() => IsWindows() ? OSPlatform.Windows : IsMacintosh() ? OSPlatform.OSX : OSPlatform.Linux;
+
+        public static Boolean IsZalbevanApplicationInstalled() => IsApplicationInstalled("zalbevan");
+
+        public static Boolean IsOptionsPlusApplicationInstalled() => IsApplicationInstalled("optionsplus");
+
+        /// <summary>An application counts as installed when its desktop entry (Linux) or application bundle (macOS) exists.</summary>
+        private static Boolean IsApplicationInstalled(String name)
+        {
+            if (IsMacintosh())
+            {
+                return Directory.Exists(Path.Combine("/Applications", name + ".app"));
+            }
+
+            var localApplications = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "applications");
+            return File.Exists(Path.Combine(localApplications, name + ".desktop")) || File.Exists(Path.Combine("/usr/share/applications", name + ".desktop"));
+        }
     }
 }

@@ -94,5 +94,22 @@ namespace Zalbevan
                 return false;
             }
         }
+
+        /// <summary>The length of the file in bytes, or -1 when it cannot be read.</summary>
+        public static Int64 GetFileSize(String filePath)
+        {
+            try
+            {
+                return new FileInfo(filePath).Length;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"Cannot get the size of file '{filePath}'");
+                return -1;
+            }
+        }
+
+        /// <summary>Moves the file, replacing the target when overwrite is set; failures throw.</summary>
+        public static void MoveFile(String sourceFilePath, String targetFilePath, Boolean overwrite) => File.Move(sourceFilePath, targetFilePath, overwrite);
     }
 }

@@ -10,4 +10,6 @@ public enum ScarifTelemetryEventCategory
     report,
     config,
     usage,
+    Product,
+    UserAction,
 }

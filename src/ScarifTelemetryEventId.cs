@@ -27,4 +27,6 @@ public enum ScarifTelemetryEventId
     button_map,
     analytics,
     rating,
+    AnalyticsStateChanged,
+    PluginUserFeedback,
 }

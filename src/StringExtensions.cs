@@ -31,5 +31,8 @@ namespace Zalbevan
 
         /// <summary>Two parts when the character is found (before and after its first place), else the whole string alone.</summary>
         public static String[] SplitByFirst(this String str, Char separator) => str.Split(separator, 2);
+
+        /// <summary>Compares strings ordinally, ignoring case.</summary>
+        public static readonly StringComparer StringComparerNoCase = StringComparer.OrdinalIgnoreCase;
     }
 }

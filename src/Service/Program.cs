@@ -27,16 +27,31 @@ namespace Zalbevan.Service
             LpsSession.Initialize(PlatformTelemetryInfo.Instance.LogiHostId, PlatformTelemetryInfo.Instance.OsVersion);
             var settings = ZalbevanSettings.Instance;
 
+            AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+            SentryErrorMonitoring.Init();
+            SentryErrorMonitoring.SetLifecycleTag(LpsLifecycle.Initializing);
+            SentryErrorMonitoring.StartSession();
+            ScarifTelemetry.Instance.InitializeTelemetry();
+
             Tracer.Trace($"Zalbevan service running: session {LpsSession.SessionId}, settings '{settings.FilePath}', log '{Tracer.LogFilePath}'");
+            SentryErrorMonitoring.SetLifecycleTag(LpsLifecycle.Running);
             Console.WriteLine("Zalbevan service running; press Ctrl+C to stop.");
 
             _stopRequested.Wait();
 
             Tracer.Trace("Zalbevan service stopping");
+            SentryErrorMonitoring.SetLifecycleTag(LpsLifecycle.ShuttingDown);
+            ScarifTelemetry.Instance.Flush();
+            SentryErrorMonitoring.EndSession();
+            SentryErrorMonitoring.Flush();
+            SentryErrorMonitoring.Close();
             settings.Dispose();
             Tracer.Trace("Zalbevan service stopped");
             return 0;
         }
+
+        private static void OnUnhandledException(Object sender, UnhandledExceptionEventArgs e) =>
+            SentryErrorMonitoring.CaptureFatalException(e.ExceptionObject as Exception, isTerminal: e.IsTerminating);
 
         private static void OnStopSignal(PosixSignalContext context)
         {

@@ -190,7 +190,7 @@ namespace Zalbevan.Service
         /// setting is absent.
         /// </summary>
         private static string ConfiguredMinidumpDsn =>
-            ZalbevanSettings.Instance.Get(MinidumpDsnSettingName, null, sectionName: "Service")?.Trim();
+            ZalbevanSettings.Instance.Get(MinidumpDsnSettingName, null, section: "Service")?.Trim();
 
         #endregion
 
@@ -391,7 +391,7 @@ namespace Zalbevan.Service
             // Returns the stored Service-section timestamp in UTC. A missing or unparseable value
             // is replaced with the current time and null is returned, so the first run after that
             // reports nothing and only later runs see files newer than that moment.
-            var timestamp = ZalbevanSettings.Instance.Get(settingName, null, sectionName: "Service");
+            var timestamp = ZalbevanSettings.Instance.Get(settingName, null, section: "Service");
 
             // When the value doesn't exist in our settings, set it to now and return null
             if (String.IsNullOrEmpty(timestamp))
@@ -399,7 +399,7 @@ namespace Zalbevan.Service
                 ZalbevanSettings.Instance.Set(
                     settingName,
                     DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-                    sectionName: "Service");
+                    section: "Service");
 
                 return null;
             }
@@ -410,7 +410,7 @@ namespace Zalbevan.Service
             if (DateTimeOffset.TryParseExact(
                     timestamp,
                     format: "o",
-                    provider: CultureInfo.InvariantCulture,
+                    formatProvider: CultureInfo.InvariantCulture,
                     styles: DateTimeStyles.RoundtripKind,
                     out var offsetTimestamp))
             {
@@ -433,7 +433,7 @@ namespace Zalbevan.Service
             ZalbevanSettings.Instance.Set(
                 settingName,
                 DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-                sectionName: "Service");
+                section: "Service");
 
             return null;
         }
@@ -454,7 +454,7 @@ namespace Zalbevan.Service
             ZalbevanSettings.Instance.Set(
                 settingName,
                 checkedAtUtc.ToString("o", CultureInfo.InvariantCulture),
-                sectionName: "Service");
+                section: "Service");
         }
 
         /// <summary>
@@ -604,7 +604,7 @@ namespace Zalbevan.Service
                 // The count check counts every file it enumerates, including those skipped as old
                 // or unparseable, so maxEvents limits the work done rather than the number of
                 // results.
-                foreach (var jsonFile in Directory.EnumerateFiles(crashReportFolder, "*-sentry.json"))
+                foreach (var jsonFile in Directory.EnumerateFiles(crashReportFolder, "*-sentry.dmp.*.json"))
                 {
                     // The time budget applies only when both the stopwatch and the budget are
                     // supplied.
@@ -676,7 +676,7 @@ namespace Zalbevan.Service
                 {
                     // Enumerates only files whose names carry this PID, so the cost grows with the
                     // number of minidump PIDs rather than the folder size.
-                    foreach (var jsonFile in Directory.EnumerateFiles(crashReportFolder, $"*-sentry-{pid}.dmp.json"))
+                    foreach (var jsonFile in Directory.EnumerateFiles(crashReportFolder, $"*-sentry.dmp.{pid}.*.json"))
                     {
                         // Checked for every file, so a long PID list can stop partway with a
                         // partial map.
@@ -845,7 +845,7 @@ namespace Zalbevan.Service
             string appVersion,
             string errorCode,
             long minidumpFileSize,
-            SentryMonitoringCore.NativeCrashAnalyzer.MinidumpCrashMetadata metadata,
+            MiniDumpMetadataReader.MiniDumpMetadata metadata,
             string architecture,
             bool isProfileAvailable)
         {
@@ -919,7 +919,7 @@ namespace Zalbevan.Service
             if (!Helpers.IsWindows())
             {
                 return Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     "Library",
                     "Logs",
                     "DiagnosticReports");
@@ -971,7 +971,7 @@ namespace Zalbevan.Service
         /// Trimmed DiagnosticLogger setting, or null when it is unset.
         /// </summary>
         private static string DiagnosticLoggerFile => ZalbevanSettings.Instance
-            .Get("DiagnosticLogger", null, sectionName: "Service")?.Trim();
+            .Get("DiagnosticLogger", null, section: "Service")?.Trim();
 
         #region Breadcrumbs and user sessions
 
@@ -1591,7 +1591,7 @@ namespace Zalbevan.Service
                 return;
             }
 
-            var options = SentryMonitoringMinidumpOptions.Load();
+            var options = UploadHelpers.UploadSettings.Load();
 
             var maxBudget = TimeSpan.FromSeconds(options.MaxStartupSeconds);
 
@@ -1600,7 +1600,7 @@ namespace Zalbevan.Service
             var (uploadsToday, uploadWindowStartedUtc) = LoadDailyUploadCounter(DateTime.UtcNow);
 
             const string lastProcessedMinidumpFileNameSettingName = LastOsCrashReportCheckedFileNameSettingName;
-            var lastProcessedMinidumpFileName = ZalbevanSettings.Instance.Get(lastProcessedMinidumpFileNameSettingName, null, sectionName: "Service");
+            var lastProcessedMinidumpFileName = ZalbevanSettings.Instance.Get(lastProcessedMinidumpFileNameSettingName, null, section: "Service");
             var minidumpCandidates = SelectMinidumpCandidates(crashReportFolderPath,
                 options,
                 lastMinidumpCrashCheck.Value,
@@ -1635,7 +1635,7 @@ namespace Zalbevan.Service
 
             // The endpoint comes from the MinidumpDsn setting through CreateMinidumpEndpoint, and
             // every upload uses the shared, lazily created HttpClient.
-            var uploader = new MinidumpUploader(MinidumpHttpClient.Value, CreateMinidumpEndpoint(ConfiguredMinidumpDsn, nameof(CheckAndReportWindowsMinidumps)), options.HttpTimeout);
+            var uploader = new UploadHelpers.UploadClient(MinidumpHttpClient.Value, CreateMinidumpEndpoint(ConfiguredMinidumpDsn, nameof(CheckAndReportWindowsMinidumps)), options.HttpTimeout);
             // ProcessMinidumpCandidates does no settings or clock access itself. It receives
             // elapsed time, the current UTC time, the uploader, the starting count and savers for
             // the counter, retry state and checkpoint as callbacks.
@@ -1735,7 +1735,7 @@ namespace Zalbevan.Service
         /// </summary>
         internal static MinidumpRetryState LoadMinidumpRetryState()
         {
-            var json = ZalbevanSettings.Instance.Get(MinidumpRetryStateSettingName, null, sectionName: "Service");
+            var json = ZalbevanSettings.Instance.Get(MinidumpRetryStateSettingName, null, section: "Service");
             if (!JsonHelpers.TryDeserializeAnyObject<MinidumpRetryState>(json, out var state) || state == null)
             {
                 return new MinidumpRetryState();
@@ -1752,7 +1752,7 @@ namespace Zalbevan.Service
             ZalbevanSettings.Instance.Set(
                 MinidumpRetryStateSettingName,
                 JsonHelpers.SerializeAnyObject(state ?? new MinidumpRetryState()),
-                sectionName: "Service");
+                section: "Service");
         }
 
         /// <summary>
@@ -1765,7 +1765,7 @@ namespace Zalbevan.Service
             ZalbevanSettings.Instance.Set(
                 LastOsCrashReportCheckedFileNameSettingName,
                 fileName ?? string.Empty,
-                sectionName: "Service");
+                section: "Service");
         }
 
         /// <summary>
@@ -1824,11 +1824,11 @@ namespace Zalbevan.Service
         {
             var settings = ZalbevanSettings.Instance;
             const string section = "Service";
-            settings.Set(MinidumpUploadsTodayCounterName, attempts, sectionName: section);
+            settings.Set(MinidumpUploadsTodayCounterName, attempts, section: section);
             settings.Set(
                 MinidumpUploadWindowStartedUtcCounterName,
                 windowStartedUtc.ToString("o", CultureInfo.InvariantCulture),
-                sectionName: section);
+                section: section);
         }
 
         /// <summary>
@@ -1876,7 +1876,7 @@ namespace Zalbevan.Service
         /// history folder.
         /// </summary>
         private static string ResolveProcessRelease(
-            SentryMonitoringCore.NativeCrashAnalyzer.MinidumpCrashMetadata metadata,
+            MiniDumpMetadataReader.MiniDumpMetadata metadata,
             out bool releaseCorrelationFailed)
         {
             var currentRelease = $"zalbevan@{Helpers.ZalbevanSoftwareVersion}";

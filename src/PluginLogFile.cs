@@ -1,0 +1,14 @@
+namespace Zalbevan
+{
+    using System;
+    using System.IO;
+
+    public partial class PluginLogFile
+    {
+        /// <summary>How much of the end of a plugin log an error report carries.</summary>
+        public const Int32 PluginLogSentryMaxLines = 64 * 1024;
+
+        /// <summary>The log file of the named plugin: Plugins/{name}.log in the log directory.</summary>
+        public static String GetLogFilePath(String pluginName) => Path.Combine(Tracer.GetLogFileDirectory(), "Plugins", $"{pluginName}.log");
+    }
+}
