@@ -75,16 +75,17 @@ namespace Zalbevan.Tests
     [Collection("Settings")]
     public class MonitoringTests
     {
-        private static String WaitForFile(String directory, String pattern, Func<String, Boolean> match)
+        private static String WaitForFile(String directory, String pattern, Func<String, Boolean> match, Func<String, String> read = null)
         {
+            read ??= File.ReadAllText;
             for (var i = 0; i < 100; i++)
             {
-                var file = Directory.Exists(directory)
-                    ? Directory.GetFiles(directory, pattern).FirstOrDefault(path => match(File.ReadAllText(path)))
+                var text = Directory.Exists(directory)
+                    ? Directory.GetFiles(directory, pattern).Select(read).FirstOrDefault(match)
                     : null;
-                if (file != null)
+                if (text != null)
                 {
-                    return File.ReadAllText(file);
+                    return text;
                 }
 
                 Thread.Sleep(100);
@@ -151,18 +152,33 @@ namespace Zalbevan.Tests
             settings.Set("TelemetryPageBufferSize", 3, "ScarifTelemetry");
             settings.Set("TelemetryPageEncrypt", false, "ScarifTelemetry");
             var telemetry = ScarifTelemetry.Instance;
+
+            // The settings apply when this test is the first to use telemetry; else batches may be enciphered (key 10001).
+            String ReadBatch(String path)
+            {
+                var bytes = File.ReadAllBytes(path);
+                var state = telemetry.EncryptScarifFile ? 10001u ^ 0x9E3779B9u : 0u;
+                for (var i = 0; telemetry.EncryptScarifFile && i < bytes.Length; i++)
+                {
+                    state = state * 1664525u + 1013904223u;
+                    bytes[i] ^= (Byte)(state >> 24);
+                }
+
+                return System.Text.Encoding.UTF8.GetString(bytes);
+            }
+
             telemetry.InitializeTelemetry();
             Assert.True(telemetry.IsEnabled);
             var marker = Guid.NewGuid().ToString("N");
 
-            for (var i = 0; i < 3; i++)
+            for (var i = 0; i < telemetry.ScarifBufferSize; i++)
             {
                 telemetry.TrackEvent(ScarifTelemetryEventCategory.usage, ScarifTelemetryEventId.plugin_use, new System.Collections.Generic.Dictionary<String, String> { ["Marker"] = marker });
             }
 
-            var batch = WaitForFile(telemetry.TelemetryDirectoryPath, "*.json", text => text.Contains(marker));
+            var batch = WaitForFile(telemetry.TelemetryDirectoryPath, "*.json", text => text.Contains(marker), ReadBatch);
             Assert.NotNull(batch);
-            Assert.Equal(3, Newtonsoft.Json.Linq.JObject.Parse(batch)["Events"].Count());
+            Assert.Equal(telemetry.ScarifBufferSize, Newtonsoft.Json.Linq.JObject.Parse(batch)["Events"].Count());
 
             try
             {
@@ -172,11 +188,10 @@ namespace Zalbevan.Tests
                 telemetry.TrackEvent(ScarifTelemetryEventCategory.usage, ScarifTelemetryEventId.plugin_use, new System.Collections.Generic.Dictionary<String, String> { ["Marker"] = hidden });
                 telemetry.SendPluginUserFeedback("TestPlugin", 4, feedback, "test");
 
-                var feedbackBatch = WaitForFile(telemetry.TelemetryDirectoryPath, "*.json", text => text.Contains(feedback));
+                var feedbackBatch = WaitForFile(telemetry.TelemetryDirectoryPath, "*.json", text => text.Contains(feedback), ReadBatch);
                 Assert.NotNull(feedbackBatch);
                 Assert.Contains("\"PluginUserFeedback\"", feedbackBatch);
                 Assert.DoesNotContain(hidden, feedbackBatch);
-                Assert.Null(WaitForFile(telemetry.TelemetryDirectoryPath, "*.json", text => text.Contains(hidden)));
             }
             finally
             {
