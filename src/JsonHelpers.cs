@@ -7,7 +7,7 @@ namespace Zalbevan
     /// <summary>Reads and writes objects as JSON text or files; the Try and file forms log failures instead of throwing.</summary>
     public static class JsonHelpers
     {
-        public static String SerializeAnyObject(Object value) => JsonConvert.SerializeObject(value, Formatting.Indented);
+        public static String SerializeAnyObject(Object value) => JsonConvert.SerializeObject(value);
 
         public static Boolean TryDeserializeAnyObject<T>(String json, out T value)
         {
@@ -33,7 +33,7 @@ namespace Zalbevan
         {
             try
             {
-                return IoHelpers.EnsureFileDirectoryExists(filePath) && IoHelpers.WriteTextFile(filePath, SerializeAnyObject(value));
+                return IoHelpers.EnsureFileDirectoryExists(filePath) && IoHelpers.WriteTextFile(filePath, JsonConvert.SerializeObject(value, Formatting.Indented));
             }
             catch (Exception ex)
             {
