@@ -1,50 +1,71 @@
+/*
+ * JSON conversion that logs a failure and reports it in its result instead of throwing. No type
+ * names are written or read; untyped members (Object) come back as JObject, JArray or plain values.
+ */
 namespace Zalbevan
 {
     using System;
-    using System.IO;
+
     using Newtonsoft.Json;
 
-    /// <summary>Reads and writes objects as JSON text or files; the Try and file forms log failures instead of throwing.</summary>
     public static class JsonHelpers
     {
-        public static String SerializeAnyObject(Object value) => JsonConvert.SerializeObject(value);
+        public static String SerializeObject(Object value) => JsonConvert.SerializeObject(value);
 
-        public static Boolean TryDeserializeAnyObject<T>(String json, out T value)
+        public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json);
+
+        private static readonly JsonSerializerSettings AnyObjectSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None };
+
+        public static Boolean TrySerializeAnyObject(Object value, out String json)
         {
-            value = default;
-            if (String.IsNullOrEmpty(json))
-            {
-                return false;
-            }
-
             try
             {
-                value = JsonConvert.DeserializeObject<T>(json);
+                json = JsonConvert.SerializeObject(value, AnyObjectSettings);
                 return true;
             }
             catch (Exception ex)
             {
-                Tracer.Warning($"Cannot read JSON as {typeof(T).Name}", ex);
+                Tracer.Warning(ex, $"Cannot serialize {value?.GetType().Name}");
+                json = null;
                 return false;
             }
         }
 
+        /// <summary>False also for JSON "null".</summary>
+        public static Boolean TryDeserializeAnyObject<T>(String json, out T value)
+        {
+            try
+            {
+                value = JsonConvert.DeserializeObject<T>(json, AnyObjectSettings);
+                return value != null;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"Cannot deserialize {typeof(T).Name}");
+                value = default(T);
+                return false;
+            }
+        }
+
+        public static String SerializeAnyObject(Object value) => JsonConvert.SerializeObject(value, AnyObjectSettings);
+
+        /// <summary>Writes the value as indented JSON; false (and a log line) when that fails.</summary>
         public static Boolean SerializeAnyObjectToFile(Object value, String filePath)
         {
             try
             {
-                return IoHelpers.EnsureFileDirectoryExists(filePath) && IoHelpers.WriteTextFile(filePath, JsonConvert.SerializeObject(value, Formatting.Indented));
+                return IoHelpers.WriteTextFile(filePath, JsonConvert.SerializeObject(value, Formatting.Indented, AnyObjectSettings));
             }
             catch (Exception ex)
             {
-                Tracer.Warning($"Cannot write JSON file '{filePath}'", ex);
+                Tracer.Warning(ex, $"Cannot write JSON file '{filePath}'");
                 return false;
             }
         }
 
         public static Boolean TryDeserializeAnyObjectFromFile<T>(String filePath, out T value)
         {
-            value = default;
+            value = default(T);
             return IoHelpers.FileExists(filePath) && TryDeserializeAnyObject(IoHelpers.ReadTextFile(filePath), out value);
         }
     }

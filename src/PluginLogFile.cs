@@ -3,7 +3,8 @@ namespace Zalbevan
     using System;
     using System.IO;
 
-    public partial class PluginLogFile
+    /// <summary>A plugin's own log file; plugins that keep none leave Plugin.Log null.</summary>
+    public class PluginLogFile
     {
         /// <summary>How much of the end of a plugin log an error report carries.</summary>
         public const Int32 PluginLogSentryMaxLines = 64 * 1024;

@@ -5,6 +5,7 @@
 namespace Zalbevan
 {
     using System;
+    using System.Linq;
 
     public static class StringExtensions
     {
@@ -22,6 +23,9 @@ namespace Zalbevan
 
         public static Boolean ContainsNoCase(this String str, String value) => str != null && value != null && str.Contains(value, StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>The string cut to at most maxLength characters, with "..." when cut; for logs.</summary>
+        public static String GetExtract(this String str, Int32 maxLength = 100) => str == null || str.Length <= maxLength ? str : str.Substring(0, maxLength) + "...";
+
         /// <summary>Returns the string; throws when it is null or empty.</summary>
         public static String CheckNullOrEmptyArgument(this String str, String argumentName) => String.IsNullOrEmpty(str) ? throw new ArgumentNullException(argumentName) : str;
 
@@ -31,6 +35,17 @@ namespace Zalbevan
 
         /// <summary>Two parts when the character is found (before and after its first place), else the whole string alone.</summary>
         public static String[] SplitByFirst(this String str, Char separator) => str.Split(separator, 2);
+
+        /// <summary>True for a name that can stand as a file name on every platform: not empty, no path or reserved characters, not "." or "..".</summary>
+        public static Boolean IsSafeFileName(this String str) =>
+            !String.IsNullOrWhiteSpace(str) && str != "." && str != ".." && str.IndexOfAny(UnsafeFileNameChars) < 0 && !str.Any(Char.IsControl);
+
+        public static Boolean IsValidHttpUrl(this String str) =>
+            Uri.TryCreate(str, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+
+        public static Byte[] FromHexString(this String str) => Convert.FromHexString(str);
+
+        private static readonly Char[] UnsafeFileNameChars = { '/', '\\', ':', '*', '?', '"', '<', '>', '|' };
 
         /// <summary>Compares strings ordinally, ignoring case.</summary>
         public static readonly StringComparer StringComparerNoCase = StringComparer.OrdinalIgnoreCase;

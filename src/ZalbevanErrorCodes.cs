@@ -69,6 +69,37 @@ public enum ZalbevanErrorCodes
     /// <summary>Function failed during execution</summary>
     [DisplayName("Function failed during execution")]
     FunctionFailed = 1627,
+
+    /// <summary>The package signature or contents could not be verified</summary>
+    [DisplayName("The package signature or contents could not be verified")]
+    PackageVerificationFailed = 4201,
+
+    /// <summary>The plugin could not be loaded</summary>
+    [DisplayName("The plugin could not be loaded")]
+    PluginLoadFailed = 4202,
+
+    /// <summary>The plugin's install step failed</summary>
+    [DisplayName("The plugin's install step failed")]
+    PluginInstallFailed = 4203,
+
+    /// <summary>An argument of the message is not correct</summary>
+    [DisplayName("An argument of the message is not correct")]
+    InvalidArgument = 8001,
+
+    /// <summary>The message has an invalid format</summary>
+    [DisplayName("The message has an invalid format")]
+    InvalidFormat = 8002,
+
+    /// <summary>The requested operation is not supported</summary>
+    [DisplayName("The requested operation is not supported")]
+    UnsupportedOperation = 8003,
+
+    /// <summary>A required parameter is missing or invalid</summary>
+    [DisplayName("A required parameter is missing or invalid")]
+    LkqInvalidParameterException = 8004,
+    /// <summary>A required parameter is missing or has a bad value</summary>
+    [DisplayName("A required parameter is missing or has a bad value")]
+    ParameterNotFound = 87,
 }
 
 #endregion Enums

@@ -16,6 +16,12 @@ namespace Zalbevan.Service
         /// <summary>Asks the running program to stop, as Ctrl+C does.</summary>
         public static void RequestStop() => _stopRequested.Set();
 
+        /// <summary>The control-bus server; other parts add their channels to it.</summary>
+        public static ZalbevanMessageServer MessageServer { get; private set; }
+
+        /// <summary>The handler of the control bus's service channel; other parts send their events through it.</summary>
+        public static ControlBusMessageHandler ControlBusHandler { get; private set; }
+
         public static Int32 Main(String[] args)
         {
             using var sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnStopSignal);
@@ -33,6 +39,20 @@ namespace Zalbevan.Service
             SentryErrorMonitoring.StartSession();
             ScarifTelemetry.Instance.InitializeTelemetry();
 
+            var pluginManager = new PluginManager();
+
+            MessageServer = new ZalbevanMessageServer();
+            ControlBusHandler = new ControlBusMessageHandler();
+            ControlBusHandler.PluginManager = pluginManager;
+            pluginManager.MessageServer = MessageServer;
+            MessageServer.AddChannel(ControlBusHandler);
+            if (!MessageServer.Start(ControlBus.GetServerName()))
+            {
+                Tracer.Error($"Cannot start the control bus '{ControlBus.GetServerName()}'");
+            }
+
+            pluginManager.LoadAll();
+
             Tracer.Trace($"Zalbevan service running: session {LpsSession.SessionId}, settings '{settings.FilePath}', log '{Tracer.LogFilePath}'");
             SentryErrorMonitoring.SetLifecycleTag(LpsLifecycle.Running);
             Console.WriteLine("Zalbevan service running; press Ctrl+C to stop.");
@@ -41,6 +61,8 @@ namespace Zalbevan.Service
 
             Tracer.Trace("Zalbevan service stopping");
             SentryErrorMonitoring.SetLifecycleTag(LpsLifecycle.ShuttingDown);
+            MessageServer.Dispose();
+            pluginManager.Dispose();
             ScarifTelemetry.Instance.Flush();
             SentryErrorMonitoring.EndSession();
             SentryErrorMonitoring.Flush();

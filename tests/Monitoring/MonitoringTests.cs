@@ -152,23 +152,13 @@ namespace Zalbevan.Tests
             settings.Set("TelemetryPageBufferSize", 3, "ScarifTelemetry");
             settings.Set("TelemetryPageEncrypt", false, "ScarifTelemetry");
             var telemetry = ScarifTelemetry.Instance;
-
-            // The settings apply when this test is the first to use telemetry; else batches may be enciphered (key 10001).
-            String ReadBatch(String path)
-            {
-                var bytes = File.ReadAllBytes(path);
-                var state = telemetry.EncryptScarifFile ? 10001u ^ 0x9E3779B9u : 0u;
-                for (var i = 0; telemetry.EncryptScarifFile && i < bytes.Length; i++)
-                {
-                    state = state * 1664525u + 1013904223u;
-                    bytes[i] ^= (Byte)(state >> 24);
-                }
-
-                return System.Text.Encoding.UTF8.GetString(bytes);
-            }
-
             telemetry.InitializeTelemetry();
             Assert.True(telemetry.IsEnabled);
+
+            // The settings apply when this test is the first to use telemetry; else batches may be enciphered (key 10001).
+            String ReadBatch(String path) =>
+                !telemetry.EncryptScarifFile ? File.ReadAllText(path) : SimpleEncryption.TryReadStringFromFile(path, out var text, 10001) ? text : String.Empty;
+
             var marker = Guid.NewGuid().ToString("N");
 
             for (var i = 0; i < telemetry.ScarifBufferSize; i++)
