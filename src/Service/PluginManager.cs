@@ -181,10 +181,11 @@ namespace Zalbevan.Service
                     return ZalbevanErrorCodes.AccessDenied;
                 }
 
+                Exception installException = null;
                 var result = this.TryLoadPluginFromDirectory(directoryPath, false, out var pluginContext);
                 if (result == ZalbevanErrorCodes.Success)
                 {
-                    var isInstalled = pluginContext.LibraryPackageMetadata.RequiresAdminInstall ? pluginContext.InvokeInstallAdmin() : pluginContext.InvokeInstall(out var installException);
+                    var isInstalled = pluginContext.LibraryPackageMetadata.RequiresAdminInstall ? pluginContext.InvokeInstallAdmin() : pluginContext.InvokeInstall(out installException);
                     if (isInstalled)
                     {
                         Tracer.Trace($"PluginManager: plugin '{pluginName}' installed in '{directoryPath}'");
@@ -197,6 +198,7 @@ namespace Zalbevan.Service
                 }
 
                 IoHelpers.DeleteDirectory(directoryPath);
+                SentryErrorMonitoring.ReportPluginInstallationFailure("install", Path.GetFileName(packageFilePath), pluginName, result, $"plugin '{pluginName}' not installed: {result}", installException, metadata.Version);
                 return result;
             }
         }
@@ -215,10 +217,12 @@ namespace Zalbevan.Service
 
                 if (this._plugins.TryGetValue(pluginName, out var pluginContext))
                 {
-                    var isUninstalled = pluginContext.LibraryPackageMetadata.RequiresAdminUninstall ? pluginContext.InvokeUninstallAdmin() : pluginContext.InvokeUninstall(out var uninstallException);
+                    Exception uninstallException = null;
+                    var isUninstalled = pluginContext.LibraryPackageMetadata.RequiresAdminUninstall ? pluginContext.InvokeUninstallAdmin() : pluginContext.InvokeUninstall(out uninstallException);
                     if (!isUninstalled)
                     {
                         Tracer.Warning($"PluginManager: the uninstall hook of plugin '{pluginName}' failed");
+                        SentryErrorMonitoring.ReportPluginUninstallDiagnostic(pluginName, "the uninstall hook failed", uninstallException);
                     }
 
                     this.UnloadPlugin(pluginName);

@@ -65,17 +65,14 @@ namespace Zalbevan.Tests
             Assert.Contains("MinidumpUploadsToday=2", settings);
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "SentryProcessHistory"), "*.json"));
 
-            // The monitoring session started at the start ends at the stop.
-            var events = Directory.GetFiles(cloud.GetSentryEnvelopeDirectory("1")).Select(File.ReadAllText).ToList();
-            Assert.Contains(events, envelope => envelope.Contains("\"type\":\"session\"") && envelope.Contains("\"status\":\"exited\""));
         }
     }
 
-    /// <summary>Error reports and telemetry in this process: they use the shared settings, so they run with the settings tests.</summary>
+    /// <summary>Telemetry in this process: it uses the shared settings, so it runs with the settings tests.</summary>
     [Collection("Settings")]
-    public class MonitoringTests
+    public class TelemetryTests
     {
-        private static String WaitForFile(String directory, String pattern, Func<String, Boolean> match, Func<String, String> read = null)
+        internal static String WaitForFile(String directory, String pattern, Func<String, Boolean> match, Func<String, String> read = null)
         {
             read ??= File.ReadAllText;
             for (var i = 0; i < 100; i++)
@@ -92,56 +89,6 @@ namespace Zalbevan.Tests
             }
 
             return null;
-        }
-
-        [Fact]
-        public void AFailedPluginInstallReachesTheStandInWithItsTagsScrubbedLogTailAndLocalCopy()
-        {
-            var home = Path.Combine(Path.GetTempPath(), "zalbevan-tests", Guid.NewGuid().ToString("N"));
-            var previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-            try
-            {
-                using var cloud = new CloudServer(Path.Combine(home, "cloud"));
-                cloud.Start();
-                using var settings = new ZalbevanSettings(Path.Combine(home, "Zalbevan.ini"));
-                var dataDirectory = Helpers.GetZalbevanDataDirectory();
-                var diagnostics = Path.Combine(Tracer.GetLogFileDirectory(), "errormondiag");
-
-                // Without a DSN setting the built-in placeholder leaves monitoring off.
-                SentryErrorMonitoring.Init();
-                SentryErrorMonitoring.CaptureMessage("not sent");
-                Assert.False(Directory.Exists(diagnostics));
-
-                settings.Set("SentryDsn", $"http://publickey@127.0.0.1:{cloud.Port}/7", "Service");
-                SentryErrorMonitoring.Init();
-                var logPath = PluginLogFile.GetLogFilePath("TestPlugin");
-                Directory.CreateDirectory(Path.GetDirectoryName(logPath));
-                File.WriteAllText(logPath, $"loading {dataDirectory}/Plugins/TestPlugin/TestPlugin.dll\nfailed\n");
-
-                SentryErrorMonitoring.ReportPluginInstallationFailure(
-                    "install", "TestPlugin.lplug4", "TestPlugin", ZalbevanErrorCodes.NotFound,
-                    $"no file {dataDirectory}/Plugins/TestPlugin.lplug4", new InvalidOperationException("bad package"));
-                SentryErrorMonitoring.Flush();
-
-                var envelope = WaitForFile(cloud.GetSentryEnvelopeDirectory("7"), "*.envelope", text => text.Contains("TestPlugin"));
-                Assert.NotNull(envelope);
-                Assert.Contains("\"plugin_name\":\"TestPlugin\"", envelope);
-                Assert.Contains("\"error_code\":\"NotFound\"", envelope);
-                Assert.Contains("\"filename\":\"TestPlugin.log\"", envelope);
-                Assert.Contains("loading <datadir>/Plugins/TestPlugin/TestPlugin.dll", envelope);
-                Assert.Contains("no file \\u003Cdatadir\\u003E/Plugins", envelope);
-                Assert.DoesNotContain(dataDirectory, envelope);
-
-                var copy = WaitForFile(diagnostics, "*_captured_exception_Warning_*.json", text => text.Contains("bad package"));
-                Assert.NotNull(copy);
-                Assert.Contains("InvalidOperationException", copy);
-            }
-            finally
-            {
-                SentryErrorMonitoring.Close();
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
-            }
         }
 
         [Fact]
@@ -187,6 +134,62 @@ namespace Zalbevan.Tests
             {
                 telemetry.EnableTelemetry(ConfigurationWindowType.Zalbevan, true);
             }
+        }
+    }
+
+    /// <summary>Over the control bus, so it runs alone with the other control-bus tests (it points this process's TMPDIR at the service's).</summary>
+    [Collection("ControlBus")]
+    public class MonitoringBusTests
+    {
+        [Fact]
+        public void AFailedInstallIsReportedWithItsScrubbedLogTailAndSleepAndWakeEndAndStartSessions()
+        {
+            var home = PluginPackages.NewDirectory();
+            var work = PluginPackages.NewDirectory();
+            using var cloud = PluginPackages.StartCloud(Path.Combine(work, "cloud"));
+            var data = Directory.CreateDirectory(Path.Combine(home, ".local", "share", "Zalbevan")).FullName;
+            File.WriteAllText(Path.Combine(data, "Zalbevan.ini"), $"Plugin.marketplaceUrl={cloud.BaseUrl}\nService.SentryDsn=http://publickey@127.0.0.1:{cloud.Port}/3\n");
+            var package = PluginPackages.Build(work, "Failing");
+
+            // The test plugin's install step writes Plugins/Failing.installed, which a folder of that name makes fail.
+            Directory.CreateDirectory(Path.Combine(data, "Plugins", "Failing.installed"));
+            Directory.CreateDirectory(Path.Combine(data, "Logs", "Plugins"));
+            File.WriteAllText(Path.Combine(data, "Logs", "Plugins", "Failing.log"), $"loading {data}/Plugins/Failing\ninstall failed\n");
+
+            var savedTemp = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName);
+            try
+            {
+                using var service = ServiceProcess.Start(home);
+                Assert.True(service.WaitForOutput("running", 30000), service.Output);
+                using var client = new ControlBusClient();
+                Assert.True(client.Connect());
+
+                Assert.True(client.InstallPluginFromFile(package), client.LastErrorMessage);
+                var report = TelemetryTests.WaitForFile(cloud.GetSentryEnvelopeDirectory("3"), "*.envelope", text => text.Contains("\"plugin_name\":\"Failing\""));
+                Assert.NotNull(report);
+                Assert.Contains("\"operation\":\"install\"", report);
+                Assert.Contains("\"error_code\":\"PluginInstallFailed\"", report);
+                Assert.Contains("\"lifecycle\":\"running\"", report);
+                Assert.Contains("\"filename\":\"Failing.log\"", report);
+                Assert.Contains("loading <datadir>/Plugins/Failing", report);
+                Assert.DoesNotContain($"loading {data}", report);
+                Assert.NotNull(TelemetryTests.WaitForFile(Path.Combine(data, "Logs", "errormondiag"), "*_captured_exception_Warning_*.json", text => text.Contains("Failing")));
+
+                Assert.True(ControlBusClient.GoToSleep());
+                Assert.True(ControlBusClient.WakeUp());
+                Assert.True(ControlBusClient.StopService());
+                Assert.True(service.Process.WaitForExit(15000), service.Output);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", savedTemp);
+            }
+
+            // Sessions: started at the start, ended by the sleep, started by the wake, ended by the stop.
+            var sessions = Directory.GetFiles(cloud.GetSentryEnvelopeDirectory("3")).Select(File.ReadAllText).Where(text => text.Contains("\"type\":\"session\"")).ToList();
+            Assert.Equal(2, sessions.Count(text => text.Contains("\"init\":true")));
+            Assert.Equal(2, sessions.Count(text => text.Contains("\"status\":\"exited\"")));
         }
     }
 }
