@@ -10,6 +10,7 @@
 namespace Zalbevan
 {
     using System;
+    using Zalbevan.Service;
 
     public static class ActionImageBuilder
     {
@@ -230,7 +231,7 @@ namespace Zalbevan
         public static Byte[] GetUnknownImage(PluginImageSize imageSize, Boolean swapSides, Boolean drawBorder) =>
             ActionImageBuilder.GetUnknownImage(imageSize, swapSides, drawBorder, BitmapImageFormat.Png);
 
-        public static Byte[] GetUnknownImage(PluginImageSize imageSize, Boolean swapSides, Boolean drawBorder, BitmapImageFormat imageFormat) => ActionImageBuilder.GetFullImage(@"Zalbevan.BelraNix.Icons.no-entry.svg", imageSize, swapSides, drawBorder, imageFormat);
+        public static Byte[] GetUnknownImage(PluginImageSize imageSize, Boolean swapSides, Boolean drawBorder, BitmapImageFormat imageFormat) => ActionImageBuilder.GetFullImage("no-entry", imageSize, swapSides, drawBorder, imageFormat);
 
         /// <summary>
         /// Returns the source bytes unchanged when there is no source or no mask name. Otherwise it

@@ -61,5 +61,26 @@ namespace Zalbevan
 
         // Draws the folder border and corner icons on the small image
         Folder = 268435456,
+
+        // The names ActionImageBuilder, ActionIconBuilder and the flag extensions test
+        Border = HasBorder,
+        DrawContextualWheelAdjustmentTitle = ContextualWheelAdjustment,
+        ShowFullTileCaption = NoBackground,
+        TransparentBackground = NoBackground,
+        ShowFullTileBackground = ReplaceBackgroundColorWithBlack,
+        ReplaceTransparentBackground = ReplaceBackgroundColorWithBlack,
+        CropImage = CropBorders,
+        UseImageDefaultBackgroundColor = ForceImageOnly,
+        ScaleBackground = UseOverlayBoundingBoxForVectorImages,
+        DrawBordersForItemWithIndex = DrawSelectedItemBorderMask,
+        // The lowest bit of DrawSelectedItemBorderMask: the 1-based index of the outlined item
+        // sits from this bit on.
+        LastEntryBitIndex = 24,
+
+        // Overlay masks drawn on top of the image, each on a bit of its own
+        DrawIsWorkingPart2 = 134217728,
+        DrawIsWorkingPart1 = 536870912,
+        DrawIsWorking = 1073741824,
+        DrawHelp = Int32.MinValue,
     }
 }

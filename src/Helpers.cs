@@ -27,6 +27,9 @@ namespace Zalbevan
         /// <summary>The folder the program's own binaries are in.</summary>
         public static String GetZalbevanBinaryDirectory() => AppContext.BaseDirectory;
 
+        /// <summary>The value held within min and max.</summary>
+        public static Int32 MinMax(Int32 value, Int32 min, Int32 max) => Math.Max(min, Math.Min(max, value));
+
         public static Task StartNewTask(Action action, TaskCreationOptions options = TaskCreationOptions.None) => Task.Factory.StartNew(action, CancellationToken.None, options, TaskScheduler.Default);
 
         /// <summary>Raises the event on a pool thread, as delegate BeginInvoke did where it was supported.</summary>

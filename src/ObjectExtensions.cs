@@ -10,5 +10,9 @@ namespace Zalbevan
 
         /// <summary>The module file name of the assembly, such as "Foo.dll".</summary>
         public static String GetModuleName(this Assembly assembly) => assembly.ManifestModule.Name;
+
+        /// <summary>A copy through JSON; asRuntimeType copies as the value's own type rather than T.</summary>
+        public static T CreateDeepCopy<T>(this T value, Boolean asRuntimeType) =>
+            value == null ? value : (T)Newtonsoft.Json.JsonConvert.DeserializeObject(Newtonsoft.Json.JsonConvert.SerializeObject(value, JsonHelpers.Settings), asRuntimeType ? value.GetType() : typeof(T), JsonHelpers.Settings);
     }
 }

@@ -2,7 +2,7 @@
  * Renders an ActionIcon into a BitmapImage of the requested pixel size. CreateImage clears a
  * BitmapBuilder to the chosen background. It then either draws one image item into the default
  * area or draws every visible item in list order. Each item is placed by
- * ConvertToGoldenCoordinates, which maps the icon's 1600-unit design space onto the target pixels.
+ * ConvertToGoldenCoordinates, which maps ActionIconArea's 57-unit design space onto the target pixels.
  * Text gets font metrics scaled from the builder's defaults, while image items go through
  * DrawImageItem, which tints and rasterizes vector art; flag bits can also name one item whose
  * area is outlined last.
@@ -152,7 +152,7 @@ namespace Zalbevan.Service
                     // The encoded number must not exceed the item count, because it indexes Items
                     // directly.
                     ConvertToGoldenCoordinates(actionIcon.Items[highlightIconItem - 1], out var x, out var y, out var width2, out var height2, width, height);
-                    var colorSum = (backgroundColor.R + backgroundColor.G + backgroundColor.B) / 3 / 2;
+                    var colorSum = (backgroundColor.R + backgroundColor.G + backgroundColor.B) / 3;
                     var borderColor = colorSum > 180 ? BitmapColor.Black : BitmapColor.White;
                     bitmapBuilder.DrawRectangle(x, y, width2, height2, borderColor);
                 }
@@ -204,14 +204,14 @@ namespace Zalbevan.Service
             => ConvertToGoldenCoordinates(item.Area, out x, out y, out width, out height, practiceWidth, practiceHeight);
 
         /// <summary>
-        /// Each coordinate is multiplied by the target size / 1600 and rounded half to even; on an
-        /// 80-pixel icon, X = 400 maps to 20 and Width = 1600 maps to the full 80.
+        /// Each coordinate is multiplied by the target size / 57 (ActionIconArea's full size) and
+        /// rounded half to even; on a 114-pixel icon, X = 10 maps to 20 and Width = 57 maps to the full 114.
         /// </summary>
         private static void ConvertToGoldenCoordinates(ActionIconArea area, out Int32 x, out Int32 y, out Int32 width, out Int32 height, Int32 UHDWidth, Int32 UHDHeight)
         {
             // Scaling for Golden Ratio
-            var scaleFactorX = UHDWidth / 1600.0;
-            var scaleFactorY = UHDHeight / 1600.0;
+            var scaleFactorX = UHDWidth / 57.0;
+            var scaleFactorY = UHDHeight / 57.0;
             x = (Int32)Math.Round(area.X * scaleFactorX);
             y = (Int32)Math.Round(area.Y * scaleFactorY);
             width = (Int32)Math.Round(area.Width * scaleFactorX);

@@ -1,6 +1,6 @@
 /*
  * Abstract base for icon pieces. It holds the visibility, the item kind and the placement area,
- * given in the renderer's 1600-unit design space.
+ * given in ActionIconArea's 57-unit design space.
  */
 namespace Zalbevan.Service
 {

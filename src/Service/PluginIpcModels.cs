@@ -50,7 +50,10 @@ namespace Zalbevan.Service
         ImageOnly,
         TextOnly,
         ImageAndText,
-        TextAndImageAndText
+        TextAndImageAndText,
+        // The preset names ActionIcon.Create uses
+        BottomImage = ImageAndText,
+        CenterImage = TextAndImageAndText,
     }
 
     [Flags]
@@ -71,6 +74,9 @@ namespace Zalbevan.Service
         ImageVisibility = 0x1000000,
         ImageColor = 0x2000000,
         ImageRotation = 0x4000000,
+        // The names ActionIcon.CreateModifiedCopy tests
+        TextFontName = FontName,
+        TextFontSize = FontSize,
     }
 
     [Flags]

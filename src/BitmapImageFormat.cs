@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    /// <summary>The encodings an image is written in.</summary>
+    public enum BitmapImageFormat
+    {
+        Png,
+        Jpeg,
+    }
+}
