@@ -18,4 +18,8 @@ public enum ActionIconModifiableFeatures
     ImageVisibility = 0x1000000,
     ImageColor = 0x2000000,
     ImageRotation = 0x4000000,
+
+    // The names ActionIcon.CreateModifiedCopy tests
+    TextFontName = FontName,
+    TextFontSize = FontSize,
 }

@@ -5,5 +5,9 @@ namespace Zalbevan.Service;
 /// </summary>
 public enum ActionIconType
 {
-    None, ImageOnly, TextOnly, ImageAndText, TextAndImageAndText
+    None, ImageOnly, TextOnly, ImageAndText, TextAndImageAndText,
+
+    // The preset names ActionIcon.Create uses
+    BottomImage = ImageAndText,
+    CenterImage = TextAndImageAndText,
 }

@@ -50,10 +50,7 @@ namespace Zalbevan.Service
         ImageOnly,
         TextOnly,
         ImageAndText,
-        TextAndImageAndText,
-        // The preset names ActionIcon.Create uses
-        BottomImage = ImageAndText,
-        CenterImage = TextAndImageAndText,
+        TextAndImageAndText
     }
 
     [Flags]
@@ -74,9 +71,6 @@ namespace Zalbevan.Service
         ImageVisibility = 0x1000000,
         ImageColor = 0x2000000,
         ImageRotation = 0x4000000,
-        // The names ActionIcon.CreateModifiedCopy tests
-        TextFontName = FontName,
-        TextFontSize = FontSize,
     }
 
     [Flags]
