@@ -1,12 +1,14 @@
 /*
- * A decoded raster image (SkiaSharp bitmap) that can be resized in place and encoded.
+ * A decoded raster image (PNG, JPEG and the other formats SkiaSharp reads) that can be resized in
+ * place and encoded.
  */
 namespace Zalbevan
 {
     using System;
+
     using SkiaSharp;
 
-    public class BitmapImage
+    public class BitmapImage : IDisposable
     {
         internal BitmapImage(SKBitmap bitmap)
         {
@@ -18,6 +20,28 @@ namespace Zalbevan
         public Int32 Width => this.Bitmap.Width;
 
         public Int32 Height => this.Bitmap.Height;
+
+        /// <summary>Decodes an image given as base64 text; false when the text is not base64 or not an image.</summary>
+        public static Boolean TryCreateFromBase64String(String base64String, out BitmapImage bitmapImage)
+        {
+            bitmapImage = null;
+            try
+            {
+                var bitmap = SKBitmap.Decode(Convert.FromBase64String(base64String));
+                if (bitmap == null)
+                {
+                    return false;
+                }
+
+                bitmapImage = new BitmapImage(bitmap);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, "Cannot decode a base64 image");
+                return false;
+            }
+        }
 
         /// <summary>
         /// Scales the image to fit the size's square, keeping its aspect ratio, so one side may end
@@ -41,5 +65,10 @@ namespace Zalbevan
         public Byte[] ToArray() => this.ToArray(BitmapImageFormat.Png);
 
         public Byte[] ToArray(BitmapImageFormat imageFormat) => BitmapImageExtensions.Encode(this.Bitmap, imageFormat);
+
+        public void Dispose()
+        {
+            this.Bitmap.Dispose();
+        }
     }
 }

@@ -1,10 +1,13 @@
 /*
- * JSON reading and writing with one set of settings: enums are written as their names, so that
- * readers that match names (JsonSubtypes discriminators) can read the files back.
+ * JSON conversion that logs a failure and reports it in its result instead of throwing. No type
+ * names are written or read; untyped members (Object) come back as JObject, JArray or plain values.
+ * Files and the values read are handled with one set of settings: enums are written as their
+ * names, so that readers that match names (JsonSubtypes discriminators) can read the files back.
  */
 namespace Zalbevan
 {
     using System;
+
     using Newtonsoft.Json;
     using Newtonsoft.Json.Converters;
 
@@ -15,6 +18,27 @@ namespace Zalbevan
             Formatting = Formatting.Indented,
             Converters = { new StringEnumConverter() },
         };
+
+        private static readonly JsonSerializerSettings AnyObjectSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None };
+
+        public static String SerializeObject(Object value) => JsonConvert.SerializeObject(value);
+
+        public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json);
+
+        public static Boolean TrySerializeAnyObject(Object value, out String json)
+        {
+            try
+            {
+                json = JsonConvert.SerializeObject(value, AnyObjectSettings);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"Cannot serialize {value?.GetType().Name}");
+                json = null;
+                return false;
+            }
+        }
 
         public static Boolean SerializeAnyObjectToFile(Object value, String filePath)
         {
@@ -36,7 +60,7 @@ namespace Zalbevan
             return json != null && TryDeserializeAnyObject(json, out value);
         }
 
-        /// <summary>False when the text is not JSON of the type, or is JSON null.</summary>
+        /// <summary>False when the text is not JSON of the type, and also for JSON "null". Enums are read as names or numbers.</summary>
         public static Boolean TryDeserializeAnyObject<T>(String json, out T value)
         {
             try
@@ -46,14 +70,10 @@ namespace Zalbevan
             }
             catch (Exception ex)
             {
-                Tracer.Warning(ex, $"Cannot read JSON as {typeof(T).Name}");
-                value = default;
+                Tracer.Warning(ex, $"Cannot deserialize {typeof(T).Name}");
+                value = default(T);
                 return false;
             }
         }
-
-        public static String SerializeObject(Object value) => JsonConvert.SerializeObject(value);
-
-        public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json);
     }
 }
