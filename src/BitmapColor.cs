@@ -12,6 +12,8 @@ namespace Zalbevan
 
     public readonly struct BitmapColor
     {
+        public const UInt32 ARGB_GRAY = 0xFF808080;
+
         public static readonly BitmapColor Transparent = new BitmapColor(0x00FFFFFF);
         public static readonly BitmapColor Black = new BitmapColor(0xFF000000);
         public static readonly BitmapColor White = new BitmapColor(0xFFFFFFFF);
@@ -36,6 +38,9 @@ namespace Zalbevan
         public Int32 G => (Int32)((this.ARGB >> 8) & 0xFF);
 
         public Int32 B => (Int32)(this.ARGB & 0xFF);
+
+        /// <summary>The colour, or the default when it is unset (zero).</summary>
+        public static UInt32 GetValidColor(UInt32 argbColor, UInt32 defaultArgbColor) => argbColor != 0 ? argbColor : defaultArgbColor;
 
         public Boolean IsValid() => this.ARGB != 0;
 

@@ -1,7 +1,8 @@
 /*
  * Images from installed image library packages. An image is a file in the library's package
- * folder, named as asked or with a .png, .svg or .jpg extension added; it is returned as PNG bytes
- * of the asked image size (vector images are rasterised at that size).
+ * folder (LibraryPackageHelpers' folder for IconLibrary packages), named as asked or with a .png,
+ * .svg or .jpg extension added; it is returned as PNG bytes of the asked image size (vector images
+ * are rasterised at that size).
  */
 namespace Zalbevan
 {
@@ -10,6 +11,9 @@ namespace Zalbevan
 
     public sealed class PluginImages
     {
+        /// <summary>The folder of the image libraries in the library packages' folder.</summary>
+        public const String DirectoryName = "Icons";
+
         private static readonly String[] ImageFileExtensions = { String.Empty, ".png", ".svg", ".jpg" };
 
         public static PluginImages Instance { get; } = new PluginImages();
@@ -24,7 +28,7 @@ namespace Zalbevan
             var directoryPath = GetLibraryDirectoryPath(imageLibrary);
             foreach (var extension in ImageFileExtensions)
             {
-                var filePath = directoryPath == null ? null : Path.Combine(directoryPath, imageName + extension);
+                var filePath = directoryPath == null ? null : IoHelpers.CombinePathSafe(directoryPath, imageName + extension);
                 if (!IoHelpers.FileExists(filePath))
                 {
                     continue;
@@ -46,6 +50,6 @@ namespace Zalbevan
             return false;
         }
 
-        private static String GetLibraryDirectoryPath(String imageLibrary) => Path.Combine(Helpers.GetZalbevanDataDirectory(), "Media", imageLibrary);
+        private static String GetLibraryDirectoryPath(String imageLibrary) => LibraryPackageHelpers.GetPackageDirectoryPath(LibraryPackageType.IconLibrary, imageLibrary);
     }
 }

@@ -70,6 +70,18 @@ public enum ZalbevanErrorCodes
     [DisplayName("Function failed during execution")]
     FunctionFailed = 1627,
 
+    /// <summary>The package signature or contents could not be verified</summary>
+    [DisplayName("The package signature or contents could not be verified")]
+    PackageVerificationFailed = 4201,
+
+    /// <summary>The plugin could not be loaded</summary>
+    [DisplayName("The plugin could not be loaded")]
+    PluginLoadFailed = 4202,
+
+    /// <summary>The plugin's install step failed</summary>
+    [DisplayName("The plugin's install step failed")]
+    PluginInstallFailed = 4203,
+
     /// <summary>An argument of the message is not correct</summary>
     [DisplayName("An argument of the message is not correct")]
     InvalidArgument = 8001,
@@ -85,6 +97,9 @@ public enum ZalbevanErrorCodes
     /// <summary>A required parameter is missing or invalid</summary>
     [DisplayName("A required parameter is missing or invalid")]
     LkqInvalidParameterException = 8004,
+    /// <summary>A required parameter is missing or has a bad value</summary>
+    [DisplayName("A required parameter is missing or has a bad value")]
+    ParameterNotFound = 87,
 }
 
 #endregion Enums

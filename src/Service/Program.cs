@@ -16,6 +16,12 @@ namespace Zalbevan.Service
         /// <summary>Asks the running program to stop, as Ctrl+C does.</summary>
         public static void RequestStop() => _stopRequested.Set();
 
+        /// <summary>The control-bus server; other parts add their channels to it.</summary>
+        public static ZalbevanMessageServer MessageServer { get; private set; }
+
+        /// <summary>The handler of the control bus's service channel; other parts send their events through it.</summary>
+        public static ControlBusMessageHandler ControlBusHandler { get; private set; }
+
         public static Int32 Main(String[] args)
         {
             using var sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnStopSignal);
@@ -26,6 +32,19 @@ namespace Zalbevan.Service
             PlatformTelemetryInfo.Instance.Initialize(new NativeMethods());
             LpsSession.Initialize(PlatformTelemetryInfo.Instance.LogiHostId, PlatformTelemetryInfo.Instance.OsVersion);
             var settings = ZalbevanSettings.Instance;
+            var pluginManager = new PluginManager();
+
+            MessageServer = new ZalbevanMessageServer();
+            ControlBusHandler = new ControlBusMessageHandler();
+            ControlBusHandler.PluginManager = pluginManager;
+            pluginManager.MessageServer = MessageServer;
+            MessageServer.AddChannel(ControlBusHandler);
+            if (!MessageServer.Start(ControlBus.GetServerName()))
+            {
+                Tracer.Error($"Cannot start the control bus '{ControlBus.GetServerName()}'");
+            }
+
+            pluginManager.LoadAll();
 
             Tracer.Trace($"Zalbevan service running: session {LpsSession.SessionId}, settings '{settings.FilePath}', log '{Tracer.LogFilePath}'");
             Console.WriteLine("Zalbevan service running; press Ctrl+C to stop.");
@@ -33,6 +52,8 @@ namespace Zalbevan.Service
             _stopRequested.Wait();
 
             Tracer.Trace("Zalbevan service stopping");
+            MessageServer.Dispose();
+            pluginManager.Dispose();
             settings.Dispose();
             Tracer.Trace("Zalbevan service stopped");
             return 0;

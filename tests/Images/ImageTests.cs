@@ -41,6 +41,30 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
+        public void LibraryImagesComeFromTheIconLibraryFolder()
+        {
+            var library = "tests-" + Guid.NewGuid().ToString("N");
+            var directoryPath = LibraryPackageHelpers.GetPackageDirectoryPath(LibraryPackageType.IconLibrary, library);
+            Directory.CreateDirectory(directoryPath);
+            try
+            {
+                File.WriteAllText(Path.Combine(directoryPath, "dot.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 10 10\"><rect width=\"10\" height=\"10\" fill=\"#F00\"/></svg>");
+                var image = ActionImageBuilder.GetLibraryImage("dot", library, "Core___Dot", PluginImageSize.Width90, BitmapRotation.Clockwise0, ActionImageBuilderFlags.None);
+                Assert.Equal(ActionImageType.Bitmap, image.ImageType);
+                using var bitmap = Decode(image.ToArray(), 120, 120);
+                Assert.Equal(SKColors.Red, bitmap.GetPixel(60, 60));
+                Assert.Equal(SKColors.Black, bitmap.GetPixel(5, 5));
+
+                Assert.Null(ActionImageBuilder.GetLibraryImage("none", library, "Core___Dot", PluginImageSize.Width90, BitmapRotation.Clockwise0, ActionImageBuilderFlags.None));
+                Assert.Null(ActionImageBuilder.GetLibraryImage("../" + library + "/dot", "x", "Core___Dot", PluginImageSize.Width90, BitmapRotation.Clockwise0, ActionImageBuilderFlags.None));
+            }
+            finally
+            {
+                Directory.Delete(directoryPath, true);
+            }
+        }
+
+        [Fact]
         public void EmptyAndUnknownImagesHaveTheirSizes()
         {
             using var empty = Decode(ActionImageBuilder.GetEmptyImage(PluginImageSize.Width60, false), 60, 60);
