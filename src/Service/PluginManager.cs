@@ -389,6 +389,7 @@ namespace Zalbevan.Service
             }
 
             pluginContext.Plugin.PluginPackage = new PluginPackage(pluginContext.LibraryPackageMetadata.GetMetadataDirectoryPath());
+            pluginContext.LoadDefaultActionIcon();
             pluginContext.SetPluginCondition(new PluginConditionInfo(pluginContext.Plugin));
             pluginContext.PluginChanged += this.OnPluginChanged;
             lock (this._lock)
