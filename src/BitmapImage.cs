@@ -1,5 +1,6 @@
 /*
- * A decoded raster image (PNG, JPEG and the other formats SkiaSharp reads).
+ * A decoded raster image (PNG, JPEG and the other formats SkiaSharp reads) that can be resized in
+ * place and encoded.
  */
 namespace Zalbevan
 {
@@ -9,12 +10,16 @@ namespace Zalbevan
 
     public class BitmapImage : IDisposable
     {
-        private readonly SKBitmap _bitmap;
-
-        private BitmapImage(SKBitmap bitmap)
+        internal BitmapImage(SKBitmap bitmap)
         {
-            this._bitmap = bitmap;
+            this.Bitmap = bitmap;
         }
+
+        internal SKBitmap Bitmap { get; private set; }
+
+        public Int32 Width => this.Bitmap.Width;
+
+        public Int32 Height => this.Bitmap.Height;
 
         /// <summary>Decodes an image given as base64 text; false when the text is not base64 or not an image.</summary>
         public static Boolean TryCreateFromBase64String(String base64String, out BitmapImage bitmapImage)
@@ -38,9 +43,32 @@ namespace Zalbevan
             }
         }
 
+        /// <summary>
+        /// Scales the image to fit the size's square, keeping its aspect ratio, so one side may end
+        /// up shorter than the size.
+        /// </summary>
+        public void Resize(PluginImageSize imageSize)
+        {
+            var scale = Math.Min((Double)imageSize.GetWidth() / this.Width, (Double)imageSize.GetHeight() / this.Height);
+            var width = Math.Max(1, (Int32)Math.Round(this.Width * scale));
+            var height = Math.Max(1, (Int32)Math.Round(this.Height * scale));
+            if (width == this.Width && height == this.Height)
+            {
+                return;
+            }
+
+            var resized = this.Bitmap.Resize(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul), BitmapImageExtensions.Sampling);
+            this.Bitmap.Dispose();
+            this.Bitmap = resized;
+        }
+
+        public Byte[] ToArray() => this.ToArray(BitmapImageFormat.Png);
+
+        public Byte[] ToArray(BitmapImageFormat imageFormat) => BitmapImageExtensions.Encode(this.Bitmap, imageFormat);
+
         public void Dispose()
         {
-            this._bitmap.Dispose();
+            this.Bitmap.Dispose();
         }
     }
 }

@@ -20,6 +20,12 @@ namespace Zalbevan
         ZalbevanCtKDE = 0x40,
         ZalbevanLike = 0x80,
         Unknown = 0x40000000,
+        CreatorCI = 0x100,
+        ZalbevanCt = 0x200,
+        Original = 0x400,
+        Revised = 0x800,
+        IxtelinStreamController = 0x1000,
+        IxtelinStreamControllerX = 0x2000,
     }
 
     public static class DeviceTypeExtensions

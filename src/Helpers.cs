@@ -30,6 +30,9 @@ namespace Zalbevan
         /// <summary>The folder the program's own binaries are in.</summary>
         public static String GetZalbevanBinaryDirectory() => AppContext.BaseDirectory;
 
+        /// <summary>The value held within min and max.</summary>
+        public static Int32 MinMax(Int32 value, Int32 min, Int32 max) => Math.Max(min, Math.Min(max, value));
+
         public static Task StartNewTask(Action action, TaskCreationOptions options = TaskCreationOptions.None) => Task.Factory.StartNew(action, CancellationToken.None, options, TaskScheduler.Default);
 
         /// <summary>Raises the event on a pool thread, as delegate BeginInvoke did where it was supported.</summary>
@@ -100,6 +103,25 @@ namespace Zalbevan
         {
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        /// <summary>The platform the program runs on; its name is WINDOWS, OSX or LINUX.</summary>
+        public static OSPlatform GetOperatingSystem() => IsWindows() ? OSPlatform.Windows : IsMacintosh() ? OSPlatform.OSX : OSPlatform.Linux;
+
+        public static Boolean IsZalbevanApplicationInstalled() => IsApplicationInstalled("zalbevan");
+
+        public static Boolean IsOptionsPlusApplicationInstalled() => IsApplicationInstalled("optionsplus");
+
+        /// <summary>An application counts as installed when its desktop entry (Linux) or application bundle (macOS) exists.</summary>
+        private static Boolean IsApplicationInstalled(String name)
+        {
+            if (IsMacintosh())
+            {
+                return Directory.Exists(Path.Combine("/Applications", name + ".app"));
+            }
+
+            var localApplications = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "applications");
+            return File.Exists(Path.Combine(localApplications, name + ".desktop")) || File.Exists(Path.Combine("/usr/share/applications", name + ".desktop"));
         }
     }
 }

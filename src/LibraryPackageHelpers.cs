@@ -21,6 +21,7 @@ namespace Zalbevan
             {
                 case LibraryPackageType.Dial: return Path.Combine(LibraryPackageHelpers.GetRootDirectoryPath(), DialHelpers.DirectoryName);
                 case LibraryPackageType.Keyboard: return Path.Combine(LibraryPackageHelpers.GetRootDirectoryPath(), KeyboardHelpers.KeyboardDirectoryName);
+                case LibraryPackageType.IconLibrary: return Path.Combine(LibraryPackageHelpers.GetRootDirectoryPath(), PluginImages.DirectoryName);
                 // Analog dials sit directly under the data directory, not under Media.
                 case LibraryPackageType.AnalogDial: return Path.Combine(Helpers.GetZalbevanDataDirectory(), AnalogDialHelpers.DirectoryName);
                 // Any other type, such as Unsupported, is traced and gives null.

@@ -11,6 +11,10 @@ namespace Zalbevan
         /// <summary>The module file name of the assembly, such as "Foo.dll".</summary>
         public static String GetModuleName(this Assembly assembly) => assembly.ManifestModule.Name;
 
+        /// <summary>A copy through JSON; asRuntimeType copies as the value's own type rather than T.</summary>
+        public static T CreateDeepCopy<T>(this T value, Boolean asRuntimeType) =>
+            value == null ? value : (T)Newtonsoft.Json.JsonConvert.DeserializeObject(Newtonsoft.Json.JsonConvert.SerializeObject(value, JsonHelpers.Settings), asRuntimeType ? value.GetType() : typeof(T), JsonHelpers.Settings);
+
         /// <summary>Calls the instance method of that name and argument count (public or not, also of a base class); false when it is missing or throws.</summary>
         public static Boolean TryInvokeMethod(this Object obj, String methodName, params Object[] parameters) => obj.TryInvokeMethod(methodName, out Object _, parameters);
 

@@ -47,6 +47,9 @@ namespace Zalbevan
 
         private static readonly Char[] UnsafeFileNameChars = { '/', '\\', ':', '*', '?', '"', '<', '>', '|' };
 
+        /// <summary>Compares strings ordinally, ignoring case.</summary>
+        public static readonly StringComparer StringComparerNoCase = StringComparer.OrdinalIgnoreCase;
+
         /// <summary>The text with its XML character references and entities replaced; null stays null.</summary>
         public static String XmlDecode(this String str) => str == null ? null : System.Net.WebUtility.HtmlDecode(str);
 
