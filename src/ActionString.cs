@@ -31,6 +31,17 @@ namespace Zalbevan.Service
     {
         public const String Separator = "___";
 
+        /// <summary>The sections of a plugin's localizable strings (SectionName) as the middle part of their action strings.</summary>
+        public const String PluginStringsEntity = nameof(SectionName.General);
+
+        public const String ModeEntity = nameof(SectionName.Modes);
+
+        public const String ModeDescriptionKey = nameof(SectionName.ModeNames);
+
+        public const String ActionGroupEntity = nameof(SectionName.Groups);
+
+        public const String ResourceEntity = nameof(SectionName.Resources);
+
         public ActionString(String actionString)
         {
             var parts = (actionString ?? String.Empty).Split(Separator, 3);

@@ -20,5 +20,8 @@ namespace Zalbevan
 
         /// <summary>The bundle identifier of the back-end program.</summary>
         public const String ZalbevanBundleIdentifier = "com.zalbevan.service";
+
+        /// <summary>The name of the service's process.</summary>
+        public const String ZalbevanProcessName = ZalbevanServiceAssemblyName;
     }
 }

@@ -24,6 +24,9 @@ namespace Zalbevan
 
         public static Int32 GetButtonHeight(this PluginImageSize imageSize) => imageSize.GetHeight() + GetButtonMargins(imageSize);
 
+        /// <summary>The name that files and folders of images of this size carry, such as "Width90".</summary>
+        public static String GetFolderName(this PluginImageSize imageSize) => imageSize.ToString();
+
         private static Int32 GetButtonMargins(PluginImageSize imageSize) => imageSize == PluginImageSize.Width60 || imageSize == PluginImageSize.Width90 ? 30 : 0;
     }
 }

@@ -6,7 +6,7 @@ namespace Zalbevan
     using System.Reflection;
     using System.Resources;
     using System.Xml;
-    using LogiPluginTool.Classes;
+    using Zalbevan.Service;
 
     public sealed partial class XliffFileWriter : IDisposable
     {

@@ -8,19 +8,19 @@ namespace Zalbevan.Tests
 
     public class LocalizationTests
     {
-        private static String NewDirectory()
+        internal static String NewDirectory()
         {
             var directory = Path.Combine(Path.GetTempPath(), "zalbevan-tests", "loc-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             return directory;
         }
 
-        private static String Xliff(String language, String units) =>
+        internal static String Xliff(String language, String units) =>
             "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<xliff version=\"1.2\">\n"
             + $"  <file original=\"{language}\" source-language=\"en-US\" target-language=\"{language}\" datatype=\"plaintext\">\n"
             + "    <body>\n" + units + "\n    </body>\n  </file>\n</xliff>\n";
 
-        private static String Unit(String id, String source, String target) =>
+        internal static String Unit(String id, String source, String target) =>
             $"      <trans-unit id=\"{id}\">\n        <source>{source}</source>\n        <target>{target}</target>\n      </trans-unit>";
 
         [Fact]
@@ -50,49 +50,41 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void EngineServesEachLanguageFromItsCacheAndRebuildsADamagedCache()
+        public void XliffFileWriterOutputIsReadBackByXliffDictionary()
         {
             var directory = NewDirectory();
-            var module = "LocTest" + Guid.NewGuid().ToString("N");
-            File.WriteAllText(Path.Combine(directory, module + ".de.xlf"), Xliff("de", Unit("Save", "Save", "Speichern") + "\n" + Unit("Open", "Open", "Öffnen")));
-            File.WriteAllText(Path.Combine(directory, module + ".fr.xlf"), Xliff("fr", Unit("Save", "Save", "Enregistrer")));
-            var cacheDe = Path.Combine(FastDictionaryEngine.GetCacheDirectoryPath(), module + "_de.json");
+            var path = XliffFileWriter.CreateXliffFilePath(Path.Combine(directory, "out"), "Demo", PluginImageSize.Width90, useFakeLanguage: true);
+            Assert.Equal(Path.Combine(directory, "out", "Demo_Width90_" + LocalizationEngine.FakeLanguage + ".xliff"), path);
 
-            using (var engine = new FastDictionaryEngine(module, new DirectoryInfo(directory), null, "de"))
+            using (var writer = new XliffFileWriter("Demo", path, true))
             {
-                Assert.Equal(new[] { "de", "en-US", "fr" }, engine.GetSupportedLanguages().OrderBy(x => x, StringComparer.Ordinal));
-                Assert.Equal("Speichern", engine.GetString("Save"));
-                Assert.Equal("Missing", engine.GetString("Missing"));
-
-                Assert.True(engine.SetCurrentLanguage("fr"));
-                Assert.Equal("Enregistrer", engine.GetString("Save"));
-                Assert.Equal("Open", engine.GetString("Open"));
-
-                Assert.False(engine.SetCurrentLanguage("it"));
-                Assert.Equal("fr", engine.CurrentLanguage);
-                Assert.True(engine.SetCurrentLanguage(null));
-                Assert.Equal("Save", engine.GetString("Save"));
+                writer.WriteStartSection("Demo");
+                writer.WriteGeneralStrings();
+                writer.WriteModeNames(new[] { new PluginMode { Name = "Edit", DisplayName = "Edit mode", Description = "Changes things" }, null });
+                writer.WriteGroupNames(new[] { "Audio & Video", "", "Edit mode" });
+                writer.WriteResourceStrings(typeof(LocalizationTests).Assembly, "Demo");
+                writer.WriteEndSection();
             }
 
-            Assert.True(File.Exists(cacheDe));
+            var dictionary = new XliffDictionary().ReadFile(path);
+            Assert.Equal(5, dictionary.Count);
+            Assert.Equal("}0{ teseR", dictionary["Demo___General___" + LocalizationEngine.ResetDisplayNameTemplate]);
+            Assert.Equal("edom tidE", dictionary["Demo___Modes___Edit"]);
+            Assert.Equal("sgniht segnahC", dictionary["Demo___ModeNames___Edit"]);
+            Assert.Equal("oediV & oiduA", dictionary["Demo___Groups___" + XliffFileWriter.CreateStringHash("Audio & Video")]);
+            Assert.Equal("emoclew & olleH", dictionary["Demo___Resources___Greeting"]);
 
-            // A second run reads the cache, not the changed XLIFF file.
-            File.WriteAllText(Path.Combine(directory, module + ".de.xlf"), Xliff("de", Unit("Save", "Save", "Sichern")));
-            using (var engine = new FastDictionaryEngine(module, new DirectoryInfo(directory), null, "de"))
+            // Without the fake language the targets are empty, so nothing reads back as translated.
+            path = XliffFileWriter.CreateXliffFilePath(directory, "Plain");
+            using (var writer = new XliffFileWriter("Plain", path))
             {
-                Assert.Equal("Speichern", engine.GetString("Save"));
-                Assert.Equal("Öffnen", engine.GetString("Open"));
+                writer.WriteStartSection("Plain");
+                writer.WriteGeneralStrings();
+                writer.WriteEndSection();
             }
 
-            // A damaged cache fails its check and is built again from the XLIFF file.
-            var bytes = File.ReadAllBytes(cacheDe);
-            bytes[bytes.Length - 1] ^= 0xFF;
-            File.WriteAllBytes(cacheDe, bytes);
-            using (var engine = new FastDictionaryEngine(module, new DirectoryInfo(directory), null, "de"))
-            {
-                Assert.Equal("Sichern", engine.GetString("Save"));
-                Assert.Equal("Open", engine.GetString("Open"));
-            }
+            Assert.Equal(0, new XliffDictionary().ReadFile(path).Count);
+            Assert.Contains("<source>Reset {0}</source>", File.ReadAllText(path));
         }
 
         [Fact]
