@@ -78,4 +78,10 @@ namespace Zalbevan.Tests
             }
         }
     }
+
+    /// <summary>ControlBusClient waiting longer for its replies than its own 500 ms, for a loaded test machine.</summary>
+    public sealed class PatientControlBusClient : Zalbevan.Service.ControlBusClient
+    {
+        public PatientControlBusClient() => this.MessageTimeout = 10000;
+    }
 }

@@ -24,7 +24,7 @@ namespace Zalbevan.Tests
             {
                 using var service = ServiceProcess.Start(home);
                 Assert.True(service.WaitForOutput("running", 30000), service.Output);
-                using var client = new ControlBusClient();
+                using var client = new PatientControlBusClient();
                 Assert.True(client.Connect());
 
                 Assert.True(client.GeneratePluginXliffFiles("Test", output, true), client.LastErrorMessage);

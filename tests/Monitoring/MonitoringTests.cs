@@ -162,7 +162,7 @@ namespace Zalbevan.Tests
             {
                 using var service = ServiceProcess.Start(home);
                 Assert.True(service.WaitForOutput("running", 30000), service.Output);
-                using var client = new ControlBusClient();
+                using var client = new PatientControlBusClient();
                 Assert.True(client.Connect());
 
                 Assert.True(client.InstallPluginFromFile(package), client.LastErrorMessage);

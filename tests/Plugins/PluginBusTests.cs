@@ -29,7 +29,7 @@ namespace Zalbevan.Tests
                 Assert.True(service.WaitForOutput("running", 30000), service.Output);
                 using var events = new BusClient();
                 Assert.True(events.Connect(ControlBus.GetServerName(), ControlBusMessageHandler.ServiceChannelName));
-                using var client = new ControlBusClient();
+                using var client = new PatientControlBusClient();
                 Assert.True(client.Connect());
 
                 Assert.True(client.InstallPluginFromFile(signed), client.LastErrorMessage);

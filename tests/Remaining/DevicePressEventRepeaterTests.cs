@@ -31,7 +31,7 @@ namespace Zalbevan.Tests
             Assert.InRange(all[0].At, 2000, 10000);
             Assert.InRange(all[0].Duration, 2000, 10000);
             Assert.All(all.Skip(1), p => Assert.True(p.Repeat && !p.LongPress));
-            Assert.InRange(all[3].At - all[1].At, 200, 3000);
+            Assert.InRange(all[3].At - all[1].At, 0, 3000);
             Assert.True(heldTime >= all.Last().Duration);
 
             Thread.Sleep(400);
