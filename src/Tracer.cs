@@ -7,6 +7,7 @@ namespace Zalbevan
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Reflection;
     using System.Text;
 
     public static class Tracer
@@ -84,7 +85,7 @@ namespace Zalbevan
                         _opened = true;
                         var directory = GetLogFileDirectory();
                         Directory.CreateDirectory(directory);
-                        LogFilePath = Path.Combine(directory, $"{Process.GetCurrentProcess().ProcessName}_{GetDateTime()}_{Environment.ProcessId}.log");
+                        LogFilePath = Path.Combine(directory, $"{Assembly.GetEntryAssembly()?.GetName().Name ?? Process.GetCurrentProcess().ProcessName}_{GetDateTime()}_{Environment.ProcessId}.log");
                         _writer = new StreamWriter(new FileStream(LogFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
                     }
 

@@ -107,9 +107,8 @@ namespace Zalbevan.Service
 
         public static Boolean RestartService()
         {
-            // 115 / 105 gives one check, so the restart returns false unless the service is gone
-            // right after the stop request; StartService runs only after both succeed.
-            if (!ZalbevanTool.StopService() || !ZalbevanTool.WaitForServiceToStop(115))
+            // StartService runs only after the stop request and the wait for the stop succeed.
+            if (!ZalbevanTool.StopService() || !ZalbevanTool.WaitForServiceToStop())
             {
                 return false;
             }

@@ -65,7 +65,7 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void ZalbevanToolStartsWaitsForAndStopsTheService()
+        public void ZalbevanToolStartsWaitsForRestartsAndStopsTheService()
         {
             var home = NewFolder();
             using var environment = new EnvironmentScope(("HOME", home), ("XDG_DATA_HOME", null), ("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName));
@@ -75,6 +75,10 @@ namespace Zalbevan.Tests
                 Assert.True(ZalbevanTool.StartService());
                 Assert.True(ZalbevanTool.WaitForServiceToStart(30000));
                 Assert.True(ZalbevanTool.StartService());
+                Assert.True(ZalbevanTool.RestartService());
+                Assert.True(ZalbevanTool.WaitForServiceToStart(30000));
+                // Each process keeps its own log, so a second one tells of the new process.
+                Assert.Equal(2, Directory.GetFiles(Path.Combine(home, ".local", "share", "Zalbevan", "Logs"), "Zalbevan.Service_*.log").Length);
                 Assert.True(ZalbevanTool.StopService());
                 Assert.True(ZalbevanTool.WaitForServiceToStop(15000));
                 Assert.False(ZalbevanTool.IsServiceReady());
