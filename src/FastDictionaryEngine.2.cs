@@ -247,7 +247,7 @@ namespace Zalbevan
                                     if (resourceName.EndsWithNoCase(".resources"))
                                     {
                                         var resourceManager = new ResourceManager(Path.ChangeExtension(resourceName, null), this.assembly);
-                                        var resourceSet = resourceManager.GetResourceSet(LocalizationEngine.GetCultureInfo(language), tryParents: false, createIfNotExists: false);
+                                        var resourceSet = resourceManager.GetResourceSet(LocalizationEngine.GetCultureInfo(language), tryParents: false, createIfNotExists: true);
                                         if (resourceSet is not null)
                                         {
                                             foreach (DictionaryEntry entry in resourceSet)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using Zalbevan;
@@ -13,11 +14,17 @@ internal class PluginAssemblyLoadContext : AssemblyLoadContext
 {
     private readonly DirectoryInfo directory;
 
+    /// <summary>The file each assembly of this context was read from, since an assembly loaded from a stream has no Location.</summary>
+    private readonly ConditionalWeakTable<Assembly, String> filePaths = new ConditionalWeakTable<Assembly, String>();
+
     public PluginAssemblyLoadContext(String assemblyFilePath, Boolean isCollectible)
         : base(Path.GetFileName(assemblyFilePath), isCollectible)
     {
         this.directory = new DirectoryInfo(Path.GetDirectoryName(assemblyFilePath)!);
     }
+
+    /// <summary>The file this context read the assembly from, or null.</summary>
+    public String GetFilePathName(Assembly assembly) => this.filePaths.TryGetValue(assembly, out var path) ? path : null;
 
     public Assembly LoadAssembly(String path) =>
         this.TryLoadAssembly(path, out var assembly, out _) ? assembly : null;
@@ -32,6 +39,7 @@ internal class PluginAssemblyLoadContext : AssemblyLoadContext
             // after. The plugin file is therefore not held open, and the assembly has no Location.
             using var stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             assembly = this.LoadFromStream(stream);
+            this.filePaths.AddOrUpdate(assembly, path);
             return true;
         }
         catch (Exception e)

@@ -5,6 +5,7 @@ namespace Zalbevan
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Runtime.Loader;
 
     /// <summary>Finding classes and methods by name, and where an assembly was loaded from.</summary>
     public static class ReflectionExtensions
@@ -47,8 +48,9 @@ namespace Zalbevan
         public static String GetFilePath(this Assembly assembly) =>
             String.IsNullOrEmpty(assembly.Location) ? AppContext.BaseDirectory : Path.GetDirectoryName(assembly.Location);
 
-        /// <summary>The file the assembly was loaded from, or null for an assembly loaded from memory.</summary>
-        public static String GetFilePathName(this Assembly assembly) => String.IsNullOrEmpty(assembly?.Location) ? null : assembly.Location;
+        /// <summary>The file the assembly was loaded from (for a plugin, the file its load context read), or null for other assemblies loaded from memory.</summary>
+        public static String GetFilePathName(this Assembly assembly) => assembly == null ? null
+            : !String.IsNullOrEmpty(assembly.Location) ? assembly.Location : (AssemblyLoadContext.GetLoadContext(assembly) as PluginAssemblyLoadContext)?.GetFilePathName(assembly);
 
         /// <summary>The embedded resource of that full name, or null.</summary>
         public static Stream GetStream(this Assembly assembly, String resourceName) => assembly.GetManifestResourceStream(resourceName);

@@ -22,10 +22,7 @@ namespace BelraNix
 
             try
             {
-                if (File.Exists(this.fileName))
-                {
-                    IoHelpers.DeleteFile(this.fileName);
-                }
+                new TypelibFile(this.fileName).Delete();
             }
             catch (Exception e)
             {

@@ -320,13 +320,13 @@ namespace Zalbevan.Service
             // Clears any earlier registration so stale subkeys do not survive.
             UnregisterProtocol(protocolName);
 
-            // Order matters: the protocol key is created first with its "URL Protocol" value, then
-            // DefaultIcon and shell\open under it; any failure stops the chain and leaves the later
-            // keys unwritten.
+            // Order matters: the protocol key is created first, then DefaultIcon and shell\open
+            // under it, and the "URL Protocol" value goes on shell\open; any failure stops the
+            // chain and leaves the later keys unwritten.
             if (!Registry64.CreateSubKey(HKEY_CURRENT_USER, ClassesRoot, protocolName, out var protocolNameHKEY, "URL:Protocol")
-                || !Registry64.WriteValue(HKEY_CURRENT_USER, protocolNameHKEY, "URL Protocol", "")
+                || !Registry64.WriteValue(HKEY_CURRENT_USER, protocolNameHKEY, "", "")
                 || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"DefaultIcon", out var keyHKEY, iconPath)
-                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"shell\open", out var keyHKEY2, ""))
+                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"shell\open", out var keyHKEY2, "") || !Registry64.WriteValue(HKEY_CURRENT_USER, keyHKEY2, "URL Protocol", ""))
             {
                 return false;
             }

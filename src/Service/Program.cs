@@ -72,8 +72,12 @@ namespace Zalbevan.Service
             return 0;
         }
 
-        private static void OnUnhandledException(Object sender, UnhandledExceptionEventArgs e) =>
+        private static void OnUnhandledException(Object sender, UnhandledExceptionEventArgs e)
+        {
+            // A plugin found on the stack gets its crash marker, so the next start keeps it out.
+            PluginCrashChecker.FindPluginCrash(e.ExceptionObject as Exception);
             SentryErrorMonitoring.CaptureFatalException(e.ExceptionObject as Exception, isTerminal: e.IsTerminating);
+        }
 
         private static void OnStopSignal(PosixSignalContext context)
         {

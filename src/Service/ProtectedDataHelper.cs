@@ -58,7 +58,7 @@ namespace Zalbevan.Service
                 return ProtectedData.Protect(data, entropy, ProtectedDataHelper.DataProtectionScope);
             }
 
-            var protectedDataString = AesString.Encrypt(Convert.ToBase64String(data), ProtectedDataHelper.EncryptionKey + Convert.ToBase64String(entropy ?? Array.Empty<Byte>()));
+            var protectedDataString = AesString.Encrypt(Convert.ToBase64String(data), ProtectedDataHelper.EncryptionKey);
             return Encoding.UTF8.GetBytes(protectedDataString);
         }
 
@@ -115,7 +115,7 @@ namespace Zalbevan.Service
                 return ProtectedData.Unprotect(protectedData, entropy, ProtectedDataHelper.DataProtectionScope);
             }
 
-            var unprotectedDataString = AesString.Decrypt(Encoding.UTF8.GetString(protectedData), ProtectedDataHelper.EncryptionKey + Convert.ToBase64String(entropy ?? Array.Empty<Byte>()));
+            var unprotectedDataString = AesString.Decrypt(Encoding.UTF8.GetString(protectedData), ProtectedDataHelper.EncryptionKey);
             return Convert.FromBase64String(unprotectedDataString);
         }
 

@@ -3,6 +3,7 @@ namespace Zalbevan.Tests
     using System;
     using System.IO;
     using System.Linq;
+    using System.Reflection;
     using Xunit;
     using Zalbevan.Service;
 
@@ -46,6 +47,18 @@ namespace Zalbevan.Tests
             {
                 Environment.SetEnvironmentVariable("TMPDIR", savedTemp);
             }
+        }
+
+        [Fact]
+        public void EngineServesAStringOfAnEmbeddedResourcesSatellite()
+        {
+            // The XLIFF file makes de a language of the module; the satellite adds its strings.
+            var directory = LocalizationTests.NewDirectory();
+            File.WriteAllText(Path.Combine(directory, "de.xlf"), LocalizationTests.Xliff("de", LocalizationTests.Unit("Save", "Save", "Speichern")));
+            var assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "TestPlugin", PluginPackages.PluginFileName));
+            using var engine = new FastDictionaryEngine("LocTest" + Guid.NewGuid().ToString("N"), new DirectoryInfo(directory), assembly, "de");
+            Assert.Equal("Speichern", engine.GetString("Save"));
+            Assert.Equal("Beenden", engine.GetString("Quit"));
         }
 
         [Fact]

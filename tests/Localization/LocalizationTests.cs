@@ -143,12 +143,12 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void TypelibValuesSurviveAReopen()
+        public void TypelibValuesSurviveAReopenUntilCleared()
         {
-            var directory = NewDirectory();
             foreach (var count in new[] { 1, 2, 3, 5 })
             {
-                var name = Path.Combine(directory, "store" + count);
+                // A bare name, as callers give it: the store keeps it in the typelibs folder of the data folder.
+                var name = "store" + count + "-" + Guid.NewGuid().ToString("N");
                 var dictionary = new TypelibDictionary(name);
                 for (var i = 0; i < count; i++)
                 {
@@ -162,7 +162,7 @@ namespace Zalbevan.Tests
                 Assert.Equal(new Byte[] { 0, 7, 8 }, reopened.GetValue("key0"));
                 Assert.Equal(new Byte[] { (Byte)(count - 1), 7, 8 }, reopened.GetValue("KEY" + (count - 1)));
                 reopened.Clear();
-                Assert.False(File.Exists(name));
+                Assert.Equal(0, new TypelibDictionary(name).Read());
             }
         }
     }

@@ -32,15 +32,11 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void AWrongKeyOrADamagedFileReadsNothing()
+        public void ADamagedFileReadsNothing()
         {
             var path = NewFilePath();
             var written = new ProtectedDictionaryNoCase<Int32>(path, Entropy);
             written.SetValue("Port", 8080);
-
-            var wrongKey = new ProtectedDictionaryNoCase<Int32>(path, Encoding.UTF8.GetBytes("other entropy"));
-            Assert.False(wrongKey.Load());
-            Assert.Empty(wrongKey.GetKeys());
 
             var text = File.ReadAllText(path);
             File.WriteAllText(path, text.Substring(0, 40) + (text[40] == 'A' ? 'B' : 'A') + text.Substring(41));

@@ -1,18 +1,33 @@
 /*
  * A plugin for the tests, for the browser "TestBrowser": its install and uninstall steps leave a
  * file "<name>.installed" or "<name>.uninstalled" beside its package folder, and it answers every
- * browser message "X" {Text} with a message "Echoed" {Text} to the browser.
+ * browser message "X" {Text} with a message "Echoed" {Text} to the browser. Loaded where HOME holds a
+ * file "crash-after-load", it throws from a thread of its own 1.5 s after its load. Its Strings
+ * resources ("Quit", in de "Beenden") serve the localization tests.
  */
 namespace Zalbevan.TestPlugin
 {
     using System;
     using System.IO;
+    using System.Threading;
     using Zalbevan.Service;
 
     public class TestPlugin : WebExtensionPlugin
     {
         public TestPlugin() : base("TestBrowser")
         {
+        }
+
+        protected override void LoadConfiguration()
+        {
+            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "crash-after-load")))
+            {
+                new Thread(() =>
+                {
+                    Thread.Sleep(1500);
+                    throw new InvalidOperationException("The test plugin crashes after its load.");
+                }).Start();
+            }
         }
 
         public override Boolean Install() => this.Mark("installed");
