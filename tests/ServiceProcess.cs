@@ -5,6 +5,7 @@ namespace Zalbevan.Tests
     using System.IO;
     using System.Text;
     using System.Threading;
+    using Xunit;
 
     /// <summary>The service program started as its own process, with HOME pointed at a folder of the test's.</summary>
     public sealed class ServiceProcess : IDisposable
@@ -83,5 +84,21 @@ namespace Zalbevan.Tests
     public sealed class PatientControlBusClient : Zalbevan.Service.ControlBusClient
     {
         public PatientControlBusClient() => this.MessageTimeout = 10000;
+    }
+
+    /// <summary>A program on the control bus that sends requests, with name and value pairs as parameters, and waits for their replies.</summary>
+    public class RequestingBusClient : Zalbevan.Service.ZalbevanMessageSimpleClient
+    {
+        public Zalbevan.Service.ZalbevanMessageResponse Request(String name, params String[] parameters)
+        {
+            var request = new Zalbevan.Service.ZalbevanMessageRequest(name);
+            for (var i = 0; i + 1 < parameters.Length; i += 2)
+            {
+                request.Parameters[parameters[i]] = parameters[i + 1];
+            }
+
+            Assert.True(this.SendAndReceiveMessage(request, out var response));
+            return response;
+        }
     }
 }

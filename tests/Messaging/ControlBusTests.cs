@@ -142,7 +142,7 @@ namespace Zalbevan.Tests
         private static String NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zb-bus", Guid.NewGuid().ToString("N").Substring(0, 12))).FullName;
 
         /// <summary>A connected program that records the events it gets and sends requests with replies.</summary>
-        private sealed class RecordingBusClient : ZalbevanMessageSimpleClient
+        private sealed class RecordingBusClient : RequestingBusClient
         {
             public RecordingBusClient()
             {
@@ -152,18 +152,6 @@ namespace Zalbevan.Tests
             public BlockingCollection<ZalbevanMessageEvent> Events { get; } = new BlockingCollection<ZalbevanMessageEvent>();
 
             public void OpenConfigurationWindow(ZalbevanMessageEvent @event) => this.Events.Add(@event);
-
-            public ZalbevanMessageResponse Request(String name, params String[] parameters)
-            {
-                var request = new ZalbevanMessageRequest(name);
-                for (var i = 0; i + 1 < parameters.Length; i += 2)
-                {
-                    request.Parameters[parameters[i]] = parameters[i + 1];
-                }
-
-                Assert.True(this.SendAndReceiveMessage(request, out var response));
-                return response;
-            }
         }
 
         private sealed class EnvironmentScope : IDisposable

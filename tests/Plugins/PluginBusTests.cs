@@ -82,7 +82,7 @@ namespace Zalbevan.Tests
         }
 
         /// <summary>A program on the bus: records the plugin events, and the Echoed messages of a browser channel.</summary>
-        private sealed class BusClient : ZalbevanMessageSimpleClient
+        private sealed class BusClient : RequestingBusClient
         {
             public BusClient() => this.MessageTimeout = 20000;
 
@@ -100,18 +100,6 @@ namespace Zalbevan.Tests
             {
                 this.Echoes.Add(request.GetParameterString("Text"));
                 return true;
-            }
-
-            public ZalbevanMessageResponse Request(String name, params String[] parameters)
-            {
-                var request = new ZalbevanMessageRequest(name);
-                for (var i = 0; i + 1 < parameters.Length; i += 2)
-                {
-                    request.Parameters[parameters[i]] = parameters[i + 1];
-                }
-
-                Assert.True(this.SendAndReceiveMessage(request, out var response));
-                return response;
             }
 
             public void AssertNext(String eventName, String pluginName, ZalbevanErrorCodes errorCode)
