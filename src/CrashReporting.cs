@@ -201,7 +201,7 @@ namespace Zalbevan
                 {
                     Outcome = outcome,
                     StatusCode = response.StatusCode,
-                    RetryAfter = GetRateLimitDelay(response),
+                    RetryAfter = UploadHelpers.UploadClient.GetRateLimitDelay(response),
                 };
             }
         }

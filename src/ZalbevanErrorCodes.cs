@@ -97,6 +97,11 @@ public enum ZalbevanErrorCodes
     /// <summary>A required parameter is missing or invalid</summary>
     [DisplayName("A required parameter is missing or invalid")]
     LkqInvalidParameterException = 8004,
+
+    /// <summary>The request could not be handled</summary>
+    [DisplayName("The request could not be handled")]
+    RequestError = 8005,
+
     /// <summary>A required parameter is missing or has a bad value</summary>
     [DisplayName("A required parameter is missing or has a bad value")]
     ParameterNotFound = 87,
