@@ -1,6 +1,7 @@
 namespace Zalbevan.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
     using System.Text;
@@ -100,5 +101,22 @@ namespace Zalbevan.Tests
             Assert.True(this.SendAndReceiveMessage(request, out var response));
             return response;
         }
+    }
+
+    /// <summary>Sets environment variables of this process and gives their earlier values back when disposed.</summary>
+    public sealed class EnvironmentScope : IDisposable
+    {
+        private readonly List<(String Name, String Value)> _saved = new List<(String Name, String Value)>();
+
+        public EnvironmentScope(params (String Name, String Value)[] variables)
+        {
+            foreach (var (name, value) in variables)
+            {
+                this._saved.Add((name, Environment.GetEnvironmentVariable(name)));
+                Environment.SetEnvironmentVariable(name, value);
+            }
+        }
+
+        public void Dispose() => this._saved.ForEach(v => Environment.SetEnvironmentVariable(v.Name, v.Value));
     }
 }

@@ -19,34 +19,26 @@ namespace Zalbevan.Tests
             var data = Path.Combine(home, ".local", "share", "Zalbevan");
             PluginPackages.BuildDirectory(Path.Combine(data, "Plugins", "Test"), "Test");
 
-            var savedTemp = Environment.GetEnvironmentVariable("TMPDIR");
-            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName);
-            try
-            {
-                using var service = ServiceProcess.Start(home);
-                Assert.True(service.WaitForOutput("running", 30000), service.Output);
-                using var client = new PatientControlBusClient();
-                Assert.True(client.Connect());
+            using var environment = new EnvironmentScope(("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName));
+            using var service = ServiceProcess.Start(home);
+            Assert.True(service.WaitForOutput("running", 30000), service.Output);
+            using var client = new PatientControlBusClient();
+            Assert.True(client.Connect());
 
-                Assert.True(client.GeneratePluginXliffFiles("Test", output, true), client.LastErrorMessage);
-                var filePath = Path.Combine(output, "Test_" + LocalizationEngine.FakeLanguage + ".xliff");
-                var dictionary = new XliffDictionary().ReadFile(filePath);
-                Assert.Equal("}0{ teseR", dictionary["Test___General___" + LocalizationEngine.ResetDisplayNameTemplate]);
+            Assert.True(client.GeneratePluginXliffFiles("Test", output, true), client.LastErrorMessage);
+            var filePath = Path.Combine(output, "Test_" + LocalizationEngine.FakeLanguage + ".xliff");
+            var dictionary = new XliffDictionary().ReadFile(filePath);
+            Assert.Equal("}0{ teseR", dictionary["Test___General___" + LocalizationEngine.ResetDisplayNameTemplate]);
 
-                Assert.False(client.GeneratePluginXliffFiles("Nobody", output, false));
-                Assert.Contains("'Nobody' is not loaded", client.LastErrorMessage);
-                var notAFolder = Path.Combine(output, "file");
-                File.WriteAllText(notAFolder, "");
-                Assert.False(client.GeneratePluginXliffFiles("Test", notAFolder, false));
-                Assert.Contains("Cannot write the XLIFF file", client.LastErrorMessage);
+            Assert.False(client.GeneratePluginXliffFiles("Nobody", output, false));
+            Assert.Contains("'Nobody' is not loaded", client.LastErrorMessage);
+            var notAFolder = Path.Combine(output, "file");
+            File.WriteAllText(notAFolder, "");
+            Assert.False(client.GeneratePluginXliffFiles("Test", notAFolder, false));
+            Assert.Contains("Cannot write the XLIFF file", client.LastErrorMessage);
 
-                Assert.True(ControlBusClient.StopService());
-                Assert.True(service.Process.WaitForExit(15000), service.Output);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TMPDIR", savedTemp);
-            }
+            Assert.True(ControlBusClient.StopService());
+            Assert.True(service.Process.WaitForExit(15000), service.Output);
         }
 
         [Fact]

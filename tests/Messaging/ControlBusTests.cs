@@ -153,21 +153,5 @@ namespace Zalbevan.Tests
 
             public void OpenConfigurationWindow(ZalbevanMessageEvent @event) => this.Events.Add(@event);
         }
-
-        private sealed class EnvironmentScope : IDisposable
-        {
-            private readonly List<(String Name, String Value)> _saved = new List<(String Name, String Value)>();
-
-            public EnvironmentScope(params (String Name, String Value)[] variables)
-            {
-                foreach (var (name, value) in variables)
-                {
-                    this._saved.Add((name, Environment.GetEnvironmentVariable(name)));
-                    Environment.SetEnvironmentVariable(name, value);
-                }
-            }
-
-            public void Dispose() => this._saved.ForEach(v => Environment.SetEnvironmentVariable(v.Name, v.Value));
-        }
     }
 }

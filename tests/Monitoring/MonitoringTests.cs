@@ -156,35 +156,27 @@ namespace Zalbevan.Tests
             Directory.CreateDirectory(Path.Combine(data, "Logs", "Plugins"));
             File.WriteAllText(Path.Combine(data, "Logs", "Plugins", "Failing.log"), $"loading {data}/Plugins/Failing\ninstall failed\n");
 
-            var savedTemp = Environment.GetEnvironmentVariable("TMPDIR");
-            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName);
-            try
-            {
-                using var service = ServiceProcess.Start(home);
-                Assert.True(service.WaitForOutput("running", 30000), service.Output);
-                using var client = new PatientControlBusClient();
-                Assert.True(client.Connect());
+            using var environment = new EnvironmentScope(("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName));
+            using var service = ServiceProcess.Start(home);
+            Assert.True(service.WaitForOutput("running", 30000), service.Output);
+            using var client = new PatientControlBusClient();
+            Assert.True(client.Connect());
 
-                Assert.True(client.InstallPluginFromFile(package), client.LastErrorMessage);
-                var report = TelemetryTests.WaitForFile(cloud.GetSentryEnvelopeDirectory("3"), "*.envelope", text => text.Contains("\"plugin_name\":\"Failing\""));
-                Assert.NotNull(report);
-                Assert.Contains("\"operation\":\"install\"", report);
-                Assert.Contains("\"error_code\":\"PluginInstallFailed\"", report);
-                Assert.Contains("\"lifecycle\":\"running\"", report);
-                Assert.Contains("\"filename\":\"Failing.log\"", report);
-                Assert.Contains("loading <datadir>/Plugins/Failing", report);
-                Assert.DoesNotContain($"loading {data}", report);
-                Assert.NotNull(TelemetryTests.WaitForFile(Path.Combine(data, "Logs", "errormondiag"), "*_captured_exception_Warning_*.json", text => text.Contains("Failing")));
+            Assert.True(client.InstallPluginFromFile(package), client.LastErrorMessage);
+            var report = TelemetryTests.WaitForFile(cloud.GetSentryEnvelopeDirectory("3"), "*.envelope", text => text.Contains("\"plugin_name\":\"Failing\""));
+            Assert.NotNull(report);
+            Assert.Contains("\"operation\":\"install\"", report);
+            Assert.Contains("\"error_code\":\"PluginInstallFailed\"", report);
+            Assert.Contains("\"lifecycle\":\"running\"", report);
+            Assert.Contains("\"filename\":\"Failing.log\"", report);
+            Assert.Contains("loading <datadir>/Plugins/Failing", report);
+            Assert.DoesNotContain($"loading {data}", report);
+            Assert.NotNull(TelemetryTests.WaitForFile(Path.Combine(data, "Logs", "errormondiag"), "*_captured_exception_Warning_*.json", text => text.Contains("Failing")));
 
-                Assert.True(ControlBusClient.GoToSleep());
-                Assert.True(ControlBusClient.WakeUp());
-                Assert.True(ControlBusClient.StopService());
-                Assert.True(service.Process.WaitForExit(15000), service.Output);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TMPDIR", savedTemp);
-            }
+            Assert.True(ControlBusClient.GoToSleep());
+            Assert.True(ControlBusClient.WakeUp());
+            Assert.True(ControlBusClient.StopService());
+            Assert.True(service.Process.WaitForExit(15000), service.Output);
 
             // Sessions: started at the start, ended by the sleep, started by the wake, ended by the stop.
             var sessions = Directory.GetFiles(cloud.GetSentryEnvelopeDirectory("3")).Select(File.ReadAllText).Where(text => text.Contains("\"type\":\"session\"")).ToList();

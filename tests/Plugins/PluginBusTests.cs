@@ -21,62 +21,54 @@ namespace Zalbevan.Tests
             var signed = PluginPackages.Build(work, "Test");
             var tampered = PluginPackages.Build(work, "Tampered", alter: d => File.AppendAllText(Path.Combine(d, "metadata", "metadata.yaml"), "Description: changed\n"));
 
-            var savedTemp = Environment.GetEnvironmentVariable("TMPDIR");
-            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName);
-            try
-            {
-                using var service = ServiceProcess.Start(home);
-                Assert.True(service.WaitForOutput("running", 30000), service.Output);
-                using var events = new BusClient();
-                Assert.True(events.Connect(ControlBus.GetServerName(), ControlBusMessageHandler.ServiceChannelName));
-                using var client = new PatientControlBusClient();
-                Assert.True(client.Connect());
+            using var environment = new EnvironmentScope(("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName));
+            using var service = ServiceProcess.Start(home);
+            Assert.True(service.WaitForOutput("running", 30000), service.Output);
+            using var events = new BusClient();
+            Assert.True(events.Connect(ControlBus.GetServerName(), ControlBusMessageHandler.ServiceChannelName));
+            using var client = new PatientControlBusClient();
+            Assert.True(client.Connect());
 
-                Assert.True(client.InstallPluginFromFile(signed), client.LastErrorMessage);
-                events.AssertNext(ControlBusClient.PluginInstallationFinishedEventName, "Test", ZalbevanErrorCodes.Success);
-                Assert.True(File.Exists(Path.Combine(data, "Plugins", "Test.installed")));
-                Assert.True(client.InstallPluginFromFile(tampered));
-                events.AssertNext(ControlBusClient.PluginInstallationFinishedEventName, "Tampered", ZalbevanErrorCodes.PackageVerificationFailed);
-                Assert.False(Directory.Exists(Path.Combine(data, "Plugins", "Tampered")));
+            Assert.True(client.InstallPluginFromFile(signed), client.LastErrorMessage);
+            events.AssertNext(ControlBusClient.PluginInstallationFinishedEventName, "Test", ZalbevanErrorCodes.Success);
+            Assert.True(File.Exists(Path.Combine(data, "Plugins", "Test.installed")));
+            Assert.True(client.InstallPluginFromFile(tampered));
+            events.AssertNext(ControlBusClient.PluginInstallationFinishedEventName, "Tampered", ZalbevanErrorCodes.PackageVerificationFailed);
+            Assert.False(Directory.Exists(Path.Combine(data, "Plugins", "Tampered")));
 
-                // The plugin's browser channel passes requests to it, and it answers on the channel.
-                using var browser = new BusClient();
-                Assert.True(browser.Connect(ControlBus.GetServerName(), "WebExtensionPlugin-TestBrowser"));
-                Assert.False(browser.Request("Hello", "Text", "hi").Failed);
-                Assert.True(browser.Echoes.TryTake(out var echo, 10000));
-                Assert.Equal("hi", echo);
+            // The plugin's browser channel passes requests to it, and it answers on the channel.
+            using var browser = new BusClient();
+            Assert.True(browser.Connect(ControlBus.GetServerName(), "WebExtensionPlugin-TestBrowser"));
+            Assert.False(browser.Request("Hello", "Text", "hi").Failed);
+            Assert.True(browser.Echoes.TryTake(out var echo, 10000));
+            Assert.Equal("hi", echo);
 
-                Assert.False(events.Request("LoadOrReloadPlugin", "PluginName", "Test").Failed);
-                Assert.False(events.Request("UnloadPlugin", "PluginName", "Test").Failed);
-                Assert.True(events.Request("UnloadPlugin", "PluginName", "Test").Failed);
-                Assert.False(events.Request("LoadOrReloadPlugin", "PluginName", "Test").Failed);
+            Assert.False(events.Request("LoadOrReloadPlugin", "PluginName", "Test").Failed);
+            Assert.False(events.Request("UnloadPlugin", "PluginName", "Test").Failed);
+            Assert.True(events.Request("UnloadPlugin", "PluginName", "Test").Failed);
+            Assert.False(events.Request("LoadOrReloadPlugin", "PluginName", "Test").Failed);
 
-                Assert.True(client.GetDeveloperMode(out var isDeveloperMode));
-                Assert.False(isDeveloperMode);
-                Assert.True(client.SetDeveloperMode(true, out var isChanging));
-                Assert.True(isChanging);
-                Assert.True(events.Events.TryTake(out var modeEvent, 20000));
-                Assert.Equal(ControlBusClient.DeveloperModeChangedEventName, modeEvent.Name);
-                var mode = modeEvent.GetDataAsObject<ControlBusDeveloperModeChangedEventArgs>();
-                Assert.True(mode.IsDeveloperMode);
-                Assert.True(mode.ArePluginsReloaded);
-                Assert.True(client.GetDeveloperMode(out isDeveloperMode));
-                Assert.True(isDeveloperMode);
-                Assert.True(client.SetDeveloperMode(true, out isChanging));
-                Assert.False(isChanging);
+            Assert.True(client.GetDeveloperMode(out var isDeveloperMode));
+            Assert.False(isDeveloperMode);
+            Assert.True(client.SetDeveloperMode(true, out var isChanging));
+            Assert.True(isChanging);
+            Assert.True(events.Events.TryTake(out var modeEvent, 20000));
+            Assert.Equal(ControlBusClient.DeveloperModeChangedEventName, modeEvent.Name);
+            var mode = modeEvent.GetDataAsObject<ControlBusDeveloperModeChangedEventArgs>();
+            Assert.True(mode.IsDeveloperMode);
+            Assert.True(mode.ArePluginsReloaded);
+            Assert.True(client.GetDeveloperMode(out isDeveloperMode));
+            Assert.True(isDeveloperMode);
+            Assert.True(client.SetDeveloperMode(true, out isChanging));
+            Assert.False(isChanging);
 
-                Assert.True(client.UninstallPluginFromName("Test"));
-                events.AssertNext(ControlBusClient.PluginUninstallationFinishedEventName, "Test", ZalbevanErrorCodes.Success);
-                Assert.False(Directory.Exists(Path.Combine(data, "Plugins", "Test")));
-                Assert.True(File.Exists(Path.Combine(data, "Plugins", "Test.uninstalled")));
+            Assert.True(client.UninstallPluginFromName("Test"));
+            events.AssertNext(ControlBusClient.PluginUninstallationFinishedEventName, "Test", ZalbevanErrorCodes.Success);
+            Assert.False(Directory.Exists(Path.Combine(data, "Plugins", "Test")));
+            Assert.True(File.Exists(Path.Combine(data, "Plugins", "Test.uninstalled")));
 
-                Assert.True(ControlBusClient.StopService());
-                Assert.True(service.Process.WaitForExit(15000), service.Output);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TMPDIR", savedTemp);
-            }
+            Assert.True(ControlBusClient.StopService());
+            Assert.True(service.Process.WaitForExit(15000), service.Output);
 
             Assert.Contains("DeveloperMode=true", File.ReadAllText(Path.Combine(data, "Zalbevan.ini")), StringComparison.OrdinalIgnoreCase);
         }
