@@ -227,7 +227,7 @@ namespace Zalbevan
 
         private static byte[] GetFullImage(string imageName, PluginImageSize imageSize, bool swapSides, bool drawBorder, BitmapImageFormat imageFormat)
         {
-            var bytes = ReadEmbeddedFile(imageName);
+            var bytes = EmbeddedResources.ReadBinaryFile(imageName);
             var width = imageSize.GetWidth();
             var height = imageSize.GetHeight();
             if (swapSides)
@@ -244,7 +244,7 @@ namespace Zalbevan
             var key = $"{imageName}.{width}.{height}";
             if (!vectorCache.TryGetValue(key, out var bytes))
             {
-                bytes = ReadEmbeddedFile(imageName);
+                bytes = EmbeddedResources.ReadBinaryFile(imageName);
                 bytes = bytes.VectorToBitmap(width, height).ToArray();
                 vectorCache[key] = bytes;
             }
@@ -257,7 +257,7 @@ namespace Zalbevan
             var key = $"{imageName}.{width}.{height}.{color.ARGB}";
             if (!vectorCache.TryGetValue(key, out var bytes))
             {
-                bytes = ReadEmbeddedFile(imageName);
+                bytes = EmbeddedResources.ReadBinaryFile(imageName);
                 bytes = bytes.VectorToBitmap(width, height, color).ToArray();
                 vectorCache[key] = bytes;
             }
