@@ -272,9 +272,8 @@ namespace Zalbevan
             }
 
             var fontMetrics = BitmapBuilder.GetDefaultFontMetrics(imageSize);
-            // Without swapped sides, heightWithCopyright is passed as the width and
-            // widthWithCopyright as the height.
-            bitmapBuilder.DrawText(adjustmentValue, iconX, iconY, swapSides ? widthWithCopyright : heightWithCopyright, swapSides ? heightWithCopyright : widthWithCopyright, foregroundColor, fontMetrics.fontSize, fontMetrics.letterWidth, fontMetrics.lineHeight);
+            // The inner width and height are already swapped by the caller when rotated.
+            bitmapBuilder.DrawText(adjustmentValue, iconX, iconY, widthWithCopyright, heightWithCopyright, foregroundColor, fontMetrics.fontSize, fontMetrics.letterWidth, fontMetrics.lineHeight);
             return true;
         }
 
