@@ -322,7 +322,7 @@ namespace Zalbevan
                                     // of the break below, and only the exact culture, with no
                                     // parent fallback.
                                     var resourceManager = new ResourceManager(Path.ChangeExtension(manifestResourceName, null), ModuleAssembly);
-                                    var resourceSet = resourceManager.GetResourceSet(LocalizationEngine.GetCultureInfo(language), createIfNotExists: false, tryParents: false);
+                                    var resourceSet = resourceManager.GetResourceSet(LocalizationEngine.GetCultureInfo(language), createIfNotExists: true, tryParents: false);
                                     if (resourceSet != null)
                                     {
                                         foreach (DictionaryEntry table in resourceSet)
@@ -400,7 +400,7 @@ namespace Zalbevan
         /// One cache file per module and language, for example module "Foo" and "de" give
         /// FastDictionary/Foo.de.loc.
         /// </summary>
-        private String GetCacheFilePath(String language) => Path.ChangeExtension(Path.Combine(GetCacheDirectoryPath(), this.ModuleName + "." + language), ".loc");
+        private String GetCacheFilePath(String language) => Path.Combine(GetCacheDirectoryPath(), this.ModuleName + "." + language + ".loc");
 
         public static String GetCacheDirectoryPath() => Path.Combine(Helpers.GetZalbevanTempDirectory(), "FastDictionary");
     }
