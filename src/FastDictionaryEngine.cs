@@ -281,7 +281,7 @@ public sealed class FastDictionaryEngine : IDisposable
                                 if (resourceName.EndsWithNoCase(".resources"))
                                 {
                                     var resourceManager = new System.Resources.ResourceManager(Path.ChangeExtension(resourceName, null), this._assembly);
-                                    var resourceSet = resourceManager.GetResourceSet(LocalizationEngine.GetCultureInfo(language), false, false);
+                                    var resourceSet = resourceManager.GetResourceSet(LocalizationEngine.GetCultureInfo(language), true, false);
                                     if (resourceSet != null)
                                     {
                                         foreach (DictionaryEntry e in resourceSet)
@@ -345,11 +345,10 @@ public sealed class FastDictionaryEngine : IDisposable
     }
 
     /// <summary>
-    /// The .dic extension is applied with Path.ChangeExtension, which replaces whatever follows the
-    /// last dot of the combined name.
+    /// The .dic extension is appended to the combined name, after the language.
     /// </summary>
     private String GetCacheFilePath(String language) =>
-        Path.ChangeExtension(Path.Combine(GetCacheDirectoryPath(), this._moduleName + ".Localization." + language), "dic");
+        Path.Combine(GetCacheDirectoryPath(), this._moduleName + ".Localization." + language) + ".dic";
 
     public static String GetCacheDirectoryPath() => Path.Combine(Helpers.GetZalbevanTempDirectory(), "FastDictionaryCache");
 
@@ -396,7 +395,7 @@ public sealed class FastDictionaryEngine : IDisposable
                     continue;
                 }
 
-                var match = Regex.Match(line, "^.*<trans-unit.*id=\"(.+)\".*>.*$", RegexOptions.IgnoreCase);
+                var match = Regex.Match(line, "^.*<trans-unit.*id=\"([^\"]+)\".*>.*$", RegexOptions.IgnoreCase);
                 if (!match.Success)
                 {
                     continue;
