@@ -93,8 +93,9 @@ namespace Zalbevan
                             return false;
                         }
 
-                        // The table offset is stored at 0x1E, right after the count, as four
-                        // bytes.
+                        // The table offset is stored at 0x2B, after the signature and version, as
+                        // four bytes.
+                        this.fileStream.Seek(0x2B, SeekOrigin.Begin);
                         var fileOffset = (UInt32)this.binaryReader.ReadUInt32();
                         this.fileStream.Seek(fileOffset, SeekOrigin.Begin);
 
