@@ -150,6 +150,7 @@ namespace Zalbevan
                 this._binaryWriter.Write((UInt32)(value?.Length ?? 0));
                 if (value != null)
                 {
+                    value = (Byte[])value.Clone();
                     value.Xor(xor);
                     this._binaryWriter.Write(value);
                 }
@@ -157,6 +158,7 @@ namespace Zalbevan
                 // The key is scrambled with the same byte and stored after the value with its own
                 // length. The reader never reads it and relies only on the hash, which was taken
                 // before this step.
+                key = (Byte[])key.Clone();
                 key.Xor(xor);
                 this._binaryWriter.Write((UInt32)(key?.Length ?? 0));
                 this._binaryWriter.Write(key);
