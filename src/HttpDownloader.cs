@@ -113,9 +113,12 @@ namespace Zalbevan
         {
             // Does nothing when no download is registered under userState, which includes any
             // download that has already ended, since GetFileAsync removes its entry in finally.
-            if (_cancellationTokenSources.TryGetValueSafe(userState, out var cts))
+            lock (this._cancellationTokenSources)
             {
-                cts?.Cancel();
+                if (_cancellationTokenSources.TryGetValueSafe(userState, out var cts))
+                {
+                    cts?.Cancel();
+                }
             }
         }
 
@@ -139,13 +142,16 @@ namespace Zalbevan
 
                 using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, downloadUrl))
                 {
-                    var cts = new CancellationTokenSource();
+                    var cts = new CancellationTokenSource(timeoutInMilliseconds);
                     if (userState != null)
                     {
                         // Registering under userState is what lets CancelAsync reach this
                         // download; with a null userState it cannot be cancelled that way. A later
                         // download with the same userState replaces this entry.
-                        this._cancellationTokenSources[userState] = cts;
+                        lock (this._cancellationTokenSources)
+                        {
+                            this._cancellationTokenSources[userState] = cts;
+                        }
                     }
                     var cancellationToken = cts.Token;
                     // ResponseHeadersRead returns once headers arrive, so the body is streamed to
@@ -271,7 +277,10 @@ namespace Zalbevan
                 {
                     // Runs on success, failure and cancellation alike, so finished downloads do
                     // not stay in the dictionary.
-                    this._cancellationTokenSources.Remove(userState);
+                    lock (this._cancellationTokenSources)
+                    {
+                        this._cancellationTokenSources.Remove(userState);
+                    }
                 }
             }
         }
