@@ -82,7 +82,7 @@ namespace Zalbevan
             switch (libraryPackageType)
             {
                 case LibraryPackageType.Dial: 
-                    fileExtension = KeyboardPackage.FileExtension;
+                    fileExtension = DialPackage.FileExtension;
                     return true;
                 case LibraryPackageType.Keyboard: 
                     fileExtension = KeyboardPackage.FileExtension;

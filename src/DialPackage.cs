@@ -1,0 +1,9 @@
+namespace Zalbevan
+{
+    using System;
+
+    public static class DialPackage
+    {
+        public const String FileExtension = ".lpi";
+    }
+}
