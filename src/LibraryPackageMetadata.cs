@@ -84,7 +84,7 @@ namespace Zalbevan
             this.Capabilities.RemoveNoCase(LibraryPackageCapabilityNames.WindowsOnly);
             this.Capabilities.RemoveNoCase(LibraryPackageCapabilityNames.MacOnly);
         }
-        public Boolean IsOperatingSystemSupported() => this.IsWindowsOnly == false;
+        public Boolean IsOperatingSystemSupported() => Helpers.IsWindows() ? this.IsMacOnly == false : this.IsWindowsOnly == false;
 
         public static readonly String MetadataFileName = "metadata.yaml";
         /// <summary>

@@ -101,6 +101,8 @@ namespace Zalbevan.Tests
             Assert.True(metadata.IsOsSupported());
             metadata.SetWindowsOnly();
             Assert.False(metadata.IsOperatingSystemSupported());
+            metadata.SetMacOnly();
+            Assert.True(metadata.IsOperatingSystemSupported());
             _ = PluginPackages.Cloud;
             var work = PluginPackages.NewDirectory();
             using var manager = new PluginManager(Path.Combine(work, "Plugins"));
