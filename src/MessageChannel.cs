@@ -201,6 +201,7 @@ internal sealed class MessageChannel : IDisposable
         {
             Tracer.Error(ex, $"TryPreProcessRequestMessage() Exception. ChannelName='{message.ChannelName}' Id={message.Id} Command='{message.Name}'");
             this.SendError(message, ex);
+            return;
         }
 
         var responseSent = false;
