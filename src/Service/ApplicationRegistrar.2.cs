@@ -159,9 +159,9 @@ namespace Zalbevan.Service
             }
 
             // Reads filepath when called, so it sees the path set above. For install path
-            // C:\T\tool.exe, cmd("%1") yields C:\T\tool.exe "%1"; the shell replaces %1 with the
+            // C:\T\tool.exe, cmd("%1") yields "C:\T\tool.exe" "%1"; the shell replaces %1 with the
             // opened file's path.
-            String cmd(String arguments) => String.Concat(filepath.InstallPath, " \"", arguments, "\"");
+            String cmd(String arguments) => String.Concat("\"", filepath.InstallPath, "\" \"", arguments, "\"");
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace Zalbevan.Service
 
                 foreach (var fileExtension in s_extensions)
                 {
-                    if (!UnregisterFileExtension(fileExtension))
+                    if (fileExtension != FileTypePlugin5 && !UnregisterFileExtension(fileExtension))
                     {
                         Tracer.Error(String.Concat("ServiceEntry.Unregister: Unable to unregister file extension '", fileExtension, "'"));
                         success = false;
@@ -333,7 +333,7 @@ namespace Zalbevan.Service
             }
             
             // Write an empty value
-            if (!Registry64.WriteValue(Hive, protocolKey, "", ""))
+            if (!Registry64.WriteValue(Hive, protocolKey, "URL Protocol", ""))
             {
                 return false;
             }
