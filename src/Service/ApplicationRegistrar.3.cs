@@ -96,7 +96,7 @@ namespace Zalbevan.Service
 
                 // The command passes the clicked link as one quoted argument, so a link containing
                 // spaces still arrives as a single argument.
-                if (RegisterProtocol("lplugreg", $"{toolFilePath} \"%1\"", toolFilePath) == false)
+                if (RegisterProtocol("lplugreg", $"\"{toolFilePath}\" \"%1\"", toolFilePath) == false)
                 {
                     Tracer.Error("ApplicationRegistrar.Register failed registering protocol");
                     success = false;
@@ -138,10 +138,10 @@ namespace Zalbevan.Service
                 return success;
 
                 // Builds commands such as tool "prefix%1". The prefix and the file path end up in
-                // one quoted argument, and the tool path itself is left unquoted.
+                // one quoted argument, and the tool path itself is quoted separately.
                 String GetCommand(String argument)
                 {
-                    return toolFilePath + " \"" + argument + "%1\"";
+                    return "\"" + toolFilePath + "\" \"" + argument + "%1\"";
                 }
             }
             catch (System.Exception exception)
@@ -173,6 +173,12 @@ namespace Zalbevan.Service
                 if (UnregisterFileExtension(Profile4Extension) == false)
                 {
                     Tracer.Error($"ApplicationRegistrar.Unregister failed unregistering extension \"{Profile4Extension}\"");
+                    success = false;
+                }
+
+                if (UnregisterFileExtension(".lplug5") == false)
+                {
+                    Tracer.Error("ApplicationRegistrar.Unregister failed unregistering extension .lplug5");
                     success = false;
                 }
 
