@@ -90,11 +90,11 @@ namespace Zalbevan.Service
         {
             string exePath;
 
-            // Builds the verb command line, e.g. key "Zalbevan.Service.InstallHelper" gives exePath
-            // + " Zalbevan.Service.InstallHelper \"%1\"", where %1 is the path of the file the
+            // Builds the verb command line, e.g. key "Zalbevan.Service.InstallHelper" gives the quoted
+            // exePath + " Zalbevan.Service.InstallHelper \"%1\"", where %1 is the path of the file the
             // shell opens.
             string getRegistryString(string key) =>
-                exePath + " " + key + " \"%1\"";
+                "\"" + exePath + "\" " + key + " \"%1\"";
 
             try
             {
@@ -321,12 +321,12 @@ namespace Zalbevan.Service
             UnregisterProtocol(protocolName);
 
             // Order matters: the protocol key is created first, then DefaultIcon and shell\open
-            // under it, and the "URL Protocol" value goes on shell\open; any failure stops the
+            // under it, and the "URL Protocol" value goes on the protocol key; any failure stops the
             // chain and leaves the later keys unwritten.
             if (!Registry64.CreateSubKey(HKEY_CURRENT_USER, ClassesRoot, protocolName, out var protocolNameHKEY, "URL:Protocol")
                 || !Registry64.WriteValue(HKEY_CURRENT_USER, protocolNameHKEY, "", "")
                 || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"DefaultIcon", out var keyHKEY, iconPath)
-                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"shell\open", out var keyHKEY2, "") || !Registry64.WriteValue(HKEY_CURRENT_USER, keyHKEY2, "URL Protocol", ""))
+                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"shell\open", out var keyHKEY2, "") || !Registry64.WriteValue(HKEY_CURRENT_USER, protocolNameHKEY, "URL Protocol", ""))
             {
                 return false;
             }
