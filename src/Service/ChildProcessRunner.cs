@@ -28,6 +28,12 @@ namespace Zalbevan.Service
         private string _processName;
 
         /// <summary>
+        /// 1 from an accepted Start until its background task returns, so that Start and Stop see
+        /// a launch that has not assigned the process object yet.
+        /// </summary>
+        private Int32 _launchPending;
+
+        /// <summary>
         /// Volatile because ProcessId may read it from threads other than the one that runs the
         /// process; -1 means no process id is known.
         /// </summary>
@@ -79,10 +85,10 @@ namespace Zalbevan.Service
 
             this._processStartedEvent.Reset();
 
-            // While a process object is held, nothing is launched; listeners get
-            // ProcessStartCompleted with cancelledByUser false and the earlier process name rather
-            // than one taken from this path.
-            if (this.IsRunning)
+            // While a process object is held or a launch is pending, nothing is launched; listeners
+            // get ProcessStartCompleted with cancelledByUser false and the earlier process name
+            // rather than one taken from this path.
+            if (this.IsRunning || Interlocked.CompareExchange(ref this._launchPending, 1, 0) != 0)
             {
                 Tracer.Warning("Child process already running.");
 
@@ -108,14 +114,22 @@ namespace Zalbevan.Service
             // it.
             Helpers.StartNewTask(() => {
                 Tracer.Trace($"Running child process \"{this._processName}\"...");
-                this.RunProcess(processFilePath, arguments, windowStyle, environmentVariables, flags);
+                try
+                {
+                    this.RunProcess(processFilePath, arguments, windowStyle, environmentVariables, flags);
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref this._launchPending, 0);
+                }
             }, TaskCreationOptions.LongRunning);
         }
 
         public void Stop()
         {
-            // With no process object held, nothing runs, not even the name-based cleanup.
-            if (!this.IsRunning)
+            // With no process object held and no launch pending, nothing runs, not even the
+            // name-based cleanup.
+            if (!this.IsRunning && Volatile.Read(ref this._launchPending) == 0)
             {
                 Tracer.Warning("Child process is not running.");
                 return;
