@@ -162,10 +162,10 @@ namespace Zalbevan.Service
             public void Advance() => this._tickCountCurrent++;
 
             /// <summary>
-            /// With the 25 ms interval, the 16th tick, about 400 ms after Start, exceeds the
-            /// maximum of 15.
+            /// With the 25 ms interval, the 36th tick, about 900 ms after Start, is more than the
+            /// maximum of 15 ticks past the long-press tick.
             /// </summary>
-            public Boolean IsFinal()          => this._tickCountCurrent > _maxTickCountTotal;
+            public Boolean IsFinal()          => this._tickCountCurrent > 20 + _maxTickCountTotal;
             public Boolean IsLongPress()      => 20 == this._tickCountCurrent;
             public Boolean IsRepeatPress()    => this._tickCountCurrent > 20;
             /// <summary>
