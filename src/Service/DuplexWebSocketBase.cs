@@ -387,7 +387,8 @@ namespace Zalbevan.Service
         {
             DuplexWebSocketResponse response;
             // An ZalbevanException keeps its own error code. All other exceptions get code -1.
-            if (ex is ZalbevanException lex)
+            var lex = ex as ZalbevanException ?? (ex as TargetInvocationException)?.InnerException as ZalbevanException;
+            if (lex != null)
             {
                 response = new DuplexWebSocketResponse(request, lex.Message, lex.ErrorCode);
             }
