@@ -75,6 +75,7 @@ namespace Zalbevan.Service
             // Two paths: data already of type T is used directly, and a JObject is converted; any
             // other shape, such as a JArray or a string, leaves the default.
             value = default(T);
+            Boolean converted = false;
 
             try
             {
@@ -85,10 +86,12 @@ namespace Zalbevan.Service
                     if (data is T)
                     { 
                         value = (T)data;
+                        converted = true;
                     }
                     else if (this.Data is JObject jobject)
                     {
                         value = jobject.ToObject<T>();
+                        converted = true;
                     }
                 }
             }
@@ -99,9 +102,8 @@ namespace Zalbevan.Service
                 Tracer.Warning(ex, $"{nameof(this.TryGetDataAsObject)}: Message data could not be converted to the specified type.");
             }
 
-            // Success is judged by non-null, so a value type T always succeeds once it is set,
-            // even to its default, while a null reference result fails.
-            if (value != null)
+            // Success requires a completed conversion, while a null reference result fails.
+            if (converted && value != null)
             {
                 return true;
             }
