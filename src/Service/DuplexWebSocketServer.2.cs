@@ -192,8 +192,8 @@ namespace Zalbevan.Service
                         Tracer.Warning($"DuplexWebSocketServer::RemoveEndpoint(rootPath={rootPath}): Endpoint not found");
                     }
 
-                    // Delete port file
-                    if (!String.IsNullOrEmpty(this._portFileName))
+                    // Delete port file only when no server is running
+                    if (this._webSocketServer == null && !String.IsNullOrEmpty(this._portFileName))
                     {
                         IoHelpers.DeleteFile(this._portFileName);
                     }
