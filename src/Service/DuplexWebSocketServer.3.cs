@@ -110,6 +110,8 @@ namespace Zalbevan.Service
             catch (Exception ex)
             {
                 Tracer.Error("DuplexWebSocketServer could not be started", ex);
+                this._wsServer?.Stop();
+                this._wsServer = null;
                 return false;
             }
         }
@@ -237,11 +239,9 @@ namespace Zalbevan.Service
                     Tracer.Warning("DuplexWebSocketServer.RemoveEndpoint root path not found");
                 }
 
-                // Remove port file if exists
-                if (!String.IsNullOrEmpty(this._portFileName))
+                // Remove port file only when no server is running
+                if (this._wsServer == null && !String.IsNullOrEmpty(this._portFileName))
                 {
-                    // This deletes the server's port file on any endpoint removal, even while the
-                    // server keeps running.
                     IoHelpers.DeleteFile(this._portFileName);
                 }
 
