@@ -25,8 +25,7 @@ namespace Zalbevan.Service
         private readonly DictionaryNoCase<DuplexWebSocketEndpoint> _endpointMap = new DictionaryNoCase<DuplexWebSocketEndpoint>();
 
         /// <summary>
-        /// Set by Start only when a port file name is given; Stop and RemoveEndpoint delete the
-        /// file it names.
+        /// Set by Start only when a port file name is given; Stop deletes the file it names.
         /// </summary>
         private string _serverPortDescriptorFilePath;
         /// <summary>
@@ -102,6 +101,15 @@ namespace Zalbevan.Service
                 // Any exception, including one from an endpoint's registration or from the file
                 // write, becomes a false return.
                 Tracer.Error("DuplexWebSocketServer.Start: Failed with exception:", exception);
+                try
+                {
+                    _server?.Stop();
+                }
+                catch (Exception stopException)
+                {
+                    Tracer.Error("DuplexWebSocketServer.Start: Cleanup failed with exception:", stopException);
+                }
+                _server = null;
                 return false;
             }
         }
@@ -231,11 +239,6 @@ namespace Zalbevan.Service
                         else
                         {
                             Tracer.Warning("DuplexWebSocketServer.RemoveEndpoint: Service host already gone");
-                        }
-
-                        if (!String.IsNullOrEmpty(_serverPortDescriptorFilePath))
-                        {
-                            IoHelpers.DeleteFile(_serverPortDescriptorFilePath);
                         }
 
                         Tracer.Trace($"DuplexWebSocketServer.RemoveEndpoint: ...Removed(rootPath={rootPath})");

@@ -35,6 +35,8 @@ namespace Zalbevan.Tests
             Assert.True(server.Start(0, WebSocketMultiServer.PortFileName));
             var handler2 = new GreetingHandler();
             Assert.True(server.AddEndpoint(handler2, "/greeting", null));
+            Assert.True(server.AddEndpoint(new GreetingHandler(), "/other", null));
+            Assert.True(server.RemoveEndpoint("/other"));
             Assert.Equal(server.Port.ToString(), File.ReadAllText(PortFilePath));
             using var client2 = new GreetingClient();
             using var connected = new ManualResetEventSlim();
