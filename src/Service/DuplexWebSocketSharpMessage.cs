@@ -144,6 +144,7 @@ namespace Zalbevan.Service
         public Boolean TryGetDataAsObject<T>(out T value)
         {
             value = default(T);
+            var success = false;
 
             try
             {
@@ -153,10 +154,12 @@ namespace Zalbevan.Service
                 if (obj is T cobj)
                 {
                     value = cobj;
+                    success = true;
                 }
                 else if (this.Data is JObject jobj)
                 {
                     value = jobj.ToObject<T>();
+                    success = true;
                 }
             }
             catch (Exception e)
@@ -167,7 +170,7 @@ namespace Zalbevan.Service
             }
 
             // A null result counts as failure, including data that is null to begin with.
-            if (value != null)
+            if (success && value != null)
             {
                 return true;
             }
