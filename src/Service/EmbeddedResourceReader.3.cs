@@ -69,11 +69,11 @@ namespace Zalbevan.Service
 
         public Boolean TryFindResourceFilePath(String resourceFileName, out String resourceFilePath)
         {
-            // Names are matched by suffix with a leading backslash, so "a.png" matches "...\a.png"
+            // Names are matched by suffix with a leading dot, so "a.png" matches "....a.png"
             // but not "...xa.png". An empty name throws here.
-            if (resourceFileName[0] != '\\')
+            if (resourceFileName[0] != '.')
             {
-                resourceFileName = '\\' + resourceFileName;
+                resourceFileName = '.' + resourceFileName;
             }
 
             // Search for the given resource file name
