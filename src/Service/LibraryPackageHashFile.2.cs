@@ -49,9 +49,8 @@ namespace Zalbevan.Service
         private const String HashAlgorithmName = "SHA256";
 
         /// <summary>
-        /// Built with '/' separators to match the package-relative names from EnumerateFiles and
-        /// the zip entry names. It is also one of the paths EnumerateFiles skips, so the hash file
-        /// never lists itself.
+        /// Built with '/' separators to match the zip entry names. EnumerateFiles puts the same
+        /// prefix before each package-relative name, so the hash file never lists itself.
         /// </summary>
         private static readonly String HashFileArchiveFilePath =
             "PackageDirectory" + Path.AltDirectorySeparatorChar + Install.ExtensionDataDirectoryName +
@@ -266,9 +265,10 @@ namespace Zalbevan.Service
                 var fileName = Path.GetRelativePath(packageDirectoryPath, fileInfo.FullName).Replace('\\','/');
 
                 // Never hash these files
-                if (fileName.EqualsNoCase(LibraryPackageSignature.SignatureFileArchivePath) ||
-                    fileName.EqualsNoCase(HashFileArchivePath) ||
-                    fileName.EqualsNoCase(LibraryPackageSignature.PublicKeyFileArchivePath))
+                var archiveName = "PackageDirectory" + Path.AltDirectorySeparatorChar + fileName;
+                if (archiveName.EqualsNoCase(LibraryPackageSignature.SignatureFileArchivePath) ||
+                    archiveName.EqualsNoCase(HashFileArchivePath) ||
+                    archiveName.EqualsNoCase(LibraryPackageSignature.PublicKeyFileArchivePath))
                 {
                     // The signature, public key and hash files are left out, so they are neither
                     // hashed into a manifest nor reported as unknown during verification. Names
