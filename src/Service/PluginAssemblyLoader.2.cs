@@ -168,7 +168,10 @@ namespace Zalbevan.Service
                     return false;
                 }
 
-                this.TryLoadPluginFromClasses(pluginFilePath, plugin, clientApplication);
+                if (!this.TryLoadPluginFromClasses(pluginFilePath, plugin, clientApplication))
+                {
+                    return false;
+                }
 
                 // The context object keeps the load context. The finally block clears only this
                 // loader's reference to it.
