@@ -126,8 +126,9 @@ namespace Zalbevan.Service
                 if (TryCreateClassInstance<ClientApplication>(pluginAssembly, "Zalbevan.ClientApplication", out var clientApplication) == false)
                     return false;
 
-                // The result is ignored, so a failed internal load still yields a context.
-                TryLoadPluginFromClasses(pluginFilePath, plugin, clientApplication);
+                // A failed internal load rejects the add-on, so no context is built.
+                if (TryLoadPluginFromClasses(pluginFilePath, plugin, clientApplication) == false)
+                    return false;
 
                 pluginContext = new PluginContext(plugin, _assemblyLoadContext, _isUnloadable, metadata);
             }
