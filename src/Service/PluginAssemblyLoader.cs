@@ -212,7 +212,10 @@ namespace Zalbevan.Service
 
                 // Hands the client application and the native API to the plugin and records its
                 // file path.
-                this.TryLoadPluginFromClasses(pluginFilePath, loadedPlugin, loadedClientApplication);
+                if (!this.TryLoadPluginFromClasses(pluginFilePath, loadedPlugin, loadedClientApplication))
+                {
+                    return false;
+                }
 
                 // The context is captured here before the finally block clears the field, so the
                 // PluginContext keeps hold of it.
