@@ -581,21 +581,21 @@ namespace Zalbevan.Service
                     }
 
                     String line = currContentLine.Trim();
-                    // The search stops at the first "Exception Type:" line, whether or not its
+                    // The search stops at the first "Process:" line, whether or not its
                     // number parses.
-                    if (!line.StartsWith("Exception Type:", StringComparison.OrdinalIgnoreCase))
+                    if (!line.StartsWith("Process:", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
 
-                    Int32 openingParenthesisIdx = line.IndexOf('(');
+                    Int32 openingParenthesisIdx = line.LastIndexOf('[');
                     if (openingParenthesisIdx >= 0)
                     {
-                        // Text from the first '(' onward, with the trailing ')' removed, is
-                        // parsed. Example: "Exception Type: X (11)" gives 11. A non-numeric value
+                        // Text from the last '[' onward, with the trailing ']' removed, is
+                        // parsed. Example: "Process: X [1234]" gives 1234. A non-numeric value
                         // gives 0.
                         String intRepresentingString =
-                            line.Substring(openingParenthesisIdx + 1).Trim().TrimEnd(')');
+                            line.Substring(openingParenthesisIdx + 1).Trim().TrimEnd(']').Trim();
                         if (Int32.TryParse(intRepresentingString, out Int32 valueInParentheses))
                         {
                             return valueInParentheses;
