@@ -92,7 +92,7 @@ namespace Zalbevan.Service
         /// </summary>
         public static String MakeApplicationName(String pluginName) => ("ZALBEVANPLUGIN_" + pluginName).ToLowerInvariant();
 
-        public static String MakePluginName(String applicationName) => applicationName.StartsWithExactly("ZALBEVANPLUGIN_") ? applicationName.Substring("ZALBEVANPLUGIN_".Length) : null;
+        public static String MakePluginName(String applicationName) => applicationName?.StartsWith("ZALBEVANPLUGIN_", StringComparison.OrdinalIgnoreCase) == true ? applicationName.Substring("ZALBEVANPLUGIN_".Length) : null;
 
         #region Actions
 
