@@ -42,6 +42,8 @@ namespace Zalbevan.Service
         /// </summary>
         public ZalbevanMessageClient() : base(false)
         {
+            m_client = new LogiConnectionChannelClient();
+
             // Handlers are added here and removed in Dispose, so the client does not keep this
             // object alive after disposal.
             m_client.ClientConnected += OnClientConnected;
