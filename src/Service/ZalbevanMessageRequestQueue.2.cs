@@ -1,6 +1,7 @@
 namespace Zalbevan.Service
 {
     using System;
+    using System.Runtime.ExceptionServices;
     using System.Threading;
 
     public class ZalbevanMessageRequestQueue
@@ -34,16 +35,27 @@ namespace Zalbevan.Service
             {
                 this._zalbevanMessageRequestQueue.Enqueue(queueItem);
                 queueItem.Wait();
+                queueItem.Error?.Throw();
                 return queueItem.Response;
             }
         }
 
         private void ProcessZalbevanMessageRequestQueueItem(QueueItem item)
         {
-            // If the method throws, Release is never reached and the caller waiting in
-            // ProcessRequest stays blocked.
-            item.Response = item.Method(item.Request);
-            item.Release();
+            // If the method throws, the exception is handed to the caller waiting in
+            // ProcessRequest, and Release is always reached.
+            try
+            {
+                item.Response = item.Method(item.Request);
+            }
+            catch (Exception ex)
+            {
+                item.Error = ExceptionDispatchInfo.Capture(ex);
+            }
+            finally
+            {
+                item.Release();
+            }
         }
 
         private sealed class QueueItem : IDisposable
@@ -58,6 +70,8 @@ namespace Zalbevan.Service
             public Func<ZalbevanMessageRequest, Object> Method { get; }
 
             public Object Response { get; set; }
+
+            public ExceptionDispatchInfo Error { get; set; }
 
             public QueueItem(ZalbevanMessageRequest request, Func<ZalbevanMessageRequest, Object> method)
             {
