@@ -44,8 +44,14 @@ namespace Zalbevan.Service
         private void ProcessZalbevanMessageRequestQueueItem(PendingRequest item)
         {
             // Response is set before Release so the waiting caller reads the final value.
-            item.Response = item.Method(item.Request);
-            item.Release();
+            try
+            {
+                item.Response = item.Method(item.Request);
+            }
+            finally
+            {
+                item.Release();
+            }
         }
 
         private sealed class PendingRequest : IDisposable

@@ -26,6 +26,12 @@ namespace Zalbevan.Tests
 
             var answers = Enumerable.Range(0, 6).Select(i => Task.Run(() => queue.ProcessRequest(new ZalbevanMessageRequest("R" + i), Handle))).ToArray();
             Assert.True(Task.WaitAll(answers, 10000));
+
+            // A request that throws answers its caller with null, and the queue goes on.
+            var failed = Task.Run(() => queue.ProcessRequest(new ZalbevanMessageRequest("Bad"), request => throw new InvalidOperationException()));
+            Assert.True(failed.Wait(10000));
+            Assert.Null(failed.Result);
+            Assert.Equal("R0 done", queue.ProcessRequest(new ZalbevanMessageRequest("R0"), Handle));
             queue.Stop();
 
             Assert.False(overlapped);
