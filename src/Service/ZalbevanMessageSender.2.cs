@@ -459,7 +459,11 @@ namespace Zalbevan.Service
                 return true;
             }
 
-            var response = new ZalbevanMessageResponse(null, "Bad format (JSON conversion failed).", ZalbevanMessageStatus.BadMessageFormat);
+            var response = new ZalbevanMessageResponse(null, "Bad format (JSON conversion failed).", ZalbevanMessageStatus.BadMessageFormat)
+            {
+                ClientId = clientId,
+                ChannelName = channelName
+            };
             sender.Send(response);
             return false;
         }
