@@ -11,7 +11,7 @@ namespace Zalbevan.Service
     /// </summary>
     public class ZalbevanMessageServer : ZalbevanMessageSender
     {
-        private readonly LogiConnectionChannelServer _logiConnectionChannelServer;
+        private readonly LogiConnectionChannelServer _logiConnectionChannelServer = new LogiConnectionChannelServer();
 
         private bool                         _isStarted;
 
@@ -58,9 +58,14 @@ namespace Zalbevan.Service
             this._logiConnectionChannelServer.MessageReceived += this.OnMessageReceived;
 
             // Handlers are attached before the channel starts, so no client event raised during
-            // startup is missed. If starting fails they stay attached and IsStarted stays false.
+            // startup is missed. If starting fails they are detached, channels are stopped with
+            // their endpoints kept for a later Start, and IsStarted stays false.
             if (!this._logiConnectionChannelServer.Start(serverName))
             {
+                this._logiConnectionChannelServer.ClientConnected -= this.OnClientConnected;
+                this._logiConnectionChannelServer.ClientDisconnected -= this.OnClientDisconnected;
+                this._logiConnectionChannelServer.MessageReceived -= this.OnMessageReceived;
+                this.StopChannels(false);
                 return false;
             }
 
