@@ -102,10 +102,9 @@ namespace Zalbevan.Service
         {
             if (StopService())
             {
-                // 115 / 105 = 1, so only one stop check is made. If the service is still running
-                // at that check, restart returns false after one 105 ms sleep and start is never
-                // attempted.
-                if (WaitForServiceToStop(115))
+                // Waits up to the default stop timeout. If the service is still running after
+                // that, restart returns false and start is never attempted.
+                if (WaitForServiceToStop())
                 {
                     return StartService();
                 }
