@@ -128,10 +128,9 @@ namespace Zalbevan.Service
         /// <returns>True if the service was restarted.</returns>
         public static Boolean RestartService()
         {
-            // The wait of 104 ms allows only one check, because 104 / 83 is 1. If the service is
-            // still running at that single check, the restart reports false and StartService is
-            // never called.
-            if (ZalbevanTool.StopService() && ZalbevanTool.WaitForServiceToStop(104))
+            // The wait uses the default stop timeout. If the service is still running when it
+            // expires, the restart reports false and StartService is never called.
+            if (ZalbevanTool.StopService() && ZalbevanTool.WaitForServiceToStop())
             {
                 // StartService does not wait for readiness, so true here means only that the
                 // launch was issued. Callers that need the ControlBus channel must call
