@@ -130,9 +130,9 @@ namespace Zalbevan
             // Look for key-pair values (lang:trans-unit) from XLIFF data
             using (var reader = XmlReader.Create(stream))
             {
-                // Data without an element named root-element is rejected before any entry is
+                // Data without an element named xliff is rejected before any entry is
                 // yielded.
-                if (!reader.ReadToFollowing("root-element"))
+                if (!reader.ReadToFollowing("xliff"))
                 {
                     throw new InvalidOperationException("Invalid XLIFF data.");
                 }
@@ -143,6 +143,7 @@ namespace Zalbevan
                     // previous file.
                     string sourceLang = "";
                     string targetLang = "";
+                    string id = "";
                     // Closing the subtree reader leaves the outer reader on the end of this file
                     // element, so the next ReadToFollowing moves on to the following file.
                     using (var subreader = reader.ReadSubtree())
@@ -156,6 +157,11 @@ namespace Zalbevan
                             if (subreader.Name.EqualsNoCase("file"))
                             {
                                 sourceLang = subreader.GetAttribute("source-language").XmlDecode();
+                                continue;
+                            }
+                            if (subreader.Name.EqualsNoCase("trans-unit"))
+                            {
+                                id = subreader.GetAttribute("id").XmlDecode();
                                 continue;
                             }
                             if (subreader.Name.EqualsNoCase("source"))
@@ -180,7 +186,7 @@ namespace Zalbevan
                             }
                             translation = translation.XmlDecode();
 
-                            yield return new KeyValuePair<String, String>(sourceLang.XmlDecode(), translation);
+                            yield return new KeyValuePair<String, String>(id, translation);
                         }
                     }
                 }
