@@ -39,7 +39,7 @@ namespace Zalbevan
 
             this._xmlWriter.WriteStartDocument();
             this._xmlWriter.WriteStartElement("file");
-            this._xmlWriter.WriteAttributeString("xml:lang", "en");
+            this._xmlWriter.WriteAttributeString("xml", "lang", null, "en");
         }
 
         public void Dispose()
@@ -118,7 +118,7 @@ namespace Zalbevan
 
             this._xmlWriter.WriteStartElement("string");
             this._xmlWriter.WriteAttributeString("id", id);
-            this._xmlWriter.WriteAttributeString("xml:space", "preserve");
+            this._xmlWriter.WriteAttributeString("xml", "space", null, "preserve");
 
             this._xmlWriter.WriteElementString("source", text);
             this._xmlWriter.WriteElementString("target", this._useFakeLanguage ? text.Reverse() : String.Empty);
