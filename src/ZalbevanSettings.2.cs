@@ -300,11 +300,14 @@ namespace Zalbevan
             // "Net\Sub\X" yields "Sub\X". A null section gives the prefix "\".
             var str = MakeKey("", section);
 
-            foreach (var pair in this.settings)
+            lock (this.settings)
             {
-                if (pair.Key.StartsWithNoCase(str))
+                foreach (var pair in this.settings)
                 {
-                    list.Add(pair.Key.Substring(str.Length));
+                    if (pair.Key.StartsWithNoCase(str))
+                    {
+                        list.Add(pair.Key.Substring(str.Length));
+                    }
                 }
             }
             return list;
@@ -625,11 +628,28 @@ namespace Zalbevan
         // Decodes a string when loading setting files
         private String Decode(String input)
         {
-            return input
-                .Replace("\\n", "\n")
-                .Replace("\\r", "\r")
-                .Replace("\\t", "\t")
-                .Replace("\\\\", "\\");
+            var sb = new StringBuilder(input.Length);
+            for (var i = 0; i < input.Length; i++)
+            {
+                var c = input[i];
+                if (c == '\\' && i + 1 < input.Length)
+                {
+                    var n = input[++i];
+                    switch (n)
+                    {
+                        case 'n': sb.Append('\n'); break;
+                        case 'r': sb.Append('\r'); break;
+                        case 't': sb.Append('\t'); break;
+                        case '\\': sb.Append('\\'); break;
+                        default: sb.Append('\\').Append(n); break;
+                    }
+                }
+                else
+                {
+                    sb.Append(c);
+                }
+            }
+            return sb.ToString();
         }
     }
 }
