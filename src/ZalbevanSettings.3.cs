@@ -245,7 +245,7 @@ namespace Zalbevan
 
                 // A null value is stored and saved as an empty string, so after a reload it reads
                 // back as "".
-                this._dictionary[key] = value;
+                this._dictionary[key] = value ?? "";
                 Tracer.Trace($"ZalbevanSettings: Set value [{key}] = [{value}]");
 
                 // Save changes to file
@@ -451,15 +451,14 @@ namespace Zalbevan
             .Replace("|", "%l");
 
         /// <summary>
-        /// "%p" is undone first, so a stored "%pd" becomes "%d" and is then turned into "$"; this
-        /// order does not reverse Encode exactly when a value has '%' followed by 'n', 'd', 'l' or
-        /// 'p'.
+        /// "%p" is undone last, so a stored "%pd" becomes "%d" and is not turned into "$"; this
+        /// order reverses Encode exactly.
         /// </summary>
         private string Decode(string encoded) => encoded
-            .Replace("%p", "%")
             .Replace("%n", "\n")
             .Replace("%d", "$")
-            .Replace("%l", "|");
+            .Replace("%l", "|")
+            .Replace("%p", "%");
 
         #endregion
     }
