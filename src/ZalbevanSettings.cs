@@ -53,7 +53,8 @@ namespace Zalbevan
 
 
         /// <summary>
-        /// Returns the object whose Open ran last, if there is one. Otherwise it builds the lazy
+        /// Returns the object whose Open ran last, if there is one and it has not been disposed
+        /// since. Otherwise it builds the lazy
         /// default object, whose own Open then registers it as _instanceStandalone, so later reads
         /// skip the Lazy. Constructing any other ZalbevanSettings afterwards makes that object the
         /// Instance.
@@ -197,6 +198,11 @@ namespace Zalbevan
             this._file?.Dispose();
 
             this._file = null;
+
+            if (ZalbevanSettings._instanceStandalone == this)
+            {
+                ZalbevanSettings._instanceStandalone = null;
+            }
         }
 
 #endregion
@@ -322,12 +328,15 @@ namespace Zalbevan
             var keyPrefix = this.MakeKey("", section);
 
             // Keys matching the prefix keep everything after it, so "Region.A.B" is listed as
-            // "A.B" under "Region". This loop does not take the lock.
-            foreach ( var pair in this._currentSettings )
+            // "A.B" under "Region". This loop takes the lock.
+            lock (this._currentSettings)
             {
-                if ( pair.Key.StartsWithNoCase(keyPrefix) )
+                foreach ( var pair in this._currentSettings )
                 {
-                    keys.Add(pair.Key.Substring(keyPrefix.Length));
+                    if ( pair.Key.StartsWithNoCase(keyPrefix) )
+                    {
+                        keys.Add(pair.Key.Substring(keyPrefix.Length));
+                    }
                 }
             }
 
@@ -596,7 +605,7 @@ namespace Zalbevan
                             lastSection = parts[0];
                         }
 
-                        writer.WriteLine(pair.Key + "=" + this.Encode(pair.Value));
+                        writer.WriteLine(pair.Key + "=" + this.Encode(pair.Value ?? ""));
                     }
                 }
 

@@ -17,6 +17,7 @@ namespace Zalbevan.Tests
             var path = NewFilePath();
             using (var settings = new ZalbevanSettings(path))
             {
+                settings.Set("Note", (String)null, "Window");
                 settings.Set("Width", 42, "Window");
                 settings.Set("Width", 7);
                 settings.Set("Enabled", true, "Window");
@@ -35,7 +36,8 @@ namespace Zalbevan.Tests
                 Assert.Equal(new[] { "a", "b" }, settings.GetArray("Items", "Window"));
                 Assert.Equal("line1\nline2", settings.Get("Text", null, "Window"));
                 Assert.Equal(5, settings.Get("Text", 5, "Window"));
-                Assert.Equal(5, settings.GetSection("Window").Count());
+                Assert.Equal("", settings.Get("Note", "none", "Window"));
+                Assert.Equal(6, settings.GetSection("Window").Count());
 
                 // The header lines that Save writes are comments, not settings.
                 Assert.Empty(settings.GetSectionKeys(";[Section]"));
