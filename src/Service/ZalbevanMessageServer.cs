@@ -63,9 +63,14 @@ namespace Zalbevan.Service
             this.Server.ClientConnected += this.OnClientConnected;
             this.Server.MessageReceived += this.OnMessageReceived;
 
-            // On failure IsStarted stays false and Started is not raised.
+            // On failure the handlers are detached, the channels stop with their endpoints kept for
+            // a later Start, IsStarted stays false and Started is not raised.
             if (!this.Server.Start(serverName))
             {
+                this.Server.ClientDisconnected -= this.OnClientDisconnected;
+                this.Server.ClientConnected -= this.OnClientConnected;
+                this.Server.MessageReceived -= this.OnMessageReceived;
+                this.StopChannels(false);
                 return false;
             }
 
