@@ -233,8 +233,8 @@ namespace Zalbevan
             try
             {
                 // A true pre-processing result sends that result as the response and skips
-                // dispatch and post-processing; if it throws, an error is sent and processing
-                // continues.
+                // dispatch and post-processing; if it throws, an error is sent and nothing more is
+                // done.
                 if (this._handler.TryPreProcessRequestMessage(request, out var result))
                 {
                     this.SendResponse(request, result);
@@ -245,6 +245,7 @@ namespace Zalbevan
             {
                 Tracer.Error(ex, $"Failed in handler pre-processing the '{request.Name}' request from channel '{request.ChannelName}' with RequestId '{request.Id}'");
                 this.SendError(request, ex);
+                return;
             }
 
             // Needs a public instance method named like the request, ignoring case, taking one
