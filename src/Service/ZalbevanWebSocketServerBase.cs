@@ -308,6 +308,7 @@ namespace Zalbevan.Service
             public Boolean TryGetDataAsObject<T>(out T value)
             {
                 value = default(T);
+                var success = false;
 
                 try
                 {
@@ -316,12 +317,14 @@ namespace Zalbevan.Service
                         case T objValue:
                         {
                             value = objValue;
+                            success = true;
                             break;
                         }
 
                         case JObject jObject:
                         {
                             value = jObject.ToObject<T>();
+                            success = true;
                             break;
                         }
                     }               
@@ -331,7 +334,7 @@ namespace Zalbevan.Service
                     Tracer.Warning(ex, "Conversion Exception 1");
                 }
 
-                if (value != null)
+                if (success && value != null)
                 {
                     return true;
                 }
