@@ -305,9 +305,8 @@ namespace Zalbevan
 
         private String GetCacheFilePath(String language)
         {
-            // Module "Core" and language "de" give "Core_de.json" in the cache folder. Anything
-            // after the last dot in the combined name is replaced by ".json".
-            return Path.ChangeExtension(Path.Combine(GetCacheDirectoryPath(), this.moduleName + "_" + language), ".json");
+            // Module "Core" and language "de" give "Core_de.json" in the cache folder.
+            return Path.Combine(GetCacheDirectoryPath(), this.moduleName + "_" + language + ".json");
         }
 
         public static String GetCacheDirectoryPath() => Path.Combine(Helpers.GetZalbevanTempDirectory(), "LocalizationCache");

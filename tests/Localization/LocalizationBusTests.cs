@@ -57,7 +57,7 @@ namespace Zalbevan.Tests
         public void EngineServesEachLanguageFromItsCacheAndRebuildsADamagedCache()
         {
             var directory = LocalizationTests.NewDirectory();
-            var module = "LocTest" + Guid.NewGuid().ToString("N");
+            var module = "LocTest" + Guid.NewGuid().ToString("N") + ".Plugin";
             File.WriteAllText(Path.Combine(directory, module + ".de.xlf"), LocalizationTests.Xliff("de", LocalizationTests.Unit("Save", "Save", "Speichern") + "\n" + LocalizationTests.Unit("Open", "Open", "Öffnen")));
             File.WriteAllText(Path.Combine(directory, module + ".fr.xlf"), LocalizationTests.Xliff("fr", LocalizationTests.Unit("Save", "Save", "Enregistrer")));
             var cacheDe = Path.Combine(FastDictionaryEngine.GetCacheDirectoryPath(), module + "_de.json");
