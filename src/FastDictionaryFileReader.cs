@@ -79,8 +79,10 @@ namespace Zalbevan
                     return false;
                 }
 
-                // The UInt32 read right after the count gives the table's start. Each table entry
-                // is 12 bytes, a UInt64 hash then a UInt32 offset, so a count of 3 reads 36 bytes.
+                // The UInt32 at 55, after the signature and version, gives the table's start. Each
+                // table entry is 12 bytes, a UInt64 hash then a UInt32 offset, so a count of 3 reads
+                // 36 bytes.
+                this._dictionaryFileStream.Seek(55, SeekOrigin.Begin);
                 tableOffset = this._dictionaryBinaryReader.ReadUInt32();
                 this._dictionaryFileStream.Seek(tableOffset, SeekOrigin.Begin);
 
