@@ -156,11 +156,13 @@ namespace Zalbevan
 
                     if (value != null)
                     {
+                        value = (Byte[])value.Clone();
                         value.Xor(x);
                         _writer.Write(value);
                     }
 
                     // The hash was taken before scrambling, so lookups hash the plain key.
+                    key = (Byte[])key.Clone();
                     key.Xor(x);
 
                     _writer.Write((UInt32)(key?.Length));
