@@ -173,15 +173,17 @@ namespace Zalbevan.Tests
             Assert.DoesNotContain($"loading {data}", report);
             Assert.NotNull(TelemetryTests.WaitForFile(Path.Combine(data, "Logs", "errormondiag"), "*_captured_exception_Warning_*.json", text => text.Contains("Failing")));
 
+            // Sessions: started at the start, ended by the sleep, started by the wake, ended by the stop.
+            // The bus sends these requests without waiting for their replies, so each step waits for its session.
+            Int32 Sessions(String state) => Directory.GetFiles(cloud.GetSentryEnvelopeDirectory("3"), "*.envelope").Select(File.ReadAllText).Count(text => text.Contains("\"type\":\"session\"") && text.Contains(state));
             Assert.True(ControlBusClient.GoToSleep());
+            Assert.True(SpinWait.SpinUntil(() => Sessions("\"status\":\"exited\"") == 1, 10000));
             Assert.True(ControlBusClient.WakeUp());
+            Assert.True(SpinWait.SpinUntil(() => Sessions("\"init\":true") == 2, 10000));
             Assert.True(ControlBusClient.StopService());
             Assert.True(service.Process.WaitForExit(15000), service.Output);
-
-            // Sessions: started at the start, ended by the sleep, started by the wake, ended by the stop.
-            var sessions = Directory.GetFiles(cloud.GetSentryEnvelopeDirectory("3")).Select(File.ReadAllText).Where(text => text.Contains("\"type\":\"session\"")).ToList();
-            Assert.Equal(2, sessions.Count(text => text.Contains("\"init\":true")));
-            Assert.Equal(2, sessions.Count(text => text.Contains("\"status\":\"exited\"")));
+            Assert.Equal(2, Sessions("\"init\":true"));
+            Assert.Equal(2, Sessions("\"status\":\"exited\""));
         }
     }
 }
