@@ -588,17 +588,17 @@ namespace Zalbevan.Service
                         continue;
                     }
 
-                    Int32 openingParenthesisIdx = line.LastIndexOf('[');
-                    if (openingParenthesisIdx >= 0)
+                    Int32 openingBracketIdx = line.LastIndexOf('[');
+                    if (openingBracketIdx >= 0)
                     {
                         // Text from the last '[' onward, with the trailing ']' removed, is
                         // parsed. Example: "Process: X [1234]" gives 1234. A non-numeric value
                         // gives 0.
                         String intRepresentingString =
-                            line.Substring(openingParenthesisIdx + 1).Trim().TrimEnd(']').Trim();
-                        if (Int32.TryParse(intRepresentingString, out Int32 valueInParentheses))
+                            line.Substring(openingBracketIdx + 1).Trim().TrimEnd(']').Trim();
+                        if (Int32.TryParse(intRepresentingString, out Int32 valueInBrackets))
                         {
-                            return valueInParentheses;
+                            return valueInBrackets;
                         }
                     }
 
