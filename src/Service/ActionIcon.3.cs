@@ -91,24 +91,24 @@ namespace Zalbevan.Service
             switch (actionIconType)
             {
                 case ActionIconType.ImageOnly:
-                    _ = TryAddImageItem0(actionIcon);
+                    _ = AddImageItem(actionIcon);
                     break;
 
                 case ActionIconType.TextOnly:
-                    _ = TryAddTextItem(actionIcon);
+                    _ = AddTextItem(actionIcon);
                     break;
 
                 case ActionIconType.BottomImage:
                 {
                     // The coordinates here go beyond the 57x57 space used by ActionIconArea; they
                     // are set as is, with no clamping.
-                    var image = TryAddImageItem0(actionIcon);
+                    var image = AddImageItem(actionIcon);
                     image.Area.X = 69;
                     image.Area.Y = 0;
                     image.Area.Width = 73;
                     image.Area.Height = 73;
 
-                    var item = TryAddTextItem(actionIcon);
+                    var item = AddTextItem(actionIcon);
                     item.Area.X = 0;
                     item.Area.Y = 73;
                     item.Area.Width = 57;
@@ -117,7 +117,7 @@ namespace Zalbevan.Service
 
                 case ActionIconType.CenterImage:
                 {
-                    var image = TryAddImageItem0(actionIcon);
+                    var image = AddImageItem(actionIcon);
                     image.Area.X = 19;
                     image.Area.Y = 19;
                     image.Area.Width = 74;
@@ -125,14 +125,14 @@ namespace Zalbevan.Service
 
                     // Two text items are added; the first one is the item that TryGetTextItem and
                     // SetText find.
-                    var fullScreenItem = TryAddTextItem(actionIcon);
-                    fullScreenItem.FontSize = 75;
-                    fullScreenItem.Area.X = 0;
-                    fullScreenItem.Area.Y = 0;
-                    fullScreenItem.Area.Width = 57;
-                    fullScreenItem.Area.Height = 32;
+                    var topTextItem = AddTextItem(actionIcon);
+                    topTextItem.FontSize = 75;
+                    topTextItem.Area.X = 0;
+                    topTextItem.Area.Y = 0;
+                    topTextItem.Area.Width = 57;
+                    topTextItem.Area.Height = 32;
 
-                    var item = TryAddTextItem(actionIcon);
+                    var item = AddTextItem(actionIcon);
                     item.Area.X = 0;
                     item.Area.Y = 73;
                     item.Area.Width = 57;
@@ -146,7 +146,7 @@ namespace Zalbevan.Service
 
             // Every image item starts with the same embedded shape image, which the caller
             // replaces with SetImage.
-            static ActionIconImageItem TryAddImageItem0(ActionIcon actionIcon)
+            static ActionIconImageItem AddImageItem(ActionIcon actionIcon)
             {
                 var item = new ActionIconImageItem();
                 item.Image = EmbeddedResources.ReadBinaryFile("Zalbevan.ProviderBaseAssemblyAddOn.ActionIconImageShape.png");
@@ -155,7 +155,7 @@ namespace Zalbevan.Service
                 return item;
             }
 
-            static ActionIconTextItem TryAddTextItem(ActionIcon actionIcon, String? text = "Action Name")
+            static ActionIconTextItem AddTextItem(ActionIcon actionIcon, String? text = "Action Name")
             {
                 var textItem = new ActionIconTextItem(text);
                 actionIcon.Items.Add(textItem);

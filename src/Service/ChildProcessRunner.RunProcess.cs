@@ -69,8 +69,8 @@ namespace Zalbevan.Service
                 this.SetupOutputRedirection(startInfo.RedirectStandardOutput, startInfo.RedirectStandardError);
                 this.ProcessStartCompleted?.Invoke(this, new ChildProcessRunnerStartCompletedEventArgs(this._processName, processFilePath, false));
 
-                // Stop sets the started event as its stop signal; the exited event ends the wait when the process ends by itself.
-                WaitHandle.WaitAny(new WaitHandle[] { this._processStartedEvent, this._processExitedEvent });
+                // Stop sets the stop event; the exited event ends the wait when the process ends by itself.
+                WaitHandle.WaitAny(new WaitHandle[] { this._stopRequestedEvent, this._processExitedEvent });
 
                 if (this.KeepRunning)
                 {
@@ -109,7 +109,7 @@ namespace Zalbevan.Service
                 }
 
                 this._processId = -1;
-                this._processStartCompletedEvent.Set();
+                this._runEndedEvent.Set();
             }
         }
     }

@@ -43,8 +43,8 @@ namespace Zalbevan.Service
         /// Manual-reset events stay signaled until Reset is called, so a waiter also sees a Set
         /// that happened before it began waiting.
         /// </summary>
-        private readonly ManualResetEvent _processStartedEvent = new ManualResetEvent(false);
-        private readonly ManualResetEvent _processStartCompletedEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent _stopRequestedEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent _runEndedEvent = new ManualResetEvent(false);
         private readonly ManualResetEvent _processExitedEvent = new ManualResetEvent(false);
 
         private Boolean _keepRunning = true;
@@ -83,7 +83,7 @@ namespace Zalbevan.Service
             // just below.
             this.KeepRunning = true;
 
-            this._processStartedEvent.Reset();
+            this._stopRequestedEvent.Reset();
 
             // While a process object is held or a launch is pending, nothing is launched; listeners
             // get ProcessStartCompleted with cancelledByUser false and the earlier process name
@@ -138,18 +138,18 @@ namespace Zalbevan.Service
             // Just to be sure
             this.KeepRunning = false;
 
-            // Reset before the signal below so that the wait only succeeds on a completion
+            // Reset before the signal below so that the wait only succeeds on a run end
             // signaled after this point, not one left over from the start.
-            this._processStartCompletedEvent.Reset();
+            this._runEndedEvent.Reset();
 
             Tracer.Trace($"Stopping child process with PID {this.ProcessId} \"{this._processName}\"...");
 
-            // Releases any thread blocked on the started event so it is not left waiting while the
+            // Releases any thread blocked on the stop event so it is not left waiting while the
             // stop proceeds.
-            this._processStartedEvent.Set();
+            this._stopRequestedEvent.Set();
 
             // Waits at most 2000 ms; the result is only logged and the stop goes on either way.
-            var completed = this._processStartCompletedEvent.WaitOne(2000);
+            var completed = this._runEndedEvent.WaitOne(2000);
             Tracer.Trace($"Child process \"{this._processName}\" stop wait completed: {completed}");
 
             if (Helpers.IsMacintosh())

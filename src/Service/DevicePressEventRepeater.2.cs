@@ -29,7 +29,7 @@ namespace Zalbevan.Service
             private const Int32 LongPressThreshold = 15; // timer ticks
 
             private readonly Int64 timestamp;
-            private Int32 state;
+            private Int32 tickCount;
             private readonly Object tag;
 
             public Object Tag => this.tag;
@@ -42,7 +42,7 @@ namespace Zalbevan.Service
 
             public void Advance()
             {
-                this.state++;
+                this.tickCount++;
             }
 
             /// <returns>true if it is time to fire a completed press event</returns>
@@ -50,20 +50,20 @@ namespace Zalbevan.Service
             {
                 // True from tick 101, about 15150 ms; the timer then removes the press without a
                 // callback.
-                return this.state > 100;
+                return this.tickCount > 100;
             }
 
             /// <returns>true if it is time to fire a long-press event</returns>
             public Boolean IsLongPress()
             {
-                return this.state == LongPressThreshold;
+                return this.tickCount == LongPressThreshold;
             }
 
             /// <returns>true if it is time to fire a second or subsequent long-press event</returns>
             public Boolean IsRepeatPress()
             {
                 // Because IsFinal is checked first, ticks 16 to 100 each fire a repeat, 85 in all.
-                return this.state > LongPressThreshold;
+                return this.tickCount > LongPressThreshold;
             }
 
             public Int32 GetPressDuration()

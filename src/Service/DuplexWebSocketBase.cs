@@ -43,7 +43,7 @@ namespace Zalbevan.Service
         /// Manual reset, so once set it stays signalled and every SendAndReceive wait returns at
         /// index 0 until Start resets it.
         /// </summary>
-        private readonly EventWaitHandle _disposed = new EventWaitHandle(false, EventResetMode.ManualReset);
+        private readonly EventWaitHandle _disposedEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
         private Boolean _isDisposed;
 
         public abstract Boolean IsConnected { get; }
@@ -58,13 +58,13 @@ namespace Zalbevan.Service
             // Gives the handler delegates to send requests, events and pings through this class,
             // then clears the disposed signal so new waits can block.
             _messageHandler.SetCallbacks(this.SendRequest, this.SendEvent, this.Ping);
-            _disposed.Reset();
+            _disposedEvent.Reset();
         }
 
         protected void Stop()
         {
             // Set before the callbacks are cleared, so requests already waiting are released.
-            _disposed.Set();
+            _disposedEvent.Set();
             _messageHandler.SetCallbacks(null, null, null);
         }
 
@@ -135,7 +135,7 @@ namespace Zalbevan.Service
                         }
                         // Wait for the Response
                         var waitHandleIndex = EventWaitHandle
-                            .WaitAny(new WaitHandle[] { _disposed, eventWaitHandle }, request.Timeout<0 ? _messageHandler.MessageTimeout : request.Timeout);
+                            .WaitAny(new WaitHandle[] { _disposedEvent, eventWaitHandle }, request.Timeout<0 ? _messageHandler.MessageTimeout : request.Timeout);
                         if (waitHandleIndex==0)
                         {
                             Tracer.Warning($"Disposing {id}");
@@ -251,14 +251,14 @@ namespace Zalbevan.Service
 
         private void ReceiveRequest(String clientId, String json)
         {
-            if (!TryDeserializeMethod<DuplexWebSocketRequest>(json, out var request))
+            if (!TryDeserializeMessage<DuplexWebSocketRequest>(json, out var request))
             {
                 return;
             }
             request.ClientId = clientId;
             // Request handlers must take exactly one DuplexWebSocketRequest and return Object. On
             // a miss, FindMethodInfo has already sent an unsupported-operation error.
-            if (!FindMethodInfo(request, typeof(DuplexWebSocketRequest), typeof(Object), out var metodInfoRef))
+            if (!FindMethodInfo(request, typeof(DuplexWebSocketRequest), typeof(Object), out var methodInfo))
             {
                 return;
             }
@@ -269,7 +269,7 @@ namespace Zalbevan.Service
                     // The request is handed to the chosen method on the handler instance. Any
                     // exception thrown there is wrapped by MethodInfo.Invoke in a
                     // TargetInvocationException, which SendError unwraps.
-                    var result = metodInfoRef.Invoke(_messageHandler, new Object[] { request });
+                    var result = methodInfo.Invoke(_messageHandler, new Object[] { request });
                     // A null result, or a boxed false, counts as failure and gets the generic
                     // "Request failed" reply instead of a response with a result.
                     if (result == null || (result is Boolean success && !success))
@@ -291,13 +291,13 @@ namespace Zalbevan.Service
 
         private void ReceiveEvent(String clientId, String json)
         {
-            if (!TryDeserializeMethod<DuplexWebSocketEvent>(json, out var ev))
+            if (!TryDeserializeMessage<DuplexWebSocketEvent>(json, out var ev))
             {
                 return;
             }
             ev.ClientId = clientId;
             // Event handlers must take one DuplexWebSocketEvent and return void.
-            if (!FindMethodInfo(ev, typeof(DuplexWebSocketEvent), typeof(void), out var metodInfoRef))
+            if (!FindMethodInfo(ev, typeof(DuplexWebSocketEvent), typeof(void), out var methodInfo))
             {
                 return;
             }
@@ -305,7 +305,7 @@ namespace Zalbevan.Service
             {
                 try
                 {
-                    metodInfoRef.Invoke(_messageHandler, new Object[] { ev });
+                    methodInfo.Invoke(_messageHandler, new Object[] { ev });
                 }
                 catch (Exception e)
                 {
@@ -318,7 +318,7 @@ namespace Zalbevan.Service
 
         void ReceiveResponse(String clientId, String json)
         {
-            if (!this.TryDeserializeMethod<DuplexWebSocketResponse>(json, out var response))
+            if (!this.TryDeserializeMessage<DuplexWebSocketResponse>(json, out var response))
             {
                 return;
             }
@@ -346,9 +346,9 @@ namespace Zalbevan.Service
             }
         }
 
-        private Boolean TryDeserializeMethod<T>(String jsonText, out T request) where T : DuplexWebSocketMessageBase
+        private Boolean TryDeserializeMessage<T>(String jsonText, out T message) where T : DuplexWebSocketMessageBase
         {
-            if (JsonHelpers.TryDeserializeAnyObject(jsonText, out request))
+            if (JsonHelpers.TryDeserializeAnyObject(jsonText, out message))
             {
                 return true;
             }
@@ -396,8 +396,8 @@ namespace Zalbevan.Service
             {
                 // Reports the handler's own exception rather than the reflection wrapper. It falls
                 // back to the wrapper when there is no inner exception.
-                var message = tex.InnerException ?? tex;
-                response = new DuplexWebSocketResponse(request, message.Message, -1);
+                var reportedException = tex.InnerException ?? tex;
+                response = new DuplexWebSocketResponse(request, reportedException.Message, -1);
             }
             else
             {
@@ -436,8 +436,8 @@ namespace Zalbevan.Service
             {
                 if (disposing)
                 {
-                    this._disposed.Set();
-                    this._disposed.Dispose();
+                    this._disposedEvent.Set();
+                    this._disposedEvent.Dispose();
                 }
                 this._isDisposed = true;
             }

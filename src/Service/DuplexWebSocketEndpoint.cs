@@ -138,9 +138,9 @@ namespace Zalbevan.Service
             {
                 // The loop stops at the first session that does not answer. With no sessions the
                 // result is true, and with no host the exception is caught and false is returned.
-                foreach(var kv in this.host.Sessions.Sessions)
+                foreach(var session in this.host.Sessions.Sessions)
                 {
-                    if (kv.Context.WebSocket.Ping() == false)
+                    if (session.Context.WebSocket.Ping() == false)
                     {
                         return false;
                     }
@@ -178,9 +178,9 @@ namespace Zalbevan.Service
                 // there are no sessions to send to.
                 if (String.IsNullOrEmpty(clientId))
                 {
-                    foreach (var kv in this.host.Sessions.Sessions)
+                    foreach (var session in this.host.Sessions.Sessions)
                     {
-                        kv.Context.WebSocket.Send(text);
+                        session.Context.WebSocket.Send(text);
                     }
 
                     return true;

@@ -45,8 +45,8 @@ namespace Zalbevan.Service
 
                 // Read the contents of the hash file.
                 if (!SimpleEncryption.TryReadStringFromFile(GetHashFilePath(pluginPackageDirectoryPath), out var hashContentsString, 0xb6) ||
-                    !JsonHelpers.TryDeserializeAnyObject<HashFileFormat>(hashContentsString, out var hashContentsJson) ||
-                    (hashContentsJson is null))
+                    !JsonHelpers.TryDeserializeAnyObject<HashFileFormat>(hashContentsString, out var hashFileContent) ||
+                    (hashFileContent is null))
                 {
                     Tracer.Error("Hash file contents not found or invalid");
                     return false;
@@ -56,38 +56,38 @@ namespace Zalbevan.Service
                 // on each call.
                 using var hashAlgorithm = SHA256.Create();
 
-                if (!hashContentsJson.HashFormat.EqualsNoCase(HashFileFormatType))
+                if (!hashFileContent.HashFormat.EqualsNoCase(HashFileFormatType))
                 {
                     Tracer.Error("Unsupported hash file type");
                     return false;
                 }
 
                 // Run through the hash file list hunting for unmatched entries as we go.
-                var hashMap = hashContentsJson.FileEntries.ToDictionary(hashItem => hashItem.FileName.Replace('\\', '/'), hashItem => hashItem);
-                foreach (var hashEntry in EnumerateFiles(pluginPackageDirectoryPath))
+                var hashMap = hashFileContent.FileEntries.ToDictionary(hashItem => hashItem.FileName.Replace('\\', '/'), hashItem => hashItem);
+                foreach (var diskEntry in EnumerateFiles(pluginPackageDirectoryPath))
                 {
                     // Every file on disk must remove its own entry from the map. A file with no
                     // entry means the directory holds something the manifest does not list.
-                    if (!hashMap.Remove(hashEntry.FileName, out var filesystemEntry))
+                    if (!hashMap.Remove(diskEntry.FileName, out var listedEntry))
                     {
-                        Tracer.Error("File name in hash list not found '" + hashEntry.FileName + "'");
+                        Tracer.Error("File name in hash list not found '" + diskEntry.FileName + "'");
                         return false;
                     }
 
                     // Sizes are compared before hashing, so a resized file is rejected without
                     // being read.
-                    if (hashEntry.FileSize != filesystemEntry.FileSize)
+                    if (diskEntry.FileSize != listedEntry.FileSize)
                     {
-                        Tracer.Error("File size in hash list mismatch '" + hashEntry.FileName + "'");
+                        Tracer.Error("File size in hash list mismatch '" + diskEntry.FileName + "'");
                         return false;
                     }
 
-                    var computeHash = ComputeHash(hashEntry.FilePath, hashAlgorithm);
+                    var fileHash = ComputeHash(diskEntry.FilePath, hashAlgorithm);
                     // Hashes are compared as Base64 text, the same form that
                     // TryCreateHashFileContent stores.
-                    if (!computeHash.EqualsNoCase(filesystemEntry.HashBytes))
+                    if (!fileHash.EqualsNoCase(listedEntry.HashBytes))
                     {
-                        Tracer.Error("File hash value in hash list mismatch '" + hashEntry.FileName + "'");
+                        Tracer.Error("File hash value in hash list mismatch '" + diskEntry.FileName + "'");
                         return false;
                     }
                 }
