@@ -46,14 +46,14 @@ namespace Zalbevan.Service
 
                 // The as-cast drops null and text items, so this holds the first visible image
                 // item, or null if there is none.
-                var defaultSize = actionIcon.Items.Where(item => (item as ActionIconImageItem)?.IsVisible == true).FirstOrDefault() as ActionIconImageItem;
-                var defaultSourceX = 0;
-                var defaultSourceY = 0;
+                var defaultImageItem = actionIcon.Items.Where(item => (item as ActionIconImageItem)?.IsVisible == true).FirstOrDefault() as ActionIconImageItem;
+                var fullWidth = 0;
+                var fullHeight = 0;
                 var defaultSourceWidth = 0;
                 var defaultSourceHeight = 0;
 
-                if (defaultSize != null
-                    && defaultSize.IsVisible
+                if (defaultImageItem != null
+                    && defaultImageItem.IsVisible
                     && (flags & ActionImageBuilderFlags.UseImageDefaultBackgroundColor) != 0)
                 {
                     // Only the first visible image item is drawn
@@ -69,18 +69,18 @@ namespace Zalbevan.Service
                     // Example: if the default area scales to 80 pixels wide, the width becomes 40
                     // and the destination moves right by (80 - 40) / 5 = 8; integer division
                     // truncates at each step.
-                    if (BitmapImageExtensions.IsVectorImage(defaultSize.Image) && (flags & ActionImageBuilderFlags.ScaleBackground) != 0)
+                    if (BitmapImageExtensions.IsVectorImage(defaultImageItem.Image) && (flags & ActionImageBuilderFlags.ScaleBackground) != 0)
                     {
                         // Vector images are scaled down to follow the Golden Ratio for icon scaling
-                        defaultSourceX = defaultSourceWidth;
-                        defaultSourceY = defaultSourceHeight;
+                        fullWidth = defaultSourceWidth;
+                        fullHeight = defaultSourceHeight;
                         defaultSourceWidth = defaultSourceWidth * 5 / 10;
                         defaultSourceHeight = defaultSourceHeight * 5 / 10;
-                        destinationX = destinationX + ((defaultSourceX - defaultSourceWidth) / 5);
-                        destinationY = destinationY + ((defaultSourceY - defaultSourceHeight) / 5);
+                        destinationX = destinationX + ((fullWidth - defaultSourceWidth) / 5);
+                        destinationY = destinationY + ((fullHeight - defaultSourceHeight) / 5);
                     }
 
-                    DrawImageItem(defaultSize, destinationX, destinationY, defaultSourceWidth, defaultSourceHeight, bitmapBuilder);
+                    DrawImageItem(defaultImageItem, destinationX, destinationY, defaultSourceWidth, defaultSourceHeight, bitmapBuilder);
 
                     // Returning here means the highlight overlay below is not applied on this
                     // path.
@@ -144,17 +144,17 @@ namespace Zalbevan.Service
                 }
 
                 // Highlight overlay
-                var highlightIconItem = (Int32)(flags & ActionImageBuilderFlags.DrawBordersForItemWithIndex) >> (Int32)ActionImageBuilderFlags.LastEntryBitIndex;
+                var highlightItemNumber = (Int32)(flags & ActionImageBuilderFlags.DrawBordersForItemWithIndex) >> (Int32)ActionImageBuilderFlags.LastEntryBitIndex;
                 // The masked flag bits, shifted down by LastEntryBitIndex, give a 1-based item
                 // number where 0 means no highlight; for example, an encoded 3 outlines Items[2].
-                if (highlightIconItem > 0)
+                if (highlightItemNumber > 0)
                 {
                     // The encoded number must not exceed the item count, because it indexes Items
                     // directly.
-                    ConvertToGoldenCoordinates(actionIcon.Items[highlightIconItem - 1], out var x, out var y, out var width2, out var height2, width, height);
-                    var colorSum = (backgroundColor.R + backgroundColor.G + backgroundColor.B) / 3;
-                    var borderColor = colorSum > 180 ? BitmapColor.Black : BitmapColor.White;
-                    bitmapBuilder.DrawRectangle(x, y, width2, height2, borderColor);
+                    ConvertToGoldenCoordinates(actionIcon.Items[highlightItemNumber - 1], out var x, out var y, out var highlightWidth, out var highlightHeight, width, height);
+                    var averageBrightness = (backgroundColor.R + backgroundColor.G + backgroundColor.B) / 3;
+                    var borderColor = averageBrightness > 180 ? BitmapColor.Black : BitmapColor.White;
+                    bitmapBuilder.DrawRectangle(x, y, highlightWidth, highlightHeight, borderColor);
                 }
 
                 return bitmapBuilder.ToImage();
@@ -164,8 +164,8 @@ namespace Zalbevan.Service
         /// <summary>
         /// Math.Round rounds halves to even by default, so 10.5 becomes 10 and 11.5 becomes 12.
         /// </summary>
-        private static Int32 ConvertFontSize(Single actionFontSize, Double scale)
-            => Convert.ToInt32(Math.Round(scale * actionFontSize));
+        private static Int32 ConvertFontSize(Single baseSize, Double scale)
+            => Convert.ToInt32(Math.Round(scale * baseSize));
 
         /// <summary>
         /// A null image draws nothing. Vector images are rasterized at the target size in
@@ -200,18 +200,18 @@ namespace Zalbevan.Service
         /// <summary>
         /// This overload reads the item's Area and passes it on.
         /// </summary>
-        private static void ConvertToGoldenCoordinates(ActionIconItem item, out Int32 x, out Int32 y, out Int32 width, out Int32 height, Int32 practiceWidth, Int32 practiceHeight)
-            => ConvertToGoldenCoordinates(item.Area, out x, out y, out width, out height, practiceWidth, practiceHeight);
+        private static void ConvertToGoldenCoordinates(ActionIconItem item, out Int32 x, out Int32 y, out Int32 width, out Int32 height, Int32 targetWidth, Int32 targetHeight)
+            => ConvertToGoldenCoordinates(item.Area, out x, out y, out width, out height, targetWidth, targetHeight);
 
         /// <summary>
         /// Each coordinate is multiplied by the target size / 57 (ActionIconArea's full size) and
         /// rounded half to even; on a 114-pixel icon, X = 10 maps to 20 and Width = 57 maps to the full 114.
         /// </summary>
-        private static void ConvertToGoldenCoordinates(ActionIconArea area, out Int32 x, out Int32 y, out Int32 width, out Int32 height, Int32 UHDWidth, Int32 UHDHeight)
+        private static void ConvertToGoldenCoordinates(ActionIconArea area, out Int32 x, out Int32 y, out Int32 width, out Int32 height, Int32 targetWidth, Int32 targetHeight)
         {
             // Scaling for Golden Ratio
-            var scaleFactorX = UHDWidth / 57.0;
-            var scaleFactorY = UHDHeight / 57.0;
+            var scaleFactorX = targetWidth / 57.0;
+            var scaleFactorY = targetHeight / 57.0;
             x = (Int32)Math.Round(area.X * scaleFactorX);
             y = (Int32)Math.Round(area.Y * scaleFactorY);
             width = (Int32)Math.Round(area.Width * scaleFactorX);

@@ -93,7 +93,7 @@ namespace Zalbevan.Service
             // Builds the verb command line, e.g. key "Zalbevan.Service.InstallHelper" gives the quoted
             // exePath + " Zalbevan.Service.InstallHelper \"%1\"", where %1 is the path of the file the
             // shell opens.
-            string getRegistryString(string key) =>
+            string buildVerbCommand(string key) =>
                 "\"" + exePath + "\" " + key + " \"%1\"";
 
             try
@@ -123,13 +123,13 @@ namespace Zalbevan.Service
                     || !RegisterFileExtensionVerb(
                         Lplug4FileExtension,
                         "open",
-                        getRegistryString("zalbevan.serviceandservicesdk"),
+                        buildVerbCommand("zalbevan.serviceandservicesdk"),
                         "Open in " + displayName,
                         exePath)
                     || !RegisterFileExtensionVerb(
                         Lplug4FileExtension,
                         "install",
-                        getRegistryString("Zalbevan.Service.InstallHelper"),
+                        buildVerbCommand("Zalbevan.Service.InstallHelper"),
                         "Install " + displayName,
                         exePath))
                 {
@@ -146,13 +146,13 @@ namespace Zalbevan.Service
                         !RegisterFileExtensionVerb(
                             fileExtension,
                             "open",
-                            getRegistryString("Zalbevan.Service.ContentService"),
+                            buildVerbCommand("Zalbevan.Service.ContentService"),
                             "Open in " + displayName,
                             exePath) ||
                         !RegisterFileExtensionVerb(
                             fileExtension,
                             "install",
-                            getRegistryString("Zalbevan.Service.InstallHelper"),
+                            buildVerbCommand("Zalbevan.Service.InstallHelper"),
                             "Install " + displayName,
                             exePath))
                     {
@@ -255,7 +255,7 @@ namespace Zalbevan.Service
 
         public static bool RegisterFileExtensionVerb(string fileExtension, string verb, string command, string verbDisplayName, string iconPath)
         {
-            string verbCommandHKEY;
+            string verbKey;
 
             var fileExtensionHKEY = string.Empty;
 
@@ -264,14 +264,14 @@ namespace Zalbevan.Service
             // shell\install.
             GetVariables(ref fileExtension, ref verb, out var fileExtensionVerbHKEY);
             if (!Registry64.CreateSubKey(HKEY_CURRENT_USER, ClassesRoot, fileExtensionVerbHKEY, out fileExtensionHKEY, null)
-                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, fileExtensionHKEY, @"shell\" + verb, out verbCommandHKEY, verbDisplayName)
-                || !Registry64.WriteValue(HKEY_CURRENT_USER, verbCommandHKEY, "Icon", iconPath))
+                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, fileExtensionHKEY, @"shell\" + verb, out verbKey, verbDisplayName)
+                || !Registry64.WriteValue(HKEY_CURRENT_USER, verbKey, "Icon", iconPath))
             {
                 return false;
             }
 
             // The command subkey gets the full command line that the shell runs for this verb.
-            return Registry64.CreateSubKey(HKEY_CURRENT_USER, verbCommandHKEY, "command", command);
+            return Registry64.CreateSubKey(HKEY_CURRENT_USER, verbKey, "command", command);
         }
 
         public static bool UnregisterFileExtension(string fileExtension)
@@ -325,14 +325,14 @@ namespace Zalbevan.Service
             // chain and leaves the later keys unwritten.
             if (!Registry64.CreateSubKey(HKEY_CURRENT_USER, ClassesRoot, protocolName, out var protocolNameHKEY, "URL:Protocol")
                 || !Registry64.WriteValue(HKEY_CURRENT_USER, protocolNameHKEY, "", "")
-                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"DefaultIcon", out var keyHKEY, iconPath)
-                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"shell\open", out var keyHKEY2, "") || !Registry64.WriteValue(HKEY_CURRENT_USER, protocolNameHKEY, "URL Protocol", ""))
+                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"DefaultIcon", out _, iconPath)
+                || !Registry64.CreateSubKey(HKEY_CURRENT_USER, protocolNameHKEY, @"shell\open", out var shellOpenKey, "") || !Registry64.WriteValue(HKEY_CURRENT_USER, protocolNameHKEY, "URL Protocol", ""))
             {
                 return false;
             }
 
             // The command subkey under shell\open holds the handler command line.
-            return Registry64.CreateSubKey(HKEY_CURRENT_USER, keyHKEY2, @"command", out var _, protocolHandlerCommand);
+            return Registry64.CreateSubKey(HKEY_CURRENT_USER, shellOpenKey, @"command", out var _, protocolHandlerCommand);
         }
 
         public static bool UnregisterProtocol(string protocolName)

@@ -33,7 +33,7 @@ namespace Zalbevan.Service
         /// This channel name is passed to Connect together with the path from
         /// ControlBus.GetServerName.
         /// </summary>
-        public ControlBusClient() => this.ChannelName = "Zalbevan_service_c";
+        public ControlBusClient() => this.ChannelName = ControlBusMessageHandler.ServiceChannelName;
 
         public Boolean Connect()
         {
@@ -257,8 +257,7 @@ namespace Zalbevan.Service
             if (response.Failed)
             {
                 // When the service sends no text, the numeric code is used instead.
-                var message = response.ErrorMessage.IsNullOrEmpty() ? $"Error code {response.ErrorCode}" : response.ErrorMessage;
-                this.LastErrorMessage = message;
+                this.LastErrorMessage = response.ErrorMessage.IsNullOrEmpty() ? $"Error code {response.ErrorCode}" : response.ErrorMessage;
 
                 return false;
             }
@@ -341,9 +340,7 @@ namespace Zalbevan.Service
                 // arrived before the call are therefore not counted.
                 this._serverEventWaitHandle.Reset();
 
-                var startDatetime = DateTime.Now;
-
-                var endDatetime = startDatetime.AddMilliseconds(timeout);
+                var endDatetime = DateTime.Now.AddMilliseconds(timeout);
 
                 while (this._serverEventWaitHandle.WaitOne(timeout)) // Wait for event or timeout
                 {

@@ -232,7 +232,7 @@ namespace Zalbevan.Service
                     {
                         // The existence check keeps RemoveService from being called for a path
                         // that has no service host.
-                        if (_server.WebSocketServices.TryGetServiceHost(rootPath, out var unused))
+                        if (_server.WebSocketServices.TryGetServiceHost(rootPath, out _))
                         {
                             _server.WebSocketServices.RemoveService(rootPath);
                         }
@@ -356,9 +356,9 @@ namespace Zalbevan.Service
 
                     // Binary frames are transformed with SimpleEncrypt(73) and then decoded as
                     // UTF-8, so endpoints only ever receive strings.
-                    var s = System.Text.Encoding.UTF8.GetString(eventArgs.RawData.SimpleEncrypt(73));
+                    var messageText = System.Text.Encoding.UTF8.GetString(eventArgs.RawData.SimpleEncrypt(73));
 
-                    _endpoint.OnClientMessage(this.ID, s);
+                    _endpoint.OnClientMessage(this.ID, messageText);
 
                     return;
                 }

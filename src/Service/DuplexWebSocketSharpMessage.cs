@@ -148,17 +148,16 @@ namespace Zalbevan.Service
 
             try
             {
-                var obj = this.Data;
                 // A direct type match is tried first, so data that is already a T is returned as
                 // is, with no copy.
-                if (obj is T cobj)
+                if (this.Data is T typedData)
                 {
-                    value = cobj;
+                    value = typedData;
                     success = true;
                 }
-                else if (this.Data is JObject jobj)
+                else if (this.Data is JObject jsonObject)
                 {
-                    value = jobj.ToObject<T>();
+                    value = jsonObject.ToObject<T>();
                     success = true;
                 }
             }
@@ -498,7 +497,7 @@ namespace Zalbevan.Service
                 this.ClientId = request.ClientId;
                 // Ticks are 100 ns each, so dividing by 10000 gives milliseconds. A request
                 // created 2,500,000 ticks earlier yields 250.
-                this.ResponseTime = (DateTime.Now.Ticks - request.CreatedTicks) / 10000;
+                this.ResponseTime = (DateTime.Now.Ticks - request.CreatedTicks) / TimeSpan.TicksPerMillisecond;
             }
         }
 
