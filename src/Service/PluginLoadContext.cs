@@ -18,8 +18,8 @@ namespace Zalbevan.Service
         /// The context name is the plugin file name; the flag is passed to the base as its second
         /// argument.
         /// </summary>
-        public PluginLoadContext(String pluginFilePath, Boolean isMainContext)
-            : base(Path.GetFileName(pluginFilePath), isMainContext)
+        public PluginLoadContext(String pluginFilePath, Boolean isCollectible)
+            : base(Path.GetFileName(pluginFilePath), isCollectible)
         {
             this._pluginDirectory = new DirectoryInfo(Path.GetDirectoryName(pluginFilePath));
         }

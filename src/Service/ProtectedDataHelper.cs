@@ -34,13 +34,13 @@ namespace Zalbevan.Service
                 var byteCount = 55 + dynamicEntropy.Length + protectedData.Length;
                 using var memoryStream = new MemoryStream(byteCount);
                 using var writer = new BinaryWriter(memoryStream);
-                writer.Write((UInt32)ProtectedDataHelper.ProtectedDataHeader);
+                writer.Write(ProtectedDataHelper.ProtectedDataHeader);
                 writer.Write(byteCount);
                 writer.Write(dynamicEntropy.Length);
                 writer.Write(dynamicEntropy);
                 writer.Write(protectedData.Length);
                 writer.Write(protectedData);
-                writer.Write((UInt32)ProtectedDataHelper.ProtectedDataVersion1);
+                writer.Write(ProtectedDataHelper.ProtectedDataVersion1);
 
                 return ProtectInternal(memoryStream.GetBuffer());
             }

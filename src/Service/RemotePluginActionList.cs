@@ -68,13 +68,13 @@ namespace Zalbevan.Service
         {
             // Set here as well as in the other constructor so deserialized adjustments also carry
             // type 2.
-            this.ActionType = 2;
+            this.ActionType = (Int32)RemotePluginActionType.Adjustment;
         }
 
         public RemotePluginAdjustmentModel(string name, string displayName, string description, string groupName, string resetCommandName)
             : base(name, displayName, description, groupName)
         {
-            this.ActionType = 2;
+            this.ActionType = (Int32)RemotePluginActionType.Adjustment;
             this.ResetCommandName = resetCommandName;
             // HasReset is derived once from the name; setting ResetCommandName later does not
             // update it.
@@ -87,13 +87,13 @@ namespace Zalbevan.Service
         public RemotePluginCommandModel()
         {
             // Set here as well so deserialized commands also carry type 1.
-            this.ActionType = 1;
+            this.ActionType = (Int32)RemotePluginActionType.Command;
         }
 
         public RemotePluginCommandModel(string name, string displayName, string description, string groupName)
             : base(name, displayName, description, groupName)
         {
-            this.ActionType = 1;
+            this.ActionType = (Int32)RemotePluginActionType.Command;
         }
     }
 }

@@ -46,9 +46,9 @@ namespace Zalbevan.Service
                 var processId = Environment.ProcessId;
                 // The process id and event id in the name keep records from different processes
                 // and events in separate files.
-                var fileName = Path.Combine(Tracer.GetLogFileDirectory(), "errormondiag", $"{Tracer.GetDateTime()}_{reason}_{sentryEvent.Level}_{processId}_{id}.json");
+                var filePath = Path.Combine(Tracer.GetLogFileDirectory(), "errormondiag", $"{Tracer.GetDateTime()}_{reason}_{sentryEvent.Level}_{processId}_{id}.json");
 
-                JsonHelpers.SerializeAnyObjectToFile(ExtractEventData(sentryEvent, id), fileName);
+                JsonHelpers.SerializeAnyObjectToFile(ExtractEventData(sentryEvent, id), filePath);
 
             }
             catch (Exception ex)
@@ -69,7 +69,7 @@ namespace Zalbevan.Service
         /// </summary>
         private static Dictionary<string, object> ExtractException(Exception exception)
         {
-            var ex = new Dictionary<string, object>
+            var exceptionData = new Dictionary<string, object>
             {
                 { "type", exception.GetType().FullName },
                 { "message", exception.Message },
@@ -80,10 +80,10 @@ namespace Zalbevan.Service
 
             if (exception.InnerException != null)
             {
-                ex["innerException"] = ExtractException(exception.InnerException);
+                exceptionData["innerException"] = ExtractException(exception.InnerException);
             }
 
-            return ex;
+            return exceptionData;
         }
     }
 }

@@ -41,11 +41,11 @@ namespace Zalbevan.Service
         {
             // The fixed port is opt-in: the Plugin/useFixedPort setting defaults to false, so
             // normally a free port from NetworkHelpers is returned.
-            var flag = ZalbevanSettings.Instance.Get("useFixedPort", false, "Plugin");
+            var useFixedPort = ZalbevanSettings.Instance.Get("useFixedPort", false, "Plugin");
             
-            Tracer.Trace("GetFixedOrFreeTcpPort: " + (flag ? "UsingFixedPort" : "UsingFreePort") + " [" + fixedPort + "]");
+            Tracer.Trace("GetFixedOrFreeTcpPort: " + (useFixedPort ? "UsingFixedPort" : "UsingFreePort") + " [" + fixedPort + "]");
             
-            var port = flag ? fixedPort : NetworkHelpers.GetFreeTcpPort();
+            var port = useFixedPort ? fixedPort : NetworkHelpers.GetFreeTcpPort();
             
             // Zero means no usable port, either because no free one was found or because a fixed
             // port of 0 was passed; only a warning is logged and the 0 is still returned, so
@@ -143,7 +143,7 @@ namespace Zalbevan.Service
         /// <param name="hostName">Host name.</param>
         /// <param name="addressFamily">IPv4 / IPv6.</param>
         /// <returns>TRUE when host name can be resolved.</returns>
-        internal static bool HostNameToAddressResolveable(string hostName, AddressFamily addressFamily)
+        internal static bool HostNameToAddressResolvable(string hostName, AddressFamily addressFamily)
         {
             // Any failure, such as an unknown host, a null name or a network error, is caught and
             // reported as false, so the method never throws.

@@ -47,9 +47,9 @@ namespace Zalbevan.Service
             }
             // A nonzero return from ShellExecute counts as failure, and the error number from the
             // second out value is logged.
-            if (NativeApiNoGui.NativeMethods.ShellExecute(arguments, out _, out var num) != 0)
+            if (NativeApiNoGui.NativeMethods.ShellExecute(arguments, out _, out var errorNumber) != 0)
             {
-                Tracer.Warning("Failed to open " + CommonStrings.ZalbevanBundleIdentifier + ". Error: " + num + ". Arguments: " + arguments);
+                Tracer.Warning("Failed to open " + CommonStrings.ZalbevanBundleIdentifier + ". Error: " + errorNumber + ". Arguments: " + arguments);
 
                 return false;
             }
@@ -63,7 +63,7 @@ namespace Zalbevan.Service
             Tracer.Trace("Waiting for service to start");
             // Polls every 105 ms: the default 120000 ms gives 120000 / 105 = 1142 checks, and
             // Math.Max keeps at least one check for timeouts under 105 ms.
-            for (var index = 0; index < Math.Max(1, Convert.ToInt32(timeoutInMilliseconds / 105)); index += 1)
+            for (var index = 0; index < Math.Max(1, timeoutInMilliseconds / 105); index += 1)
             {
                 if (ZalbevanTool.IsServiceReady())
                 {
@@ -89,7 +89,7 @@ namespace Zalbevan.Service
         public static Boolean WaitForServiceToStop(Int32 timeoutInMilliseconds = 60000)
         {
             Tracer.Trace("Waiting for service to stop");
-            for (var index = 0; index < Math.Max(1, Convert.ToInt32(timeoutInMilliseconds / 105)); index += 1)
+            for (var index = 0; index < Math.Max(1, timeoutInMilliseconds / 105); index += 1)
             {
                 if (!ZalbevanTool.IsServiceRunning())
                 {

@@ -15,9 +15,9 @@ namespace Zalbevan.Service
 
     public abstract class ZalbevanWebSocketServerBase : IDisposable
     {
-        private String loggingDirectoryName = null;
+        private String loggingDirectoryPath = null;
 
-        private String loggingPortFilePath = null;
+        private String portFilePath = null;
 
         private readonly INativeApi nativeApi;
 
@@ -73,10 +73,10 @@ namespace Zalbevan.Service
                 }
                 else
                 {
-                    this.loggingDirectoryName = Path.Combine(Tracer.GetLogFileDirectory(), logDirectoryName);
+                    this.loggingDirectoryPath = Path.Combine(Tracer.GetLogFileDirectory(), logDirectoryName);
                     // The old log directory is cleared on every start, even when logging then
                     // turns out to be disabled.
-                    IoHelpers.DeleteDirectory(this.loggingDirectoryName);
+                    IoHelpers.DeleteDirectory(this.loggingDirectoryPath);
 
                     if (Tracer.IsWebSocketLoggingEnabled())
                     {
@@ -86,7 +86,7 @@ namespace Zalbevan.Service
                     {
                         // A null directory name is the switch that makes WriteMessageToFile do
                         // nothing.
-                        this.loggingDirectoryName = null;
+                        this.loggingDirectoryPath = null;
                         Tracer.Trace("ZalbevanWebSocketServerBase.StartServer: No logging");
                     }
                 }
@@ -107,8 +107,8 @@ namespace Zalbevan.Service
                 {
                     // The path is kept so StopServer can delete the same file. Without a port file
                     // name it stays null and nothing is deleted.
-                    this.loggingPortFilePath = Path.Combine(Helpers.GetZalbevanTempDirectory(), portFileName);
-                    IoHelpers.WriteTextFile(this.loggingPortFilePath, this.Port.ToString());
+                    this.portFilePath = Path.Combine(Helpers.GetZalbevanTempDirectory(), portFileName);
+                    IoHelpers.WriteTextFile(this.portFilePath, this.Port.ToString());
                 }
 
                 Tracer.Trace($"ZalbevanWebSocketServerBase.StartServer: Server listening on port {this.Port}");
@@ -134,11 +134,11 @@ namespace Zalbevan.Service
                 {
                     Tracer.Trace($"ZalbevanWebSocketServerBase.StopServer: Stopping server on port {this.Port} ...");
 
-                    if (String.IsNullOrEmpty(this.loggingPortFilePath) == false)
+                    if (String.IsNullOrEmpty(this.portFilePath) == false)
                     {
                         // Removed before stopping so companion apps stop finding a port that is
                         // about to close.
-                        IoHelpers.DeleteFile(this.loggingPortFilePath);
+                        IoHelpers.DeleteFile(this.portFilePath);
                     }
 
                     this.WebSocketServer.Stop();
@@ -177,18 +177,18 @@ namespace Zalbevan.Service
                 // WebSocketRequest parameter and an Object return type. Its name must match
                 // request.Name ignoring case. With several overloads or case variants, the first
                 // one reflection returns wins.
-                var methodInfo = this.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(aItem =>
+                var methodInfo = this.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(method =>
                 {
-                    var parameters = aItem.GetParameters();
+                    var parameters = method.GetParameters();
                   
                     // Check parameters and return type
-                    if (parameters.Length != 1 || parameters[0].ParameterType != typeof(WebSocketRequest)|| aItem.ReturnType != typeof(Object))
+                    if (parameters.Length != 1 || parameters[0].ParameterType != typeof(WebSocketRequest)|| method.ReturnType != typeof(Object))
                     {
                         return false;
                     }
 
                     // Check the name
-                    if (aItem.Name.EqualsNoCase(request.Name) == false)
+                    if (method.Name.EqualsNoCase(request.Name) == false)
                     {
                         return false;
                     }
@@ -430,17 +430,17 @@ namespace Zalbevan.Service
             public DeviceType GetDeviceType()
             {
                 // Throws for a missing parameter and also for one that maps to Unknown.
-                var dt = this.GetRequiredParameterString("DeviceType").ToDeviceType();
-                if (dt != DeviceType.Unknown)
+                var deviceType = this.GetRequiredParameterString("DeviceType").ToDeviceType();
+                if (deviceType != DeviceType.Unknown)
                 {
-                    return dt;
+                    return deviceType;
                 }
 
                 throw this.GetParameterException("DeviceType");
             }
 
             public DeviceType GetDeviceType(DeviceType defaultDeviceType) =>
-                this.GetParameterString("DeviceType").TryParseDeviceType(out var dt) ? dt : defaultDeviceType;
+                this.GetParameterString("DeviceType").TryParseDeviceType(out var deviceType) ? deviceType : defaultDeviceType;
 
             public String GetApplicationName() => this.GetRequiredParameterString("ApplicationName");
 
@@ -725,7 +725,7 @@ namespace Zalbevan.Service
               
                 // Sends only when at least one service is registered, which avoids walking a
                 // stopped or null server.
-                if (this.WebSocketServer?.WebSocketServices?.Count is Int32 sessionCount && sessionCount > 0)
+                if (this.WebSocketServer?.WebSocketServices?.Count is Int32 serviceCount && serviceCount > 0)
                 {
                     foreach (var host in this.WebSocketServer.WebSocketServices.Hosts)
                     {
@@ -750,8 +750,7 @@ namespace Zalbevan.Service
         {
             try
             {
-                var errorResponse = this.GetErrorResponse(request, ex);
-                return this.SerializeResponse(errorResponse);
+                return this.SerializeResponse(this.GetErrorResponse(request, ex));
             }
             catch(Exception serializeEx)
             {
@@ -767,7 +766,7 @@ namespace Zalbevan.Service
                 Tracer.Warning($"ZalbevanWebSocketServerBase.GetErrorResponse: Id={request?.Id}, Name={request?.Name}", ex);
 
                 // ZalbevanException and ZalbevanWebSocketException carry a code; every other exception reports -1.
-                var statusCode = ex is ZalbevanException lkEx ? lkEx.ErrorCode : ex is ZalbevanWebSocketException wsEx ? wsEx.ErrorCode : -1;
+                var statusCode = ex is ZalbevanException zalbevanEx ? zalbevanEx.ErrorCode : ex is ZalbevanWebSocketException wsEx ? wsEx.ErrorCode : -1;
                 return new WebSocketResponse(request, ex.Message, statusCode);
             }
             catch (Exception newEx)
@@ -785,18 +784,18 @@ namespace Zalbevan.Service
         /// </summary>
         private void WriteMessageToFile(Int32 id, String name, String message, Int64 responseTime)
         {            
-            if (String.IsNullOrEmpty(this.loggingDirectoryName))
+            if (String.IsNullOrEmpty(this.loggingDirectoryPath))
             {
                 return;
             }
 
             try
             {
-                var path = Path.Combine(this.loggingDirectoryName, $"{Tracer.GetDateTime()}-{id}-{ToFileNamePart(name)}-{(responseTime >= 0 ? "RESPONSE" : "REQUEST")}.txt");
+                var path = Path.Combine(this.loggingDirectoryPath, $"{Tracer.GetDateTime()}-{id}-{ToFileNamePart(name)}-{(responseTime >= 0 ? "RESPONSE" : "REQUEST")}.txt");
 
                 // The trailing separator keeps a sibling folder such as "Logs2" from passing as a
                 // child of "Logs".
-                var directoryPath = Path.GetFullPath(this.loggingDirectoryName).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var directoryPath = Path.GetFullPath(this.loggingDirectoryPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // Request names come from clients, so a file path resolving outside the log
                 // directory is refused.
                 if (Path.GetFullPath(path).StartsWith(directoryPath, StringComparison.Ordinal) == false)
@@ -806,7 +805,7 @@ namespace Zalbevan.Service
                 }
 
                 // The directory is created on demand because StartServer deleted it.
-                IoHelpers.EnsureDirectoryExists(this.loggingDirectoryName);
+                IoHelpers.EnsureDirectoryExists(this.loggingDirectoryPath);
                 File.WriteAllText(path, message);
             }
             catch (Exception ex)
