@@ -314,21 +314,21 @@ namespace Zalbevan.Service
                 var referencedAssemblyName = args.Name.SplitByFirst(',')[0];
 
                 // Step 1: First resolve any plugin dependency
-                var assemblyServiceIsta = Assembly.GetExecutingAssembly();
-                var assemblyServiceDir = assemblyServiceIsta.GetFilePath();
+                var serviceAssembly = Assembly.GetExecutingAssembly();
+                var assemblyServiceDir = serviceAssembly.GetFilePath();
 
-                var referencedAssemblies = assemblyServiceIsta.GetReferencedAssemblies();
+                var referencedAssemblies = serviceAssembly.GetReferencedAssemblies();
                 for (var i = 0; i < referencedAssemblies.Length; i++)
                 {
-                    var referencedAssemblyName2 = referencedAssemblies[i];
+                    var serviceReference = referencedAssemblies[i];
                     // Names are compared without regard to case, so a request for Foo matches a
                     // reference named foo.
-                    if (!referencedAssemblyName2.Name.EqualsNoCase(referencedAssemblyName)) continue;
+                    if (!serviceReference.Name.EqualsNoCase(referencedAssemblyName)) continue;
 
-                    Tracer.Trace($"PluginAssemblyLoader.OnAssemblyResolve: Resolving referenced assembly '{referencedAssemblyName2.FullName}'");
+                    Tracer.Trace($"PluginAssemblyLoader.OnAssemblyResolve: Resolving referenced assembly '{serviceReference.FullName}'");
                     // Loads by the reference's full name through the same context as the plugin,
                     // so the dependency sits beside it.
-                    var referencedAssembly = _pluginAssemblyLoadContext.LoadFromAssemblyName(referencedAssemblyName2);
+                    var referencedAssembly = _pluginAssemblyLoadContext.LoadFromAssemblyName(serviceReference);
                     Tracer.Trace($"PluginAssemblyLoader.OnAssemblyResolve: Loaded '{referencedAssembly.GetFilePathName()}'");
                     return referencedAssembly;
                 }

@@ -149,8 +149,8 @@ namespace Zalbevan.Service
                     return;
                 }
 
-                var contextInfo = new PluginChangedEventArgs(this.Plugin);
-                Helpers.BeginInvoke(handler, this, contextInfo);
+                var eventArgs = new PluginChangedEventArgs(this.Plugin);
+                Helpers.BeginInvoke(handler, this, eventArgs);
             }
         }
 

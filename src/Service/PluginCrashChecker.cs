@@ -48,21 +48,21 @@ namespace Zalbevan.Service
                 {
                     return false;
                 }
-                var textFile = IoHelpers.ReadTextFile(crashFilePath);
-                if (String.IsNullOrEmpty(textFile))
+                var crashedVersion = IoHelpers.ReadTextFile(crashFilePath);
+                if (String.IsNullOrEmpty(crashedVersion))
                 {
                     return false;
                 }
                 try
                 {
                     var assemblyVersion = GetAssemblyVersion(assemblyFilePath);
-                    if (textFile.EqualsNoCase(assemblyVersion))
+                    if (crashedVersion.EqualsNoCase(assemblyVersion))
                     {
-                        Tracer.Warning($"File {Path.GetFileName(assemblyFilePath)} MISMATCH Crash {textFile} Assembly {assemblyVersion}");
+                        Tracer.Warning($"File {Path.GetFileName(assemblyFilePath)} MISMATCH Crash {crashedVersion} Assembly {assemblyVersion}");
 
                         return true;
                     }
-                    Tracer.Trace($"File {Path.GetFileName(assemblyFilePath)} MATCH Crash {textFile} Assembly {assemblyVersion}");
+                    Tracer.Trace($"File {Path.GetFileName(assemblyFilePath)} MATCH Crash {crashedVersion} Assembly {assemblyVersion}");
 
                     return false;
                 }

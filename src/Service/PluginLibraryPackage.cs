@@ -13,7 +13,7 @@ namespace Zalbevan.Service
 
     public sealed class PluginLibraryPackage : IDisposable
     {
-        private readonly String PackageFilePath;
+        private readonly String _packageFilePath;
 
         private TemporaryDirectory _temporaryDirectory;
         private List<String> _fileList;
@@ -54,7 +54,7 @@ namespace Zalbevan.Service
         /// </summary>
         public PluginLibraryPackage(String packageFilePath)
         {
-            PackageFilePath = packageFilePath;
+            _packageFilePath = packageFilePath;
 
             if ( LibraryPackageMetadata.TryReadFromPackage(packageFilePath, out PluginLibraryPackageMetadata pluginPackageMetadata) )
             {
@@ -89,7 +89,7 @@ namespace Zalbevan.Service
 
                 defaultProfileFilePath = GetTemporaryDirectory().GetTempFileName();
 
-                if (ZipHelpers.ExtractToFile(PackageFilePath, fileName, defaultProfileFilePath))
+                if (ZipHelpers.ExtractToFile(_packageFilePath, fileName, defaultProfileFilePath))
                 {
                     return true;
                 }
@@ -108,10 +108,10 @@ namespace Zalbevan.Service
         {
             if (Metadata.IsNativePlugin)
             {
-                var filePath = Path.Combine(Metadata.GetPluginDirectoryName(), Metadata.PluginFileName);
+                var entryName = Path.Combine(Metadata.GetPluginDirectoryName(), Metadata.PluginFileName);
                 pluginAssemblyFilePath = GetTemporaryDirectory().GetTempFileName();
 
-                if (ZipHelpers.ExtractToFile(PackageFilePath, filePath, pluginAssemblyFilePath))
+                if (ZipHelpers.ExtractToFile(_packageFilePath, entryName, pluginAssemblyFilePath))
                 {
                     return true;
                 }
@@ -143,7 +143,7 @@ namespace Zalbevan.Service
         {
             if (_fileList == null)
             {
-                _fileList = ZipHelpers.GetFileNames(PackageFilePath);
+                _fileList = ZipHelpers.GetFileNames(_packageFilePath);
             }
 
             return _fileList;

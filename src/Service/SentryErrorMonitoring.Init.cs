@@ -284,12 +284,12 @@ namespace Zalbevan.Service
             }
         }
 
-        /// <summary>Deletes the process release records last written more than ProcessHistoryRetentionDays before utcNow.</summary>
+        /// <summary>Deletes the process release records last written more than ProcessHistoryRetention before utcNow.</summary>
         private static void CleanupProcessHistory(String directory, DateTime utcNow)
         {
             foreach (var file in new DirectoryInfo(directory).EnumerateFiles("*.json"))
             {
-                if (utcNow - file.LastWriteTimeUtc > ProcessHistoryRetentionDays)
+                if (utcNow - file.LastWriteTimeUtc > ProcessHistoryRetention)
                 {
                     IoHelpers.DeleteFile(file.FullName);
                 }

@@ -145,7 +145,7 @@ namespace Zalbevan.Service
         /// <summary>
         /// Together with the next key, this holds how many minidump uploads happened in the current
         /// window and when that window began. LoadDailyUploadCounter resets both once the window is
-        /// older than MinidumpRetryInterval.
+        /// older than MinidumpUploadWindow.
         /// </summary>
         private const string MinidumpUploadsTodayCounterName = "MinidumpUploadsToday";
 
@@ -165,11 +165,11 @@ namespace Zalbevan.Service
         /// <summary>
         /// Two hours; LoadDailyUploadCounter uses it as the length of the upload counter window.
         /// </summary>
-        private static readonly TimeSpan MinidumpRetryInterval = TimeSpan.FromHours(2);
+        private static readonly TimeSpan MinidumpUploadWindow = TimeSpan.FromHours(2);
 
         private const string SentryProcessHistoryDirectoryName = "SentryProcessHistory";
 
-        private static readonly TimeSpan ProcessHistoryRetentionDays = TimeSpan.FromDays(45);
+        private static readonly TimeSpan ProcessHistoryRetention = TimeSpan.FromDays(45);
 
         /// <summary>
         /// Read by every public entry point. Those that call EnsureSentryIsInitialized check it
@@ -183,7 +183,7 @@ namespace Zalbevan.Service
         /// Makes the IsSessionActive check and the start or end call in StartSession and EndSession
         /// one step across threads.
         /// </summary>
-        private static readonly object _global_session_lock = new();
+        private static readonly object _globalSessionLock = new();
 
         /// <summary>
         /// Trimmed so stray whitespace in the setting does not reach the endpoint; null when the
@@ -986,7 +986,7 @@ namespace Zalbevan.Service
                 return;
             }
 
-            lock(_global_session_lock)
+            lock(_globalSessionLock)
             {
                 try
                 {
@@ -1013,7 +1013,7 @@ namespace Zalbevan.Service
                 return;
             }
 
-            lock(_global_session_lock)
+            lock(_globalSessionLock)
             {
                 try
                 {
@@ -1599,8 +1599,7 @@ namespace Zalbevan.Service
             // uploads in this pass stay in the same window.
             var (uploadsToday, uploadWindowStartedUtc) = LoadDailyUploadCounter(DateTime.UtcNow);
 
-            const string lastProcessedMinidumpFileNameSettingName = LastOsCrashReportCheckedFileNameSettingName;
-            var lastProcessedMinidumpFileName = ZalbevanSettings.Instance.Get(lastProcessedMinidumpFileNameSettingName, null, section: "Service");
+            var lastProcessedMinidumpFileName = ZalbevanSettings.Instance.Get(LastOsCrashReportCheckedFileNameSettingName, null, section: "Service");
             var minidumpCandidates = SelectMinidumpCandidates(crashReportFolderPath,
                 options,
                 lastMinidumpCrashCheck.Value,
@@ -1770,12 +1769,12 @@ namespace Zalbevan.Service
 
         /// <summary>
         /// Returns the upload count and window start for the window containing referenceUtc. A
-        /// window older than MinidumpRetryInterval, or one that starts in the future, restarts at
+        /// window older than MinidumpUploadWindow, or one that starts in the future, restarts at
         /// referenceUtc with a count of zero. With the two-hour interval, a window begun 3 hours
         /// ago with 4 uploads returns (0, referenceUtc) and is saved. One begun 1 hour ago returns
         /// (4, its start) without writing.
         /// </summary>
-        internal static (int Attempts, DateTime WindowStartedUtc) LoadDailyUploadCounter(DateTime referenceUtc)
+        internal static (int UploadCount, DateTime WindowStartedUtc) LoadDailyUploadCounter(DateTime referenceUtc)
         {
             var settings = ZalbevanSettings.Instance;
             const string section = "Service";
@@ -1801,7 +1800,7 @@ namespace Zalbevan.Service
 
             // A missing count reads as 0.
             var uploadsToday = settings.Get<int>(MinidumpUploadsTodayCounterName, 0, section);
-            if (referenceUtc - uploadWindowStarted >= MinidumpRetryInterval || uploadWindowStarted > referenceUtc)
+            if (referenceUtc - uploadWindowStarted >= MinidumpUploadWindow || uploadWindowStarted > referenceUtc)
             {
                 uploadWindowStarted = referenceUtc;
                 uploadsToday = 0;
@@ -1820,11 +1819,11 @@ namespace Zalbevan.Service
         /// Writes the count and the window start together, the start in the round-trip format that
         /// LoadDailyUploadCounter parses.
         /// </summary>
-        internal static void SaveDailyUploadCounter(int attempts, DateTime windowStartedUtc)
+        internal static void SaveDailyUploadCounter(int uploadCount, DateTime windowStartedUtc)
         {
             var settings = ZalbevanSettings.Instance;
             const string section = "Service";
-            settings.Set(MinidumpUploadsTodayCounterName, attempts, section: section);
+            settings.Set(MinidumpUploadsTodayCounterName, uploadCount, section: section);
             settings.Set(
                 MinidumpUploadWindowStartedUtcCounterName,
                 windowStartedUtc.ToString("o", CultureInfo.InvariantCulture),

@@ -93,9 +93,9 @@ namespace Zalbevan.Service
         /// <returns></returns>
         public static string MakePluginName(string applicationName)
         {
-            // Names that lack the registry tag give null; otherwise everything after the first
-            // five characters is returned.
-            return applicationName.StartsWithExactly(CommonPaths.AppRegistryTag) ? applicationName.Substring(5) : null;
+            // Names that lack the registry tag give null; otherwise everything after the tag is
+            // returned.
+            return applicationName.StartsWithExactly(CommonPaths.AppRegistryTag) ? applicationName.Substring(CommonPaths.AppRegistryTag.Length) : null;
         }
 
         /// <summary>

@@ -33,8 +33,8 @@ namespace Zalbevan.Service
                 {
                     // GetDirectoryName gives the parent of the binary directory, so the bundle is
                     // looked for in that parent's LPTools folder.
-                    var binDir = Path.GetDirectoryName(Helpers.GetZalbevanBinaryDirectory());
-                    serviceToolPath = Path.Combine(binDir, "LPTools", "LPToolsCLI.bundle");
+                    var binParentDir = Path.GetDirectoryName(Helpers.GetZalbevanBinaryDirectory());
+                    serviceToolPath = Path.Combine(binParentDir, "LPTools", "LPToolsCLI.bundle");
                     if (!Directory.Exists(serviceToolPath))
                     {
                         Tracer.Error("ServiceTool doesn't exist at path!");

@@ -56,8 +56,8 @@ namespace Zalbevan.Service
                 Tracer.Trace($"{nameof(WebSocketMultiClient)}::{nameof(Connect)} rootPath=\"{rootPath}\"");
 
                 Int32 port = 0;
-                var path = Path.Combine(Helpers.GetZalbevanTempDirectory(), WebSocketMultiServer.PortFileName);
-                var portText = IoHelpers.ReadTextFile(path);
+                var portFilePath = Path.Combine(Helpers.GetZalbevanTempDirectory(), WebSocketMultiServer.PortFileName);
+                var portText = IoHelpers.ReadTextFile(portFilePath);
                 // A free port means no server is listening on it, so a missing, unparsable or
                 // unused port all fail the same way.
                 if (portText == null || !Int32.TryParse(portText.Trim(), out port) || port.IsTcpPortFree())
@@ -88,9 +88,9 @@ namespace Zalbevan.Service
                 Tracer.Trace($"{nameof(WebSocketMultiClient)}::{nameof(Connect)} Successfully connected");
                 return true;
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Tracer.Error(x, $"{nameof(WebSocketMultiClient)}::{nameof(Connect)} rootPath=\"{rootPath}\"");
+                Tracer.Error(ex, $"{nameof(WebSocketMultiClient)}::{nameof(Connect)} rootPath=\"{rootPath}\"");
                 return false;
             }
         }
@@ -108,9 +108,9 @@ namespace Zalbevan.Service
                 Tracer.Trace($"{nameof(WebSocketMultiClient)}::{nameof(Disconnect)} Disconnected");
                 return true;
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Tracer.Error(x, $"{nameof(WebSocketMultiClient)}::{nameof(Disconnect)} endpointUrl=\"{this._client.EndpointUrl}\"");
+                Tracer.Error(ex, $"{nameof(WebSocketMultiClient)}::{nameof(Disconnect)} endpointUrl=\"{this._client.EndpointUrl}\"");
                 return false;
             }
         }

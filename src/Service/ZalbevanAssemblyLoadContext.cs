@@ -109,26 +109,23 @@ namespace Zalbevan.Service
                         return null;
                     }
                     var assemblyInDefault = AssemblyLoadContext.Default.LoadFromAssemblyName(name);
-                    var fileLook = $"Search Default Folder File: \"{assemblyInDefault?.FullName}\" Path: \"{assemblyInDefault?.GetFilePathName()}\"";
-                    Tracer.Trace(fileLook);
+                    Tracer.Trace($"Search Default Folder File: \"{assemblyInDefault?.FullName}\" Path: \"{assemblyInDefault?.GetFilePathName()}\"");
 
                     return assemblyInDefault;
                 }
                 catch (Exception ex)
                 {
-                    var text = $"Search Default Folder Exception Name: \"{name}\"";
-                    Tracer.Error(ex, text);
+                    Tracer.Error(ex, $"Search Default Folder Exception Name: \"{name}\"");
 
                     // When the default context can't resolve the name, <name>.dll is loaded by
                     // path from the folder GetFilePath gives for the executing assembly; a failure
                     // here reaches the outer catch and yields null.
                     var path = Path.Combine(Assembly.GetExecutingAssembly().GetFilePath(), $"{name.Name}.dll");
 
-                    var entryFile = AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
-                    var entryLook = $"Search Default Folder File: \"{entryFile?.FullName}\" Path: \"{entryFile?.GetFilePathName()}\"";
-                    Tracer.Trace(entryLook);
+                    var assemblyFromPath = AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
+                    Tracer.Trace($"Search Default Folder File: \"{assemblyFromPath?.FullName}\" Path: \"{assemblyFromPath?.GetFilePathName()}\"");
 
-                    return entryFile;
+                    return assemblyFromPath;
                 }
             }
         }
@@ -162,11 +159,11 @@ namespace Zalbevan.Service
 
         private Boolean TryResolveUnmanagedDllToPath(String name, out String path)
         {
-            String Library(String id) => this._shadowCopyDirectory.EnumerateFiles(id, SearchOption.AllDirectories).FirstOrDefault()?.FullName;
+            String FindLibrary(String fileName) => this._shadowCopyDirectory.EnumerateFiles(fileName, SearchOption.AllDirectories).FirstOrDefault()?.FullName;
             // Tries the exact name, then with .so, then with .dylib, taking the first match at any
             // depth: "libfoo" checks "libfoo", "libfoo.so" and "libfoo.dylib". A missing folder
             // throws here, and LoadUnmanagedDll catches it.
-            path = Library(name) ?? Library($"{name}.so") ?? Library($"{name}.dylib");
+            path = FindLibrary(name) ?? FindLibrary($"{name}.so") ?? FindLibrary($"{name}.dylib");
             return path != null;
         }
 

@@ -127,8 +127,7 @@ namespace Zalbevan.Service
         protected override Boolean SendMessage(String clientId, String channelName, Byte[] message)
         {
             // clientId is not used because this client has one connection to one server.
-            var returnValue = this._zalbevanClient.SendMessage(channelName, LogiConnectionFlags.None, message);
-            return returnValue;
+            return this._zalbevanClient.SendMessage(channelName, LogiConnectionFlags.None, message);
         }
     }
 }
