@@ -64,10 +64,10 @@ namespace Zalbevan
                     {
                         stream.Seek(0, SeekOrigin.Begin);
 
-                        var length_ = reader.ReadUInt32();
+                        var storedLength = reader.ReadUInt32();
                         // The stored length is a UInt32, so a file of 4 GiB or more never matches
                         // here.
-                        if (length_ != length)
+                        if (storedLength != length)
                         {
                             Tracer.Error($"{nameof(FastDictionaryFile)}: Stream length does not match value in file header.");
                             return false;

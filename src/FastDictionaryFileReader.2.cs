@@ -85,19 +85,19 @@ namespace Zalbevan
                     }
 
                     // The index offset follows the count at block size + 4.
-                    var position = _reader.ReadUInt32();
-                    _stream.Seek(position, SeekOrigin.Begin);
+                    var indexOffset = _reader.ReadUInt32();
+                    _stream.Seek(indexOffset, SeekOrigin.Begin);
 
                     _dictionary.Clear();
 
                     for (var index = 0; index < this.Count; index++)
                     {
-                        var key = _reader.ReadUInt64();
-                        var value = _reader.ReadUInt32();
+                        var hash = _reader.ReadUInt64();
+                        var entryOffset = _reader.ReadUInt32();
 
                         // Indexer assignment means a repeated hash keeps the last offset instead
                         // of throwing.
-                        _dictionary[key] = value;
+                        _dictionary[hash] = entryOffset;
                     }
 
                     this.IsOpen = true;
@@ -219,7 +219,7 @@ namespace Zalbevan
                 {
                     _stream.Seek(position, SeekOrigin.Begin);
 
-                    var key = _reader.ReadByte();
+                    var scrambleByte = _reader.ReadByte();
                     var length = _reader.ReadUInt32();
 
                     if (length == 0)
@@ -231,7 +231,7 @@ namespace Zalbevan
                     else
                     {
                         value = _reader.ReadBytes((Int32)length);
-                        value.Xor(key);
+                        value.Xor(scrambleByte);
                     }
 
                     return true;

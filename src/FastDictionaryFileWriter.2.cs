@@ -49,22 +49,22 @@ namespace Zalbevan
             {
                 Tracer.Verbose($"{nameof(FastDictionaryFileWriter)}: Closing '{_dictionaryFilePath}'.");
 
-                Int64 positionOfLength = 0;
+                Int64 indexOffset = 0;
 
                 while (true)
                 {
                     // The index goes after the last entry. Its start offset is stored at block
                     // size + 4 and the count at block size, where the reader expects them. Offsets
                     // are cast to UInt32, so they must stay below 4 GiB.
-                    positionOfLength = _writer.BaseStream.Position;
+                    indexOffset = _writer.BaseStream.Position;
 
                     _writer.Seek(Knuth.HardDriveBlockSize + sizeof(UInt32), SeekOrigin.Begin);
-                    _writer.Write((UInt32)positionOfLength);
+                    _writer.Write((UInt32)indexOffset);
 
                     _writer.Seek(Knuth.HardDriveBlockSize, SeekOrigin.Begin);
                     _writer.Write((UInt32)_sorted.Count);
 
-                    _writer.Seek((Int32)positionOfLength, SeekOrigin.Begin);
+                    _writer.Seek((Int32)indexOffset, SeekOrigin.Begin);
 
                     foreach (var kvp in _sorted)
                     {
@@ -143,27 +143,27 @@ namespace Zalbevan
                     // Picks a nonzero scramble byte from bits 2 to 5. It needs one bit from
                     // 0b00111000 and one from 0b00010100. For example, 0x10 passes both tests,
                     // 0x08 fails the second, and 0x04 fails the first.
-                    var x = (Byte)0;
-                    while ((x & 0b00111000) == 0 ||
-                           (x & 0b00010100) == 0)
+                    var scrambleByte = (Byte)0;
+                    while ((scrambleByte & 0b00111000) == 0 ||
+                           (scrambleByte & 0b00010100) == 0)
                     {
-                        x = (Byte)(_random.Next() & 0b_00111100);
+                        scrambleByte = (Byte)(_random.Next() & 0b_00111100);
                     }
 
-                    _writer.Write(x);
+                    _writer.Write(scrambleByte);
                     // A null value is written with length 0, the same as an empty one.
                     _writer.Write((UInt32)(value?.Length ?? 0));
 
                     if (value != null)
                     {
                         value = (Byte[])value.Clone();
-                        value.Xor(x);
+                        value.Xor(scrambleByte);
                         _writer.Write(value);
                     }
 
                     // The hash was taken before scrambling, so lookups hash the plain key.
                     key = (Byte[])key.Clone();
-                    key.Xor(x);
+                    key.Xor(scrambleByte);
 
                     _writer.Write((UInt32)(key?.Length));
                     _writer.Write(key);

@@ -79,19 +79,19 @@ internal sealed class MessageChannel : IDisposable
         return true;
     }
 
-    public void ClientConnected(String lcmVersion)
+    public void ClientConnected(String clientId)
     {
-        _messageHandler.ClientConnected(lcmVersion);
+        _messageHandler.ClientConnected(clientId);
     }
 
-    public void ClientDisconnected(String lcmVersion)
+    public void ClientDisconnected(String clientId)
     {
-        _messageHandler.ClientDisconnected(lcmVersion);
+        _messageHandler.ClientDisconnected(clientId);
     }
 
-    public String GetClientType(String lcmVersion)
+    public String GetClientType(String clientId)
     {
-        return _messageHandler.GetClientType(lcmVersion);
+        return _messageHandler.GetClientType(clientId);
     }
 
     private Boolean Send(ZalbevanMessageBase message)
@@ -291,8 +291,7 @@ internal sealed class MessageChannel : IDisposable
             return;
         }
 
-        var error = $"No response event found. RequestMessageId={messageId}";
-        Tracer.Error(error);
+        Tracer.Error($"No response event found. RequestMessageId={messageId}");
 
         // This reply has no waiting caller, for example one that already timed out, so the handler
         // gets to process it.
@@ -380,7 +379,7 @@ internal sealed class MessageChannel : IDisposable
 
     private Boolean SendError(ZalbevanMessageBase request, Exception ex)
     {
-        var errorCode = -1;
+        var errorCode = (Int32)ZalbevanErrorCodes.GenericError;
 
         // Invoke wraps the handler's exception, so it is unwrapped to report the handler's own
         // message and code. Other exceptions keep code -1.
@@ -390,9 +389,9 @@ internal sealed class MessageChannel : IDisposable
         }
 
         // Use svc error code
-        if (ex is ZalbevanException ecm3Exception)
+        if (ex is ZalbevanException zalbevanException)
         {
-            errorCode = ecm3Exception.ErrorCode;
+            errorCode = zalbevanException.ErrorCode;
         }
 
         Tracer.Error(ex.Message, ex);
@@ -403,7 +402,7 @@ internal sealed class MessageChannel : IDisposable
 
     private Boolean SendError(ZalbevanMessageBase request)
     {
-        var response = new ZalbevanMessageResponse(request, "Error processing message", -1);
+        var response = new ZalbevanMessageResponse(request, "Error processing message", (Int32)ZalbevanErrorCodes.GenericError);
         return this.SendError(request, response);
     }
 

@@ -115,7 +115,7 @@ namespace Zalbevan
 
                 // The header's TimeDateStamp becomes ProcessCrashTimestamp, while the creation
                 // time comes from the misc info stream.
-                var processCreateTime = GetDateTime(hdr.TimeDateStamp);
+                var processCrashTime = GetDateTime(hdr.TimeDateStamp);
 
                 fs.Position = hdr.StreamDirectoryRva;
 
@@ -145,10 +145,10 @@ namespace Zalbevan
                             }
 
                             fs.Position = dir.Rva;
-                            var ex = br.ReadStruct<Native.MINIDUMP_EXCEPTION_STREAM>();
+                            var exceptionStream = br.ReadStruct<Native.MINIDUMP_EXCEPTION_STREAM>();
 
-                            exceptionCode = ex.ExceptionCode;
-                            exceptionAddress = ex.ExceptionAddress;
+                            exceptionCode = exceptionStream.ExceptionCode;
+                            exceptionAddress = exceptionStream.ExceptionAddress;
                             isManagedException = IsManagedExceptionCode(exceptionCode);
                             break;
 
@@ -178,7 +178,7 @@ namespace Zalbevan
                 {
                     ProcessId = processId,
                     ProcessCreateTimestamp = GetDateTime(processCreateTimestamp),
-                    ProcessCrashTimestamp = processCreateTime,
+                    ProcessCrashTimestamp = processCrashTime,
                     ExceptionCode = exceptionCode,
                     IsManagedException = isManagedException,
                     FaultModule = faultModule,

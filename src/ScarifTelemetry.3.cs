@@ -26,14 +26,14 @@ namespace Zalbevan
     private readonly int _telemetryPageBufferSize;
     private readonly bool _telemetryPageSendToScarif;
     private readonly bool _telemetryPageEncrypt;
-    private readonly int _telemetryPageSendIntervalMIns;
+    private readonly int _telemetryPageSendIntervalMinutes;
     private readonly string _telemetryDirectoryPath;
 
     public static ScarifTelemetry Instance => _instance.Value;
     public int ScarifBufferSize => _telemetryPageBufferSize;
     public bool SendToScarif => _telemetryPageSendToScarif;
     public bool EncryptScarifFile => _telemetryPageEncrypt;
-    public int ScarifSendIntervalMinutes => _telemetryPageSendIntervalMIns;
+    public int ScarifSendIntervalMinutes => _telemetryPageSendIntervalMinutes;
     public string TelemetryDirectoryPath => _telemetryDirectoryPath;
     public string LogiHostId => LpsSession.HostId;
     public string OsVersion => LpsSession.OsVersion;
@@ -44,7 +44,7 @@ namespace Zalbevan
     private static readonly Lazy<ScarifTelemetry> _instance = new Lazy<ScarifTelemetry>(() => new ScarifTelemetry());
 
     private readonly ConcurrentDictionary<string, byte>
-        _lastDailyUsageReportSentDates = new ConcurrentDictionary<string, byte>(StringExtensions.StringComparerNoCase);
+        _sentDailyUsageReports = new ConcurrentDictionary<string, byte>(StringExtensions.StringComparerNoCase);
 
     private ScarifTelemetry()
     {
@@ -55,7 +55,7 @@ namespace Zalbevan
         _telemetryPageSendToScarif = ZalbevanSettings.Instance.Get("TelemetryPageSendToScarif", true, "ScarifTelemetry");
         _telemetryDirectoryPath = Path.Combine(Helpers.GetZalbevanTempDirectory(), "TelemetryBatches");
         _telemetryPageEncrypt = ZalbevanSettings.Instance.Get("TelemetryPageEncrypt", true, "ScarifTelemetry");
-        _telemetryPageSendIntervalMIns = ZalbevanSettings.Instance.Get("TelemetryPageSendIntervalMIns", 20, "ScarifTelemetry");
+        _telemetryPageSendIntervalMinutes = ZalbevanSettings.Instance.Get("TelemetryPageSendIntervalMIns", 20, "ScarifTelemetry");
         _enableTelemetry = ZalbevanSettings.Instance.Get(EnableTelemetryKey, true);
         _enableTelemetryOptionsPlus = ZalbevanSettings.Instance.Get(EnableTelemetryOptionsPlusKey, true);
         // Both the first fire and the repeat period use the interval setting, 20 minutes by
@@ -167,7 +167,7 @@ namespace Zalbevan
         {
             { "Domain", "Zalbevan" },
             { "MediaType", "Consumer" },
-            { "ProductVersion", Helpers.ZalbevanSoftwareVersion.ToString() },
+            { "ProductVersion", Helpers.ZalbevanSoftwareVersion },
             { "LogiHostId", LogiHostId },
             {  "OSName", Helpers.GetOperatingSystem().ToString().ToLower() },
             {  "OSVersion", OsVersion },
@@ -284,8 +284,7 @@ namespace Zalbevan
           try
           {
             var json = batch.ToString();
-            var guid = Guid.NewGuid();
-            var fileName = $"{guid.ToString()}.json.tmp";
+            var fileName = $"{Guid.NewGuid()}.json.tmp";
             var filePath = Path.Combine(TelemetryDirectoryPath, fileName);
             if (EncryptScarifFile)
             {
@@ -554,12 +553,12 @@ namespace Zalbevan
     {
       // Once per key for the life of the process. The check and the add are two steps, so two
       // threads racing on a new key can both get true.
-      if (_lastDailyUsageReportSentDates.ContainsKey(eventId))
+      if (_sentDailyUsageReports.ContainsKey(eventId))
       {
         return false;
       }
       // The byte value is unused; the dictionary is used only as a case-insensitive set.
-      _lastDailyUsageReportSentDates[eventId] = default(byte);
+      _sentDailyUsageReports[eventId] = default(byte);
       return true;
     }
 

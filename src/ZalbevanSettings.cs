@@ -528,23 +528,23 @@ namespace Zalbevan
                 {
                     while (!reader.EndOfStream)
                     {
-                        var name = reader.ReadLine().Trim();
+                        var line = reader.ReadLine().Trim();
 
                         // Lines are trimmed, and blank lines and lines starting with "#" are
                         // skipped.
-                        if (!string.IsNullOrEmpty(name) && !name.StartsWith("#"))
+                        if (!string.IsNullOrEmpty(line) && !line.StartsWith("#"))
                         {
-                            var index = name.IndexOf('.');
+                            var dotIndex = line.IndexOf('.');
 
                             // The dot needs at least one character before it, and the first '='
                             // must come at least two characters after the dot. "Region.Width=10"
                             // passes (dot 6, '=' 12), but "Region.=5" fails because its '=' at 7
                             // is not above 7.
-                            if (index > 0 && name.IndexOf('=') > index + 1)
+                            if (dotIndex > 0 && line.IndexOf('=') > dotIndex + 1)
                             {
                                 // Only the first '=' splits, so later '=' characters stay in the
                                 // value.
-                                var pair = name.Split('=', 2);
+                                var pair = line.Split('=', 2);
 
                                 var value = this.Decode(pair[1]);
 
@@ -554,7 +554,7 @@ namespace Zalbevan
                             }
                             else
                             {
-                                Tracer.Error("Invalid syntax: \"" + name + "\"!");
+                                Tracer.Error("Invalid syntax: \"" + line + "\"!");
                             }
                         }
                     }
