@@ -5,10 +5,10 @@ namespace Zalbevan
 {
     public class ActionImage
     {
-        private readonly Byte[]           Imagebytes;
-        private readonly ActionImageType  ImageTypeValue;
+        private readonly Byte[]           _imageBytes;
+        private readonly ActionImageType  _imageType;
 
-        public ActionImageType ImageType => this.ImageTypeValue;
+        public ActionImageType ImageType => this._imageType;
 
         /// <summary>
         /// Keeps the caller's array itself, not a copy, so later changes show through ToArray and
@@ -16,11 +16,11 @@ namespace Zalbevan
         /// </summary>
         public ActionImage(Byte[] imageBytes, ActionImageType imageType)
         {
-            this.Imagebytes = imageBytes;
-            this.ImageTypeValue = imageType;
+            this._imageBytes = imageBytes;
+            this._imageType = imageType;
         }
-        public Byte[] ToArray() => this.Imagebytes;
+        public Byte[] ToArray() => this._imageBytes;
 
-        public BitmapImage ToImage() => this.Imagebytes.ToImage();
+        public BitmapImage ToImage() => this._imageBytes.ToImage();
     }
 }

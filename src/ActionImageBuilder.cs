@@ -150,13 +150,13 @@ namespace Zalbevan
                 return false;
             }
 
-            const Int32 XpermantentValue = 0;
+            const Int32 stripEdge = 0;
 
             var fontMetrics = BitmapBuilder.GetDefaultFontMetrics(imageSize);
 
             var width = imageSize.GetWidth();
 
-            var x = imageSize switch
+            var stripOffset = imageSize switch
             {
                 PluginImageSize.Width60 => 40,
                 PluginImageSize.Width90 => 40,
@@ -164,15 +164,15 @@ namespace Zalbevan
                 _ => -1
             };
 
-            if (x < 0)
+            if (stripOffset < 0)
             {
                 return false;
             }
 
             // The textWidth metric doubles as the strip's thickness.
-            var y = fontMetrics.textWidth;
+            var stripThickness = fontMetrics.textWidth;
 
-            b.DrawText(adjustmentValue, swapSides ? x : XpermantentValue, swapSides ? XpermantentValue : x, swapSides ? y : width, swapSides ? width : y, labelColor, fontMetrics.fontSize, fontMetrics.textWidth, fontMetrics.textHeight);
+            b.DrawText(adjustmentValue, swapSides ? stripOffset : stripEdge, swapSides ? stripEdge : stripOffset, swapSides ? stripThickness : width, swapSides ? width : stripThickness, labelColor, fontMetrics.fontSize, fontMetrics.textWidth, fontMetrics.textHeight);
 
             return true;
         }

@@ -52,18 +52,18 @@ namespace Zalbevan
             public static CrashReportConfiguration Load()
             {
                 var settings = ZalbevanSettings.Instance;
-                const String src = "CrashReporter";
+                const String section = "CrashReporter";
 
                 return new CrashReportConfiguration
                 {
-                    MaxRawBytes = ParseMaxRawBytes(settings.Get("CrashReporter.MaxRawBytes", (String)null, src)),
-                    MaxUploadsPerStartup = Math.Clamp(settings.Get("CrashReporter.MaxUploadsPerStartup", 5, src), 1, 15),
-                    MaxUploadsPerDay = Math.Clamp(settings.Get("CrashReporter.MaxUploadsPerDay", 2, src), 0, 5),
-                    MaxStartupSeconds = Math.Clamp(settings.Get("CrashReporter.MaxStartupSeconds", 15, src), 1, 120),
-                    HttpTimeout = TimeSpan.FromSeconds(Math.Clamp(settings.Get("CrashReporter.HttpTimeoutSeconds", 15, src), 1, 120)),
-                    MaxDiscoveryCount = Math.Clamp(settings.Get("CrashReporter.MaxDiscoveryCount", 5, src), 1, 15),
-                    MaxRetryAttempts = Math.Clamp(settings.Get("CrashReporter.MaxRetryAttempts", 3, src), 1, 15),
-                    RetryDelay = TimeSpan.FromMinutes(Math.Clamp(settings.Get("CrashReporter.RetryDelayMinutes", 15, src), 1, 120)),
+                    MaxRawBytes = ParseMaxRawBytes(settings.Get("CrashReporter.MaxRawBytes", (String)null, section)),
+                    MaxUploadsPerStartup = Math.Clamp(settings.Get("CrashReporter.MaxUploadsPerStartup", 5, section), 1, 15),
+                    MaxUploadsPerDay = Math.Clamp(settings.Get("CrashReporter.MaxUploadsPerDay", 2, section), 0, 5),
+                    MaxStartupSeconds = Math.Clamp(settings.Get("CrashReporter.MaxStartupSeconds", 15, section), 1, 120),
+                    HttpTimeout = TimeSpan.FromSeconds(Math.Clamp(settings.Get("CrashReporter.HttpTimeoutSeconds", 15, section), 1, 120)),
+                    MaxDiscoveryCount = Math.Clamp(settings.Get("CrashReporter.MaxDiscoveryCount", 5, section), 1, 15),
+                    MaxRetryAttempts = Math.Clamp(settings.Get("CrashReporter.MaxRetryAttempts", 3, section), 1, 15),
+                    RetryDelay = TimeSpan.FromMinutes(Math.Clamp(settings.Get("CrashReporter.RetryDelayMinutes", 15, section), 1, 120)),
                 };
             }
 

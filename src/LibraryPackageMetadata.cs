@@ -98,7 +98,7 @@ namespace Zalbevan
         public static Boolean TryReadFromString<T>(String metadataYamlString, out T metadata) where T : LibraryPackageMetadata
         {
             // An invalid URL becomes null instead of failing the whole read.
-            String VerifyUrl(String x) => x.IsValidHttpUrl() ? x : null;
+            String VerifyUrl(String url) => url.IsValidHttpUrl() ? url : null;
             // Checks run in order and the first failure ends the read. After a failed check,
             // metadata still holds the deserialized object, so callers must go by the return
             // value.
@@ -240,20 +240,20 @@ namespace Zalbevan
         public static Boolean TryReadFromPackage<T>(String packageFilePath, out T metadata) where T : LibraryPackageMetadata
         {
             // The zip entry is tried under the metadata folder first, then at the archive root.
-            String metadata_yaml = ZipHelpers.ExtractTextFile(packageFilePath, Path.Combine(LibraryPackageMetadata.MetadataDirectoryName, LibraryPackageMetadata.MetadataFileName));
-            if (metadata_yaml is null)
+            String metadataYaml = ZipHelpers.ExtractTextFile(packageFilePath, Path.Combine(LibraryPackageMetadata.MetadataDirectoryName, LibraryPackageMetadata.MetadataFileName));
+            if (metadataYaml is null)
             {
                 // Fallback to legacy file location
-                metadata_yaml = ZipHelpers.ExtractTextFile(packageFilePath, LibraryPackageMetadata.MetadataFileName);
+                metadataYaml = ZipHelpers.ExtractTextFile(packageFilePath, LibraryPackageMetadata.MetadataFileName);
             }
-            if (metadata_yaml is null)
+            if (metadataYaml is null)
             {
                 Tracer.Warning("Package does not contain Metadata.");
                 metadata = null;
                 return false;
             }
             // Unlike the file read, this does not fill in FilePath or fall back to default icons.
-            return LibraryPackageMetadata.TryReadFromString<T>(metadata_yaml, out metadata);
+            return LibraryPackageMetadata.TryReadFromString<T>(metadataYaml, out metadata);
         }
 
         /// <summary>
@@ -261,12 +261,12 @@ namespace Zalbevan
         /// </summary>
         public static Boolean WriteToFile<T>(T metadata, String metadataFilePath) where T : LibraryPackageMetadata
         {
-            if (YamlHelpers.TrySerialize(metadata, out String metadata_yaml) == false)
+            if (YamlHelpers.TrySerialize(metadata, out String metadataYaml) == false)
             {
                 Tracer.Error("Failed to serialize Metadata.");
                 return false;
             }
-            return IoHelpers.WriteTextFile(metadataFilePath, metadata_yaml);
+            return IoHelpers.WriteTextFile(metadataFilePath, metadataYaml);
         }
         
         public static Boolean WriteToDirectory<T>(T metadata, String packageDirectoryPath) where T : LibraryPackageMetadata

@@ -66,10 +66,10 @@ internal class PluginAssemblyLoadContext : AssemblyLoadContext
             }
             // Any other dependency found under the plugin folder takes precedence over the default
             // context's copy.
-            if (this.TryResolveAssemblyToPath(assemblyName, out var fileName))
+            if (this.TryResolveAssemblyToPath(assemblyName, out var filePath))
             {
-                var assembly = this.LoadAssembly(fileName);
-                Tracer.Trace($"Loaded the dependency {assembly?.FullName} from {fileName}");
+                var assembly = this.LoadAssembly(filePath);
+                Tracer.Trace($"Loaded the dependency {assembly?.FullName} from {filePath}");
                 return assembly;
             }
             return LoadDefault(assemblyName);
@@ -122,14 +122,14 @@ internal class PluginAssemblyLoadContext : AssemblyLoadContext
 
     protected override nint LoadUnmanagedDll(String unmanagedDllName)
     {
-        var fileName = "";
+        var filePath = "";
         try
         {
             Tracer.Trace($"Loading unmanaged library {unmanagedDllName}.");
-            if (this.TryResolveUnmanagedDllToPath(unmanagedDllName, out fileName))
+            if (this.TryResolveUnmanagedDllToPath(unmanagedDllName, out filePath))
             {
-                Tracer.Trace($"Loading unmanaged library {fileName}");
-                return this.LoadUnmanagedDllFromPath(fileName);
+                Tracer.Trace($"Loading unmanaged library {filePath}");
+                return this.LoadUnmanagedDllFromPath(filePath);
             }
             Tracer.Error($"Unmanaged library {unmanagedDllName} not found");
         }
@@ -145,9 +145,9 @@ internal class PluginAssemblyLoadContext : AssemblyLoadContext
     {
         // Returns the first match. Enumeration order depends on the file system, so if several
         // subfolders hold the same name, which one wins is not fixed.
-        String FindLibrary(String x)
+        String FindLibrary(String fileName)
         {
-            foreach (var file in this.directory.EnumerateFiles(x, SearchOption.AllDirectories))
+            foreach (var file in this.directory.EnumerateFiles(fileName, SearchOption.AllDirectories))
             {
                 return file.FullName;
             }

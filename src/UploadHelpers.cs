@@ -61,7 +61,7 @@ internal static partial class UploadHelpers
                 return 20L * 1024 * 1024;
             }
 
-            return Math.Clamp(configuredValue, 1, 20L * 1024 * 1024);
+            return Math.Clamp(configuredValue, 1, RawBytesCeiling);
         }
     }
 
@@ -115,12 +115,12 @@ internal static partial class UploadHelpers
             var projectId = segments[^1];
             var basePath = segments.Length > 1 ? "/" + string.Join('/', segments.Take(segments.Length - 1)) : "";
             // Only the part before ':' is used as the key. Any secret after it is dropped.
-            var authority = uri.UserInfo.Split(':')[0];
+            var sentryKey = uri.UserInfo.Split(':')[0];
             // A port of -1 leaves a default port out of the URL.
             var builder = new UriBuilder(uri.Scheme, uri.Host, uri.IsDefaultPort ? -1 : uri.Port)
             {
                 Path = basePath + "/api/" + projectId + "/envelope/",
-                Query = "sentry_key=" + Uri.EscapeDataString(authority)
+                Query = "sentry_key=" + Uri.EscapeDataString(sentryKey)
             };
             return builder.Uri;
         }

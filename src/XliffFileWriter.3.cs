@@ -226,17 +226,17 @@ namespace Zalbevan
 
             // Only the en-US resource file is read. With no such file the group is still written,
             // just left empty.
-            var source = assembly.FindFile("Resources.en-US");
+            var resourceName = assembly.FindFile("Resources." + LocalizationEngine.DefaultLanguage);
 
-            if(String.IsNullOrEmpty(source))
+            if(String.IsNullOrEmpty(resourceName))
             {
                 WriteEndGroup();
                 return;
             }
 
-            Tracer.Trace($"'{entityName}' <- '{assembly.FullName}' <- '{source}'");
+            Tracer.Trace($"'{entityName}' <- '{assembly.FullName}' <- '{resourceName}'");
 
-            var stream = assembly.GetStream(source);
+            var stream = assembly.GetStream(resourceName);
 
             // Rewinds the stream so the reader starts at the very beginning.
             stream.Seek(0, SeekOrigin.Begin);
@@ -283,10 +283,10 @@ namespace Zalbevan
 
             // The default Width60 size adds no suffix, so its file name stays plain; other sizes
             // get "_" plus their folder name.
-            var iconFolder = pluginImageSize == PluginImageSize.Width60 ? "" : $"_{pluginImageSize.GetFolderName()}";
-            var fakeStr = useFakeLanguage ? $"_{LocalizationEngine.FakeLanguage}" : "";
+            var imageSizeSuffix = pluginImageSize == PluginImageSize.Width60 ? "" : $"_{pluginImageSize.GetFolderName()}";
+            var fakeLanguageSuffix = useFakeLanguage ? $"_{LocalizationEngine.FakeLanguage}" : "";
 
-            return Path.Combine(directoryPath, $"{fileName}{iconFolder}{fakeStr}{XliffFileExtension}");
+            return Path.Combine(directoryPath, $"{fileName}{imageSizeSuffix}{fakeLanguageSuffix}{XliffFileExtension}");
         }
 
         /// <summary>

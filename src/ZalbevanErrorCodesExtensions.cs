@@ -8,7 +8,7 @@ namespace Zalbevan
 
     public static class ZalbevanErrorCodesExtensions
     {
-        public static Boolean IsSuccess(this ZalbevanErrorCodes responseStatusCode) => (Int32)responseStatusCode == (Int32)ZalbevanErrorCodes.Success;
+        public static Boolean IsSuccess(this ZalbevanErrorCodes responseStatusCode) => responseStatusCode == ZalbevanErrorCodes.Success;
 
         public static Boolean RaiseExceptionOnError(this ZalbevanErrorCodes response)
         {

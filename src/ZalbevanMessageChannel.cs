@@ -175,17 +175,17 @@ namespace Zalbevan
                     }
 
                     // Wait for the waiter to be set imply the response is available
-                    var result = WaitHandle.WaitAny(new WaitHandle[] { this._stopEvent, waiter }, this._handler.MessageTimeout);
+                    var signalledIndex = WaitHandle.WaitAny(new WaitHandle[] { this._stopEvent, waiter }, this._handler.MessageTimeout);
                     // The stop event is at index 0, and WaitAny returns the lowest signalled
                     // index, so a stop wins even when the response has also arrived.
-                    if (result == 0)
+                    if (signalledIndex == 0)
                     {
                         // The service has stopped, discard the response
                         Tracer.Warning($"The service has stopped while waiting for response '{requestId}'");
                         return false;
                     }
 
-                    if (result == WaitHandle.WaitTimeout)
+                    if (signalledIndex == WaitHandle.WaitTimeout)
                     {
                         // No response arrived in time
                         Tracer.Warning($"Timeout waiting for response '{requestId}'");
@@ -418,14 +418,14 @@ namespace Zalbevan
             var methods = this._handler.GetType().GetMethods(BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
             // GetMethods order decides which method wins when several match; overloads with other
             // signatures are skipped.
-            methodInfo = methods.Where(a =>
+            methodInfo = methods.Where(method =>
             {
-                if (!a.Name.EqualsNoCase(request.Name))
+                if (!method.Name.EqualsNoCase(request.Name))
                 {
                     return false;
                 }
 
-                var parameters = a.GetParameters();
+                var parameters = method.GetParameters();
                 if (parameters.Length != 1)
                 {
                     return false;
@@ -436,7 +436,7 @@ namespace Zalbevan
                     return false;
                 }
 
-                if (expectedReturnType != a.ReturnType)
+                if (expectedReturnType != method.ReturnType)
                 {
                     return false;
                 }

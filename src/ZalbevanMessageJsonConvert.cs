@@ -39,18 +39,18 @@ namespace Zalbevan
         /// </summary>
         public static Boolean TrySerializeMessage(Object value, out String jsonString)
         {
-            var r = false;
+            var succeeded = false;
             try
             {
                 jsonString = ZalbevanMessageJsonConvert.SerializeMessage(value);
-                r = true;
+                succeeded = true;
             }
             catch (Exception e)
             {
                 Tracer.Warning(e, "Error serializing value - make sure was marked SupportedCircularReferenceTypesAttribute");
                 jsonString = null;
             }
-            return r;
+            return succeeded;
         }
 
         /// <summary>
@@ -67,11 +67,11 @@ namespace Zalbevan
         /// </summary>
         public static Boolean TryDeserializeMessage<T>(String jsonString, out T value)
         {
-            var r = false;
+            var succeeded = false;
             try
             {
                 value = ZalbevanMessageJsonConvert.DeserializeMessage<T>(jsonString);
-                r = true;
+                succeeded = true;
             }
             catch (Exception e)
             {
@@ -80,7 +80,7 @@ namespace Zalbevan
                 Tracer.Error(e, $"Error deserializing message {{{jsonString}}}");
                 value = default;
             }
-            return r;
+            return succeeded;
         }
     }
 }

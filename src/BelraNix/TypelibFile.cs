@@ -27,9 +27,9 @@ namespace BelraNix
                 var hash = this.hashAlgorithm.GetHash(bytes);
                 buf.FromArray(t, hash, 0, hash.Length);
                 t += hash.Length;
-                var hashLen = BitConverter.GetBytes(bytes.Length);
-                buf.FromArray(t, hashLen, 0, hashLen.Length);
-                t += hashLen.Length;
+                var lengthBytes = BitConverter.GetBytes(bytes.Length);
+                buf.FromArray(t, lengthBytes, 0, lengthBytes.Length);
+                t += lengthBytes.Length;
                 var e = bytes.SimpleEncrypt(65);
                 buf.FromArray(t, e, 0, e.Length);
 
@@ -61,10 +61,10 @@ namespace BelraNix
         
         public String ReadString()
         {
-            var text = this.Read();
-            if (text != null)
+            var bytes = this.Read();
+            if (bytes != null)
             {
-                return Encoding.UTF8.GetString(text);
+                return Encoding.UTF8.GetString(bytes);
             }
 
             return null;
@@ -86,11 +86,11 @@ namespace BelraNix
                     var t = this.GetFileOffset(data);
                     var hash = data.SubArray(t, this.hashAlgorithm.HashSize);
                     t += this.hashAlgorithm.HashSize;
-                    var hashLen = BitConverter.ToInt32(data, t);
+                    var dataLength = BitConverter.ToInt32(data, t);
                     t += 4;
-                    var e = data.SubArray(t, hashLen).SimpleEncrypt(65);
-                    var hash2 = this.hashAlgorithm.GetHash(e, 0, e.Length);
-                    if (hash.IsEqualTo(hash2) == true)
+                    var e = data.SubArray(t, dataLength).SimpleEncrypt(65);
+                    var computedHash = this.hashAlgorithm.GetHash(e, 0, e.Length);
+                    if (hash.IsEqualTo(computedHash) == true)
                     {
                         retVal = e;
                     }
