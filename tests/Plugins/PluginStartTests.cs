@@ -30,6 +30,17 @@ namespace Zalbevan.Tests
             Assert.Contains("PluginManager: 1 plugin(s) loaded", log);
             Assert.Contains("PluginManager: plugin 'Test' unloaded", log);
             Assert.False(File.Exists(Path.Combine(data, "Logs", "Crash", PluginPackages.PluginFileName)));
+
+            // A plugin whose load step fails is not counted as loaded.
+            File.WriteAllText(Path.Combine(home, "fail-load"), "");
+            using (var failing = ServiceProcess.Start(home))
+            {
+                Assert.True(failing.WaitForOutput("running", 30000), failing.Output);
+                failing.Signal("TERM");
+                Assert.True(failing.Process.WaitForExit(15000));
+            }
+
+            Assert.Contains(Directory.GetFiles(Path.Combine(data, "Logs"), "*.log"), file => File.ReadAllText(file).Contains("PluginManager: 0 plugin(s) loaded"));
         }
 
         [Fact]

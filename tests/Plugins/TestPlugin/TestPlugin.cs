@@ -2,8 +2,9 @@
  * A plugin for the tests, for the browser "TestBrowser": its install and uninstall steps leave a
  * file "<name>.installed" or "<name>.uninstalled" beside its package folder, and it answers every
  * browser message "X" {Text} with a message "Echoed" {Text} to the browser. Loaded where HOME holds a
- * file "crash-after-load", it throws from a thread of its own 1.5 s after its load. Its Strings
- * resources ("Quit", in de "Beenden") serve the localization tests.
+ * file "crash-after-load", it throws from a thread of its own 1.5 s after its load; where it holds
+ * "fail-load", its load step throws. Its Strings resources ("Quit", in de "Beenden") serve the
+ * localization tests.
  */
 namespace Zalbevan.TestPlugin
 {
@@ -20,6 +21,11 @@ namespace Zalbevan.TestPlugin
 
         protected override void LoadConfiguration()
         {
+            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "fail-load")))
+            {
+                throw new InvalidOperationException("The test plugin fails its load.");
+            }
+
             if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "crash-after-load")))
             {
                 new Thread(() =>
