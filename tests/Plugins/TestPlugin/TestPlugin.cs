@@ -21,12 +21,13 @@ namespace Zalbevan.TestPlugin
 
         protected override void LoadConfiguration()
         {
-            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "fail-load")))
+            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            if (File.Exists(Path.Combine(home, "fail-load")))
             {
                 throw new InvalidOperationException("The test plugin fails its load.");
             }
 
-            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "crash-after-load")))
+            if (File.Exists(Path.Combine(home, "crash-after-load")))
             {
                 new Thread(() =>
                 {
