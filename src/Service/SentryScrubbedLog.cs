@@ -274,10 +274,10 @@ namespace Zalbevan.Service
         /// </summary>
         private static void AddReplacement(List<(string value, string replacement)> replacements, string value, string replacement)
         {
-            // Values shorter than 10 characters are never added. Because duplicates keep the first
+            // Values shorter than 3 characters are never added. Because duplicates keep the first
             // placeholder, the call order in Scrub decides which placeholder wins when two folders
             // are the same.
-            if (string.IsNullOrEmpty(value) || (value.Length < 10) || replacements.Any(r => r.value.EqualsNoCase(value)))
+            if (string.IsNullOrEmpty(value) || (value.Length < 3) || replacements.Any(r => r.value.EqualsNoCase(value)))
             {
                 return;
             }

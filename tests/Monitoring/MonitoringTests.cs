@@ -154,7 +154,7 @@ namespace Zalbevan.Tests
             // The test plugin's install step writes Plugins/Failing.installed, which a folder of that name makes fail.
             Directory.CreateDirectory(Path.Combine(data, "Plugins", "Failing.installed"));
             Directory.CreateDirectory(Path.Combine(data, "Logs", "Plugins"));
-            File.WriteAllText(Path.Combine(data, "Logs", "Plugins", "Failing.log"), $"loading {data}/Plugins/Failing\ninstall failed\n");
+            File.WriteAllText(Path.Combine(data, "Logs", "Plugins", "Failing.log"), $"loading {data}/Plugins/Failing\ninstall failed for {Environment.UserName}\n");
 
             using var environment = new EnvironmentScope(("TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName));
             using var service = ServiceProcess.Start(home);
@@ -171,6 +171,7 @@ namespace Zalbevan.Tests
             Assert.Contains("\"filename\":\"Failing.log\"", report);
             Assert.Contains("loading <datadir>/Plugins/Failing", report);
             Assert.DoesNotContain($"loading {data}", report);
+            Assert.Contains("install failed for <username>", report);
             Assert.NotNull(TelemetryTests.WaitForFile(Path.Combine(data, "Logs", "errormondiag"), "*_captured_exception_Warning_*.json", text => text.Contains("Failing")));
 
             // Sessions: started at the start, ended by the sleep, started by the wake, ended by the stop.
