@@ -93,8 +93,8 @@ namespace Zalbevan
                 return true;
             }
 
-            // Case-insensitive; the current language is not reloaded.
-            if (language.EqualsNoCase(this.CurrentLanguage))
+            // Case-insensitive; the current language is not reloaded while its dictionary is open.
+            if (language.EqualsNoCase(this.CurrentLanguage) && this.fastDictionary.IsOpen)
             {
                 return true;
             }

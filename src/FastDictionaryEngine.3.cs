@@ -114,8 +114,8 @@ namespace Zalbevan
                 return true;
             }
 
-            // Skips reopening the reader when the language is unchanged, compared without case.
-            if (language.EqualsNoCase(this.CurrentLanguage))
+            // Skips reopening an open reader when the language is unchanged, compared without case.
+            if (language.EqualsNoCase(this.CurrentLanguage) && this.FastDictionaryReader.IsOpen)
             {
                 return true;
             }

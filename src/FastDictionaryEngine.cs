@@ -115,7 +115,7 @@ public sealed class FastDictionaryEngine : IDisposable
             return true;
         }
 
-        if (language.EqualsNoCase(this.CurrentLanguage))
+        if (language.EqualsNoCase(this.CurrentLanguage) && this._dictionaryReader.IsOpen)
         {
             return true;
         }

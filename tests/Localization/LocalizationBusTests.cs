@@ -60,6 +60,7 @@ namespace Zalbevan.Tests
             var module = "LocTest" + Guid.NewGuid().ToString("N") + ".Plugin";
             File.WriteAllText(Path.Combine(directory, module + ".de.xlf"), LocalizationTests.Xliff("de", LocalizationTests.Unit("Save", "Save", "Speichern") + "\n" + LocalizationTests.Unit("Open", "Open", "Öffnen")));
             File.WriteAllText(Path.Combine(directory, module + ".fr.xlf"), LocalizationTests.Xliff("fr", LocalizationTests.Unit("Save", "Save", "Enregistrer")));
+            File.WriteAllText(Path.Combine(directory, module + ".en-US.xlf"), LocalizationTests.Xliff("en-US", LocalizationTests.Unit("Save", "Save", "Store")));
             var cacheDe = Path.Combine(FastDictionaryEngine.GetCacheDirectoryPath(), module + "_de.json");
 
             using (var engine = new FastDictionaryEngine(module, new DirectoryInfo(directory), null, "de"))
@@ -76,6 +77,8 @@ namespace Zalbevan.Tests
                 Assert.Equal("fr", engine.CurrentLanguage);
                 Assert.True(engine.SetCurrentLanguage(null));
                 Assert.Equal("Save", engine.GetString("Save"));
+                Assert.True(engine.SetCurrentLanguage("en-US"));
+                Assert.Equal("Store", engine.GetString("Save"));
             }
 
             Assert.True(File.Exists(cacheDe));
