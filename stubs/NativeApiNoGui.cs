@@ -2,7 +2,7 @@
  * Stand-in for the host's native API without user interface (Zalbevan.NativeApiNoGuiDotNet), which
  * ships with the host installation and is not available here. IsZalbevanRunning looks for the
  * back-end process among this user's processes that share this process's temp folder (the scope of
- * the control bus); ShellExecute does the desktop shell's work: "-n <bundle identifier> [--args ...]"
+ * the control bus); ShellExecute does the desktop shell's work: "-b <bundle identifier> [--args ...]"
  * starts that program detached, as the Mac's open does, and a URL or file goes to xdg-open.
  */
 namespace Zalbevan.NativeApiNoGuiDotNet
@@ -20,7 +20,7 @@ namespace Zalbevan.NativeApiNoGuiDotNet
 
     public class NativeMethodsNoGui
     {
-        /// <summary>The bundle identifier of the back end, the one program "-n" can start here.</summary>
+        /// <summary>The bundle identifier of the back end, the one program "-b" can start here.</summary>
         public const String BackEndBundleIdentifier = "com.zalbevan.service";
 
         private const String BackEndProgramName = "Zalbevan.Service";
@@ -60,7 +60,7 @@ namespace Zalbevan.NativeApiNoGuiDotNet
             output = String.Empty;
             var arguments = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var info = new ProcessStartInfo { UseShellExecute = false };
-            if (arguments.Length >= 2 && arguments[0] == "-n")
+            if (arguments.Length >= 2 && arguments[0] == "-b")
             {
                 var programPath = Path.Combine(AppContext.BaseDirectory, BackEndProgramName + ".dll");
                 if (arguments[1] != BackEndBundleIdentifier || !File.Exists(programPath))

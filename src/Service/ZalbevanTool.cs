@@ -26,7 +26,7 @@ namespace Zalbevan.Service
 
         /// <summary>
         /// Returns true without launching anything when the process already runs. Off Windows,
-        /// parameters "x" produce the arguments "-n &lt;bundle identifier&gt; --args x".
+        /// parameters "x" produce the arguments "-b &lt;bundle identifier&gt; --args x".
         /// </summary>
         public static Boolean StartService(String parameters = "")
         {
@@ -40,7 +40,7 @@ namespace Zalbevan.Service
             {
                 return Win32Helpers.StartZalbevanExecutable(Win32Helpers.GetZalbevanServiceFileName(), parameters);
             }
-            var arguments = "-n " + CommonStrings.ZalbevanBundleIdentifier;
+            var arguments = "-b " + CommonStrings.ZalbevanBundleIdentifier;
             if (!parameters.IsNullOrEmpty())
             {
                 arguments = arguments + " --args " + parameters;
