@@ -176,10 +176,10 @@ namespace Zalbevan.Service
 
         private static void GetItemBounds(ActionIconArea area, out int x, out int y, out int w, out int h, ref int width, ref int height)
         {
-            // Area values are in thirds of the bitmap. For example, with width 90, wf is 30, so
-            // X=1 and Width=2 give x=30 and w=60.
-            var wf = (double)width / 3.0;
-            var hf = (double)height / 3.0;
+            // Area values are in 57ths of the bitmap (ActionIconArea's design space). For example, with
+            // width 114, wf is 2, so X=10 and Width=19 give x=20 and w=38.
+            var wf = (double)width / 57.0;
+            var hf = (double)height / 57.0;
             double fx;
             double fy;
             fx = area.X;

@@ -14,8 +14,8 @@ public static class ActionIconBuilder
     }
 
     /// <summary>
-    /// Items are laid out on a 150x150 design grid and scaled to width and height; later layers
-    /// paint over earlier ones.
+    /// Items are laid out on ActionIconArea's 57x57 design grid and scaled to width and height;
+    /// later layers paint over earlier ones.
     /// </summary>
     public static BitmapImage CreateImage(int width, int height, ActionIcon actionIcon, ActionImageBuilderFlags flags)
     {
@@ -151,11 +151,11 @@ public static class ActionIconBuilder
 
     private static void GetValues(ActionIconArea area, out int x, out int y, out int w, out int h, ref int width, ref int height)
     {
-        // X and width scale with width, Y and height with height; on a 90x60 target, X 75 maps to
-        // 45 and Y 75 to 30.
-        var scale = width / 150d;
+        // X and width scale with width, Y and height with height; on a 114x57 target, X 19 maps to
+        // 38 and Y 19 to 19.
+        var scale = width / 57d;
 
-        var scaleY = height / 150d;
+        var scaleY = height / 57d;
 
         x = (int)Math.Round(area.X * scale);
         y = (int)Math.Round(area.Y * scaleY);
