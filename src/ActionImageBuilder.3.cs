@@ -424,9 +424,9 @@ namespace Zalbevan
 
         private static Byte[] ReadEmbeddedFile(String fileName)
         {
-            // The name gains a prefix and a ".rc" suffix, so "Unknown.rc" is looked up as
-            // "BelraNix.Icons.Unknown.rc.rc".
-            return EmbeddedResources.ReadBinaryFile("BelraNix.Icons." + fileName + ".rc");
+            // The name, which callers give with its ".rc" suffix, gains a prefix, so "Unknown.rc" is
+            // looked up as "BelraNix.Icons.Unknown.rc".
+            return EmbeddedResources.ReadBinaryFile("BelraNix.Icons." + fileName);
         }
 
         /// <summary>
