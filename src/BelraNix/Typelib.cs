@@ -120,7 +120,7 @@ namespace BelraNix
                             binaryWriter.Write((ushort)kvp.Value.Length);
                             binaryWriter.Write(kvp.Value);
                         }
-                        new TypelibFile(this._fileName).Write(memoryStream.GetBuffer());
+                        new TypelibFile(this._fileName).Write(memoryStream.ToArray());
                     }
 
                     succeeded = true;
